@@ -1,0 +1,11 @@
+namespace BiPortal.Classes.DirectoryServices;
+
+/// <summary>
+/// Unknown comes first, so it is the default value.
+/// </summary>
+public enum ObjectType
+{
+    Unknown,
+    User,
+    Group
+}

@@ -1,0 +1,10 @@
+namespace BiPortal.Classes.EmbedApi
+{
+    /// <summary>
+    /// Only Power BI aod embedding is defined.
+    /// </summary>
+    public enum EmbeddingTypes
+    {
+        PbiAod
+    }
+}

@@ -1,0 +1,9 @@
+namespace BiPortal.Classes.Utils;
+
+/// <summary>
+/// Kind of webpack output file.
+/// </summary>
+public enum WebPackAssetType
+{
+    Js, Css
+}

@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+using DataModels = BiPortal.Models.Entities.BIAsset;
+
+
+namespace BiPortal.Models.DTOs.Assets
+{
+    /// <summary>
+    /// The assets to edit, together with the field values to apply.
+    /// </summary>
+    public class AssetBulkEditDto
+    {
+        public IList<int> AssetIds { get; set; }
+
+        public IList<AssetBulkEditValueDto> Values { get; set; }
+    }
+}

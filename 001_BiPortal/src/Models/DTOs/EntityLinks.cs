@@ -1,0 +1,11 @@
+namespace BiPortal.Models.DTOs
+{
+    /// <summary>
+    /// One directed edge between two entity ids.
+    /// </summary>
+    public class EntityLinks
+    {
+        public int Source { get; set; }
+        public int Target { get; set; }
+    }
+}
