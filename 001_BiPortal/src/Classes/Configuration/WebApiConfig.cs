@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Web.Http;
-using RefactorThis.GraphDiff;
 using BiPortal.Classes.Utils;
 using WebApiThrottle;
 using BiPortal.Classes.DirectoryServices;

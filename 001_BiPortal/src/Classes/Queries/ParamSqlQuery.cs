@@ -1,5 +1,4 @@
 using BiPortal.Models;
-using BiPortal.Models.View_Models;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Web;
 using BiPortal.Models;
 using BiPortal.Models.Entities;
-using BiPortal.Classes.XmlExport;
 using BiPortal.Classes.Security;
 using BiPortal.Classes.Utils;
 

@@ -1,4 +1,3 @@
-using BiPortal.Classes.BuiltInTypes.Tableau;
 using BiPortal.Models;
 using BiPortal.Models.Entities;
 using System.Data.Entity;

@@ -1,4 +1,3 @@
-using BiPortal.Classes.BuiltInTypes.Tableau;
 using BiPortal.Classes.Content;
 using BiPortal.Models;
 using BiPortal.Models.Entities;

@@ -1,4 +1,3 @@
-using BiPortal.Extensions;
 using BiPortal.Models;
 using System.Collections.Generic;
 using System.Linq;

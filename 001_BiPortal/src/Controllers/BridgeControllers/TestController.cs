@@ -1,5 +1,4 @@
 using BiPortal.Classes.Utils;
-using BiPortal.Classes.Transporters;
 using BiPortal.Models;
 using BiPortal.Models.Entities;
 using BiPortal.Models.Enums;

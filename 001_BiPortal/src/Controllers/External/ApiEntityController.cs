@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using BiPortal.Classes.DataGlossary;
 using BiPortal.Controllers.WebApiControllers;
 using BiPortal.Models;
-using BiPortal.Models.BIAssets;
 using BiPortal.Models.DTOs.External;
 using BiPortal.Models.Entities;
 using BiPortal.Models.Enums;

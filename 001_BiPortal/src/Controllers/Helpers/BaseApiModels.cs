@@ -1,6 +1,4 @@
 using BiPortal.Models.DTOs.Assets;
-using BiPortal.Models.DTOs.Categories;
-using BiPortal.Models.DTOs.EmbedConfig;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System;

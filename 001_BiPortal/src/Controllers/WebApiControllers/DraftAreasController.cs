@@ -4,7 +4,6 @@ using BiPortal.Models.DTOs;
 using BiPortal.Models.Entities;
 using BiPortal.Models.Enums;
 using BiPortal.Models.Extensions;
-using BiPortal.Models.QueryResults;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;

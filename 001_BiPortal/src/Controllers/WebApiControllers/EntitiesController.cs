@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
 using BiPortal.Classes.DataGlossary;
-using BiPortal.Classes.Elastic;
 using BiPortal.Classes.Utils;
 using BiPortal.Models;
 using BiPortal.Models.DTOs;

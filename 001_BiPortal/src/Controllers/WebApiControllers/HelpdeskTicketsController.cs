@@ -1,4 +1,3 @@
-using BiPortal.Apis.PowerBI;
 using BiPortal.Classes.DirectoryServices;
 using BiPortal.Classes.Notifications.Types;
 using BiPortal.Classes.Utils;

@@ -1,7 +1,6 @@
 using BiPortal.Classes.Utils;
 using BiPortal.Models.Entities;
 using BiPortal.Models.Enums;
-using Microsoft.Graph;
 using Serilog;
 using System;
 using System.Collections.Generic;

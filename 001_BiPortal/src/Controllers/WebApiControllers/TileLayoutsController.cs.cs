@@ -36,7 +36,6 @@ using BiPortal.Models.Enums;
 
 using BiPortal.Models.Extensions;
 
-using Microsoft.Graph;
 
 
 

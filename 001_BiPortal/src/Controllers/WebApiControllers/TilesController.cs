@@ -1,11 +1,7 @@
-using BiPortal.Classes.CacheObjects;
 using BiPortal.Classes.DirectoryServices;
 using BiPortal.Classes.EmbedApi;
-using BiPortal.Classes.EmbedApi.Aod;
-using BiPortal.Classes.OAuth2ManualAuthProvider;
 using BiPortal.Classes.Utils;
 using BiPortal.Models.DTOs.Assets;
-using BiPortal.Models.DTOs.Lists;
 using BiPortal.Models.Entities;
 using BiPortal.Models.Enums;
 using BiPortal.Models.Extensions;

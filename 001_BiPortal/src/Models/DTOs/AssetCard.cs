@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 
-using BiHelpers = BiPortal.Classes.BIUtils;
 
 namespace BiPortal.Models.DTOs
 {

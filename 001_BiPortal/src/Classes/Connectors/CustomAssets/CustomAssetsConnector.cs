@@ -1,7 +1,5 @@
 using BiPortal.Classes.Connectors.CustomAssets.CustomAssetsDbContext;
 using BiPortal.Classes.Connectors.CustomAssets.CustomAssetsEntities;
-using BiPortal.Classes.Exceptions;
-using BiPortal.Classes.Extensions;
 using BiPortal.Classes.Utils;
 using BiPortal.Models;
 using BiPortal.Models.Entities;

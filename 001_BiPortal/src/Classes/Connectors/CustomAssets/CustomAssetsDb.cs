@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using BiPortal.Classes.Connectors.CustomAssets.CustomAssetsDbContext;
 using BiPortal.Classes.Connectors.CustomAssets.CustomAssetsEntities;
 using Microsoft.EntityFrameworkCore;

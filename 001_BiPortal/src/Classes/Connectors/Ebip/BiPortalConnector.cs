@@ -1,4 +1,3 @@
-using BiPortal.Models.DataManagement;
 using BiPortal.Models.Entities;
 using BiPortal.Models.Enums;
 using Microsoft.Data.SqlClient;
@@ -11,7 +10,6 @@ using System.Data.Entity.Migrations;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
-using BiPortal.Classes.Connectors.Ebip.BiPortalBridge;
 using BiPortal.Classes.DataGlossary;
 using BiPortal.Models.Extensions;
 

@@ -1,4 +1,3 @@
-using BiPortal.Classes.Connectors.Tableau;
 using BiPortal.Classes.Utils;
 using BiPortal.Models.Entities;
 using BiPortal.ReportingService2010;

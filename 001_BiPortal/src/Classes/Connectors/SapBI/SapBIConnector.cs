@@ -1,7 +1,5 @@
-using BiPortal.Classes.Providers;
 using BiPortal.Classes.Utils;
 using BiPortal.Models.Entities;
-using BiPortal.Models.EntityTypeConfiguration;
 using Dasync.Collections;
 using Newtonsoft.Json.Linq;
 using System;

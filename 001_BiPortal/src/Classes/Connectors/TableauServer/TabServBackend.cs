@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace BiPortal.Classes.Connectors.TableauServer;
 
 internal class Pagination {

@@ -1,11 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Text.Json.Nodes;
 using System.Net.Http;
 using Newtonsoft.Json;
 using System.Xml.Linq;
-using BiPortal.Classes.Connectors.TableauServer.Models;
 using BiPortal.Models.Entities;
 using Newtonsoft.Json.Linq;
-using static BiPortal.Classes.Utils.Functions;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 using BiPortal.Models;
 using System.Linq;

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Xml.Linq;
 using BiPortal.Models.Entities;

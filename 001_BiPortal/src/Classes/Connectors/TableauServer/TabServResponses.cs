@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace BiPortal.Classes.Connectors.TableauServer;

@@ -2,7 +2,6 @@ using BiPortal.Classes.Utils;
 using BiPortal.Models.Entities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RefactorThis.GraphDiff;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;

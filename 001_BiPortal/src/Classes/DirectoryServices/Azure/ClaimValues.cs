@@ -1,5 +1,4 @@
 using BiPortal.Models;
-using Microsoft.Graph;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Web;

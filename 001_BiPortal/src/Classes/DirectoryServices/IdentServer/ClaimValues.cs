@@ -1,4 +1,3 @@
-using Hangfire.Annotations;
 using System.Security.Claims;
 
 namespace BiPortal.Classes.DirectoryServices.IdentServer

@@ -14,7 +14,6 @@ using Serilog;
 
 namespace BiPortal.Classes.DirectoryServices.IdentServer
 {
-  using Exceptions;
 
 
   /// <summary>

@@ -1,4 +1,3 @@
-using BiPortal.Classes.Constants;
 using BiPortal.Classes.Notifications.Helpers;
 using BiPortal.Models.DTOs;
 using BiPortal.Models.Entities;

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace BiPortal.Classes.Connectors.Ebip.Models;
 
 /// <summary>
