@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Controls;
-using Telerik.Windows.Controls.Primitives;
 
 namespace Perspective.WebDeploy.Pages {
 	/// <summary>
