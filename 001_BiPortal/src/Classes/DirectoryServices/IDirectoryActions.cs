@@ -25,6 +25,7 @@ internal interface IDirectoryActions
     Task<UserOrGroup> GetUser(string idOrUpn);
     Task<List<UserOrGroup>> GetGroupsByNameFragment(string fragment);
     Task<List<UserOrGroup>> GetUsersByNameFragment(string fragment);
+    Task<List<UserOrGroup>> GetPrincipalsByNameFragment(string fragment);
     Task<List<UserOrGroup>> GetObjectsByObjectIds(List<string> Guids);
     Task<List<UserOrGroup>> GetObjectsByObjectIdsBackgroundTask(List<string> Guids);
     Task<List<UserOrGroup>> GetMembersByGroup(string Guid);

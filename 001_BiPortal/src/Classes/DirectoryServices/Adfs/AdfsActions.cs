@@ -297,6 +297,16 @@ namespace BiPortal.Classes.DirectoryServices.Adfs
         }
 
         /// <summary>
+        /// Users and groups together, each found as the two searches above find them.
+        /// </summary>
+        public async Task<List<UserOrGroup>> GetPrincipalsByNameFragment(string fragment)
+        {
+            List<UserOrGroup> output = await GetUsersByNameFragment(fragment);
+            output.AddRange(await GetGroupsByNameFragment(fragment));
+            return output;
+        }
+
+        /// <summary>
         /// Ids that cannot be mapped are logged and skipped, so the output may be shorter than the
         /// input and its order only follows the ids that resolved.
         /// </summary>

@@ -182,6 +182,18 @@ namespace BiPortal.Classes.DirectoryServices.Azure
         }
 
         /// <summary>
+        /// Get enabled Users and Groups from Azure based on a Fragment, each found as the two
+        /// searches above find them
+        /// </summary>
+        /// <param name="fragment"></param>
+        public async Task<List<UserOrGroup>> GetPrincipalsByNameFragment (string fragment)
+        {
+            var principals = await GetUsersByNameFragment (fragment);
+            principals.AddRange (await GetGroupsByNameFragment (fragment));
+            return principals;
+        }
+
+        /// <summary>
         /// Only users and groups are asked for, so other directory object types in the id list are
         /// not returned.
         /// </summary>
@@ -209,6 +221,35 @@ namespace BiPortal.Classes.DirectoryServices.Azure
             var response = await BackgroundProxy (HttpMethod.Post, AzureSettings.GraphServiceRoot + "/directoryObjects/getByIds", request.ToString ());
             var userOrGroup = GetArrayFromResponse (response);
             return userOrGroup;
+        }
+
+        /// <summary>
+        /// Looks each entry up in Graph with the application's own credentials and fills it in
+        /// where it stands; a failed lookup is marked on the entry instead of thrown.
+        /// </summary>
+        public void GetMemberships (ref List<MembershipDebug> memberships)
+        {
+            foreach (var m in memberships)
+            {
+                try
+                {
+                    // Run away from the request's context, so waiting here cannot block the Graph
+                    // call's continuation.
+                    var response = Task.Run (() => BackgroundProxy (HttpMethod.Get, AzureSettings.GraphServiceRoot + "/directoryObjects/" + m.ObjectId)).GetAwaiter ().GetResult ();
+                    var jResponse = JObject.Parse (response);
+                    m.DisplayName = jResponse["displayName"]?.ToString () ?? string.Empty;
+                    m.EmailAddress = jResponse["mail"]?.ToString () ?? string.Empty;
+                    m.ObjectType = GetObjectType (jResponse["@odata.type"], jResponse["@odata.context"]);
+                    m.UserPrincipalName = jResponse["userPrincipalName"]?.ToString () ?? string.Empty;
+                    m.Resolved = true;
+                }
+                catch (Exception ex)
+                {
+                    m.Resolved = false;
+                    m.Error = true;
+                    m.ErrorMessage = ex.Message;
+                }
+            }
         }
 
         private string GetObjectType (JToken oDataType, JToken oDataContext)

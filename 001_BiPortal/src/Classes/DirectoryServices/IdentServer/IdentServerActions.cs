@@ -280,6 +280,16 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
     }
 
     /// <summary>
+    /// Users and groups together, each found as the two searches above find them.
+    /// </summary>
+    public async Task<List<UserOrGroup>> GetPrincipalsByNameFragment(string fragment)
+    {
+      List<UserOrGroup> results = await GetUsersByNameFragment(fragment);
+      results.AddRange(await GetGroupsByNameFragment(fragment));
+      return results;
+    }
+
+    /// <summary>
     /// Each id must be a Guid string. An id that cannot be mapped is logged and skipped, while any
     /// other exception ends the whole lookup. Ids found nowhere are left out, so the result can be
     /// shorter than the input.
