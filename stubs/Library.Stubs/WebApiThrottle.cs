@@ -1,0 +1,118 @@
+// Stands in for WebApiThrottle: a Web API filter that counts each client's calls to actions marked
+// [EnableThrottling] in the policy's windows (second, minute, hour, day, week) and answers 429 once a
+// window's limit is passed. A client is told apart by the value of the request header that a
+// ClientRules key names (the portal keys them by "Authorization" or "cookie"); requests without it
+// count together as "anon".
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Web;
+using System.Web.Caching;
+using System.Web.Http.Controllers;
+using System.Web.Http.Filters;
+
+namespace WebApiThrottle
+{
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
+    public class EnableThrottlingAttribute : Attribute
+    {
+    }
+
+    public class RateLimits
+    {
+        public long PerSecond { get; set; }
+        public long PerMinute { get; set; }
+        public long PerHour { get; set; }
+        public long PerDay { get; set; }
+        public long PerWeek { get; set; }
+
+        internal long[] Limits => new[] { PerSecond, PerMinute, PerHour, PerDay, PerWeek };
+    }
+
+    public class ThrottlePolicy
+    {
+        internal static readonly TimeSpan[] Windows = { TimeSpan.FromSeconds(1), TimeSpan.FromMinutes(1), TimeSpan.FromHours(1), TimeSpan.FromDays(1), TimeSpan.FromDays(7) };
+        internal static readonly string[] WindowNames = { "Second", "Minute", "Hour", "Day", "Week" };
+        internal readonly RateLimits Rates;
+
+        public ThrottlePolicy(long? perSecond = null, long? perMinute = null, long? perHour = null, long? perDay = null, long? perWeek = null)
+        {
+            Rates = new RateLimits { PerSecond = perSecond ?? 0, PerMinute = perMinute ?? 0, PerHour = perHour ?? 0, PerDay = perDay ?? 0, PerWeek = perWeek ?? 0 };
+        }
+
+        public bool ClientThrottling { get; set; }
+        public Dictionary<string, RateLimits> ClientRules { get; set; }
+        /// <summary>When set, rejected calls count too, in every window.</summary>
+        public bool StackBlockedRequests { get; set; }
+    }
+
+    internal class ThrottleCounter
+    {
+        public DateTime Timestamp;
+        public long TotalRequests;
+    }
+
+    /// <summary>Keeps the counters in the ASP.NET cache, each until its window ends.</summary>
+    public class CacheRepository
+    {
+        internal ThrottleCounter Increment(string id, TimeSpan window)
+        {
+            lock (this)
+            {
+                var counter = HttpRuntime.Cache[id] as ThrottleCounter;
+                if (counter == null || counter.Timestamp + window < DateTime.UtcNow)
+                {
+                    counter = new ThrottleCounter { Timestamp = DateTime.UtcNow };
+                    HttpRuntime.Cache.Insert(id, counter, null, DateTime.UtcNow + window, Cache.NoSlidingExpiration);
+                }
+                counter.TotalRequests++;
+                return counter;
+            }
+        }
+    }
+
+    public class ThrottlingFilter : ActionFilterAttribute
+    {
+        public ThrottlePolicy Policy { get; set; }
+        public CacheRepository Repository { get; set; }
+
+        public override void OnActionExecuting(HttpActionContext actionContext)
+        {
+            if (!actionContext.ActionDescriptor.GetCustomAttributes<EnableThrottlingAttribute>().Any()
+                && !actionContext.ControllerContext.ControllerDescriptor.GetCustomAttributes<EnableThrottlingAttribute>().Any())
+                return;
+
+            var limits = Policy.Rates.Limits;
+            var client = "anon";
+            if (Policy.ClientThrottling && Policy.ClientRules != null)
+            {
+                foreach (var rule in Policy.ClientRules)
+                {
+                    if (!actionContext.Request.Headers.TryGetValues(rule.Key, out var values)) continue;
+                    client = rule.Key + ":" + string.Join(",", values);
+                    limits = limits.Zip(rule.Value.Limits, (policy, own) => own > 0 ? own : policy).ToArray();
+                    break;
+                }
+            }
+
+            // Windows are counted and checked in turn until one is over its limit. Without stacking the
+            // shortest goes first, so a rejected call is not counted in the longer ones; with
+            // stacking the longest goes first, so it is.
+            var order = Enumerable.Range(0, limits.Length).Where(i => limits[i] > 0).ToList();
+            if (Policy.StackBlockedRequests) order.Reverse();
+            foreach (var i in order)
+            {
+                var counter = Repository.Increment("throttle-" + client + "-" + ThrottlePolicy.WindowNames[i], ThrottlePolicy.Windows[i]);
+                if (counter.TotalRequests > limits[i])
+                {
+                    var response = actionContext.Request.CreateResponse((HttpStatusCode)429, $"API calls quota exceeded! maximum admitted {limits[i]} per {ThrottlePolicy.WindowNames[i]}.");
+                    response.Headers.Add("Retry-After", ((int)Math.Ceiling((counter.Timestamp + ThrottlePolicy.Windows[i] - DateTime.UtcNow).TotalSeconds)).ToString());
+                    actionContext.Response = response;
+                    return;
+                }
+            }
+        }
+    }
+}
