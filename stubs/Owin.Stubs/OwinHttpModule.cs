@@ -53,12 +53,16 @@ namespace Microsoft.Owin.Host.SystemWeb
         private static IAsyncResult BeginRequest(object sender, EventArgs e, AsyncCallback callback, object state)
         {
             var tcs = new TaskCompletionSource<object>(state);
+            HttpContext context = ((HttpApplication)sender).Context;
             RunAsync((HttpApplication)sender).ContinueWith(t =>
             {
                 if (t.IsFaulted) tcs.TrySetException(t.Exception.InnerExceptions);
                 else tcs.TrySetResult(null);
+                // The request's later events run on this thread; a pipeline that finished inside
+                // BeginRequest calls back inline, as Mono's HttpApplication needs.
+                HttpContext.Current = context;
                 callback?.Invoke(tcs.Task);
-            }, TaskScheduler.Default);
+            }, TaskContinuationOptions.ExecuteSynchronously);
             return tcs.Task;
         }
 
@@ -72,6 +76,7 @@ namespace Microsoft.Owin.Host.SystemWeb
             foreach (string key in request.Headers)
                 requestHeaders[key] = request.Headers.GetValues(key);
             var callbacks = new List<Tuple<Action<object>, object>>();
+            IPrincipal hostUser = context.User ?? new ClaimsPrincipal(new ClaimsIdentity());
             var env = new Dictionary<string, object>(StringComparer.Ordinal)
             {
                 ["owin.RequestMethod"] = request.HttpMethod,
@@ -85,7 +90,7 @@ namespace Microsoft.Owin.Host.SystemWeb
                 ["server.OnSendingHeaders"] = new Action<Action<object>, object>((cb, st) => callbacks.Add(Tuple.Create(cb, st))),
                 ["server.LocalIpAddress"] = request.ServerVariables["LOCAL_ADDR"],
                 ["server.RemoteIpAddress"] = request.UserHostAddress,
-                ["server.User"] = context.User ?? new ClaimsPrincipal(new ClaimsIdentity()),
+                ["server.User"] = hostUser,
                 [typeof(HttpContextBase).FullName] = new HttpContextWrapper(context),
             };
             env["owin.ResponseBody"] = new ResponseStream(context.Response, env, callbacks);
@@ -93,7 +98,7 @@ namespace Microsoft.Owin.Host.SystemWeb
 
             await Pipeline.Value(env);
 
-            if (env["server.User"] is IPrincipal user && user != context.User)
+            if (env["server.User"] is IPrincipal user && user != hostUser)
                 context.User = Thread.CurrentPrincipal = user;
             if (!env.ContainsKey(AppBuilder.PassedThroughKey))
             {
