@@ -46,8 +46,7 @@ namespace Microsoft.Owin
         public string Scheme => Get<string>("owin.RequestScheme");
         public string PathBase { get => Get<string>("owin.RequestPathBase") ?? ""; set => _env["owin.RequestPathBase"] = value; }
         public string Path { get => Get<string>("owin.RequestPath") ?? ""; set => _env["owin.RequestPath"] = value; }
-        public string QueryString => Get<string>("owin.RequestQueryString") ?? "";
-        public NameValueCollection Query => HttpUtility.ParseQueryString(QueryString);
+        public NameValueCollection Query => HttpUtility.ParseQueryString(Get<string>("owin.RequestQueryString") ?? "");
         public HeaderDictionary Headers => new HeaderDictionary(Get<IDictionary<string, string[]>>("owin.RequestHeaders"));
         public Stream Body => Get<Stream>("owin.RequestBody");
         public string LocalIpAddress => Get<string>("server.LocalIpAddress");
@@ -114,14 +113,7 @@ namespace Microsoft.Owin.Security
 
     public class AuthenticationTicket
     {
-        public AuthenticationTicket(ClaimsIdentity identity, AuthenticationProperties properties)
-        {
-            Identity = identity;
-            Properties = properties;
-        }
-
-        public ClaimsIdentity Identity { get; }
-        public AuthenticationProperties Properties { get; }
+        public ClaimsIdentity Identity { get; set; }
     }
 
     public interface IAuthenticationManager

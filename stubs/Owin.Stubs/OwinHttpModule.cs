@@ -57,6 +57,7 @@ namespace Microsoft.Owin.Host.SystemWeb
             RunAsync((HttpApplication)sender).ContinueWith(t =>
             {
                 if (t.IsFaulted) tcs.TrySetException(t.Exception.InnerExceptions);
+                else if (t.IsCanceled) tcs.TrySetCanceled();
                 else tcs.TrySetResult(null);
                 // The request's later events run on this thread; a pipeline that finished inside
                 // BeginRequest calls back inline, as Mono's HttpApplication needs.

@@ -32,7 +32,7 @@ namespace Microsoft.AspNet.SignalR
         object GetService(Type serviceType);
     }
 
-    public class DefaultDependencyResolver : IDependencyResolver
+    internal class DefaultDependencyResolver : IDependencyResolver
     {
         private readonly IConnectionManager _connectionManager = new ConnectionManager();
 
@@ -73,7 +73,7 @@ namespace Microsoft.AspNet.SignalR
 
     public abstract class HubBase
     {
-        public HubCallerContext Context { get; set; }
+        public HubCallerContext Context { get; internal set; }
 
         public virtual Task OnConnected() => Task.CompletedTask;
 
@@ -84,7 +84,7 @@ namespace Microsoft.AspNet.SignalR
 
     public abstract class Hub<T> : HubBase where T : class
     {
-        public IHubCallerConnectionContext<T> Clients { get; set; }
+        public IHubCallerConnectionContext<T> Clients { get; internal set; }
 
         internal override void SetClients(HubConnections hub, string callerId) => Clients = new HubConnectionContext<T>(hub, callerId);
     }
@@ -274,8 +274,8 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
                 JObject call = JObject.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync());
                 var args = (JArray)call["A"] ?? new JArray();
                 MethodInfo method = hubType.GetMethods(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(m =>
-                    string.Equals(m.Name, (string)call["M"], StringComparison.OrdinalIgnoreCase) && m.DeclaringType != typeof(HubBase)
-                    && m.GetParameters().Length == args.Count);
+                    string.Equals(m.Name, (string)call["M"], StringComparison.OrdinalIgnoreCase) && !m.IsSpecialName
+                    && m.GetBaseDefinition().DeclaringType.IsSubclassOf(typeof(HubBase)) && m.GetParameters().Length == args.Count);
                 if (method == null)
                 {
                     context.Response.StatusCode = 400;
