@@ -17,25 +17,18 @@ namespace BiPortal.Tests
             var configFile = Path.GetTempFileName();
             File.WriteAllText(configFile, $"<configuration><appSettings><add key=\"EnableSwagger\" value=\"{enableSwagger}\"/></appSettings></configuration>");
             var domain = AppDomain.CreateDomain(enableSwagger, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
-            try
+            domain.DoCallBack(() =>
             {
-                domain.DoCallBack(() =>
+                var config = new HttpConfiguration();
+                SwaggerConfig.Register(config);
+                using (var client = new HttpClient(new HttpServer(config)))
                 {
-                    var config = new HttpConfiguration();
-                    SwaggerConfig.Register(config);
-                    using (var client = new HttpClient(new HttpServer(config)))
-                    {
-                        var response = client.GetAsync("http://localhost/swagger/docs/v1").Result;
-                        AppDomain.CurrentDomain.SetData("docs", (int)response.StatusCode + " " + response.Content.ReadAsStringAsync().Result);
-                    }
-                });
-                return (string)domain.GetData("docs");
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-                File.Delete(configFile);
-            }
+                    var response = client.GetAsync("http://localhost/swagger/docs/v1").Result;
+                    AppDomain.CurrentDomain.SetData("docs", (int)response.StatusCode + " " + response.Content.ReadAsStringAsync().Result);
+                }
+            });
+            File.Delete(configFile);
+            return (string)domain.GetData("docs");
         }
 
         [Fact]
