@@ -120,7 +120,6 @@ namespace Microsoft.Graph
 
     public enum BodyType
     {
-        Text,
         Html
     }
 

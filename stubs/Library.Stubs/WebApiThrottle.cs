@@ -15,36 +15,30 @@ using System.Web.Http.Filters;
 
 namespace WebApiThrottle
 {
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
+    [AttributeUsage(AttributeTargets.Method)]
     public class EnableThrottlingAttribute : Attribute
     {
     }
 
+    /// <summary>A client's own limits; the portal sets none, so the policy's limits apply to every client.</summary>
     public class RateLimits
     {
-        public long PerSecond { get; set; }
-        public long PerMinute { get; set; }
-        public long PerHour { get; set; }
-        public long PerDay { get; set; }
-        public long PerWeek { get; set; }
-
-        internal long[] Limits => new[] { PerSecond, PerMinute, PerHour, PerDay, PerWeek };
     }
 
     public class ThrottlePolicy
     {
         internal static readonly TimeSpan[] Windows = { TimeSpan.FromSeconds(1), TimeSpan.FromMinutes(1), TimeSpan.FromHours(1), TimeSpan.FromDays(1), TimeSpan.FromDays(7) };
         internal static readonly string[] WindowNames = { "Second", "Minute", "Hour", "Day", "Week" };
-        internal readonly RateLimits Rates;
+        internal readonly long[] Limits;
 
         public ThrottlePolicy(long? perSecond = null, long? perMinute = null, long? perHour = null, long? perDay = null, long? perWeek = null)
         {
-            Rates = new RateLimits { PerSecond = perSecond ?? 0, PerMinute = perMinute ?? 0, PerHour = perHour ?? 0, PerDay = perDay ?? 0, PerWeek = perWeek ?? 0 };
+            Limits = new[] { perSecond ?? 0, perMinute ?? 0, perHour ?? 0, perDay ?? 0, perWeek ?? 0 };
         }
 
         public bool ClientThrottling { get; set; }
         public Dictionary<string, RateLimits> ClientRules { get; set; }
-        /// <summary>When set, rejected calls count too, in every window.</summary>
+        /// <summary>When set, a rejected call still counts in the longer windows.</summary>
         public bool StackBlockedRequests { get; set; }
     }
 
@@ -80,19 +74,17 @@ namespace WebApiThrottle
 
         public override void OnActionExecuting(HttpActionContext actionContext)
         {
-            if (!actionContext.ActionDescriptor.GetCustomAttributes<EnableThrottlingAttribute>().Any()
-                && !actionContext.ControllerContext.ControllerDescriptor.GetCustomAttributes<EnableThrottlingAttribute>().Any())
+            if (!actionContext.ActionDescriptor.GetCustomAttributes<EnableThrottlingAttribute>().Any())
                 return;
 
-            var limits = Policy.Rates.Limits;
+            var limits = Policy.Limits;
             var client = "anon";
             if (Policy.ClientThrottling && Policy.ClientRules != null)
             {
-                foreach (var rule in Policy.ClientRules)
+                foreach (var rule in Policy.ClientRules.Keys)
                 {
-                    if (!actionContext.Request.Headers.TryGetValues(rule.Key, out var values)) continue;
-                    client = rule.Key + ":" + string.Join(",", values);
-                    limits = limits.Zip(rule.Value.Limits, (policy, own) => own > 0 ? own : policy).ToArray();
+                    if (!actionContext.Request.Headers.TryGetValues(rule, out var values)) continue;
+                    client = rule + ":" + string.Join(",", values);
                     break;
                 }
             }
