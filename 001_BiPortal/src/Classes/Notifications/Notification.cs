@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using BiPortal.Classes.DirectoryServices;
 using BiPortal.Classes.Notifications.Helpers;
+using BiPortal.Classes.Notifications.Hubs;
 using BiPortal.Classes.Notifications.Services;
 using BiPortal.Classes.Utils;
 using BiPortal.Models;
@@ -128,9 +129,9 @@ namespace BiPortal.Classes.Notifications
                 // A user with several connections gets the message only on the first one found.
                 await hubContext.Clients.Client(_subscriberConnections.First(x => x.UserGuid == subscriber.ObjectId).ConnectionID).AddNotificationMessage
                 (
-                    title: NotificationTitle,
-                    body: NotificationBody,
-                    link: NotificationLink
+                    name: NotificationTitle,
+                    message: NotificationBody,
+                    url: NotificationLink
                 );
             }
         }

@@ -1,4 +1,5 @@
 using BiPortal.Classes.DirectoryServices;
+using BiPortal.Classes.Notifications.Services;
 using BiPortal.Models;
 using BiPortal.Models.Entities;
 using Microsoft.AspNet.SignalR;
