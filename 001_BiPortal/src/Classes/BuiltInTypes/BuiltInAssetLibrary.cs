@@ -21,7 +21,7 @@ namespace BiPortal.Classes.BuiltInTypes
         public string ErrorMessage => String.Empty;
         public string MimeType => "text/javascript";
 
-        public BuiltInAssetLibrary(string fileName, string version, bool hasEmbedding, bool requiresUpn, List<int> oAuthProxyIds, int httpCallId)
+        public BuiltInAssetLibrary(string fileName, string version, bool hasEmbedding, bool requiresUpn, List<int> oAuthProxyIds, int httpCallId = 0)
         {
             FileName = fileName;
             Version = version;

@@ -356,7 +356,7 @@ namespace BiPortal.Classes.Connectors
                 .Where(ent =>
                     // If they are an Asset being exposed
                     assetIds.Contains(ent.SourceItemId)
-                    && ent.AssociationType == (int) EntityAssociationType.Asset);
+                    && ent.AssociationType == EntityAssociationType.Asset);
             // Entity ids must be read before the entities are deleted, because the entity search
             // results are matched on them.
             var entityIds = await entityQuery.Select(x => x.Id.ToString()).ToListAsync();

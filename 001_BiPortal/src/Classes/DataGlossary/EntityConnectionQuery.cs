@@ -50,7 +50,7 @@ namespace BiPortal.Classes.DataGlossary
                 }
             }
 
-            IDataGlossaryGraph dgg = new DataGlossaryGraph(ignoreDirection ? TraverseSetting.Undirected : TraverseSetting.Directed);
+            IDataGlossaryGraph dgg = new DataGlossaryGraph(ignoreDirection ? TraverseSetting.IgnoreDirection : TraverseSetting.MaintainDirection);
             foreach (var link in links)
             {
                 dgg.AddEdge(link.Source, link.Target);

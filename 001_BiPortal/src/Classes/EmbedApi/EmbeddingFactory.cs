@@ -16,7 +16,7 @@ namespace BiPortal.Classes.EmbedApi
         {
             switch (type)
             {
-                case EmbeddingTypes.PowerBi:
+                case EmbeddingTypes.PbiAod:
                     return new PbiAodEmbedding();
                 default:
                     // Power BI is the only type handled. Any other value throws here.

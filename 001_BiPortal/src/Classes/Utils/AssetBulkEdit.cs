@@ -74,7 +74,7 @@ namespace BiPortal.Classes.Utils
                 entities = await context.Entity
                     .Include(entity => entity.BIAssetType.CustomAttributeTypes)
                     .Include("CustomAttributes.CustomAttributeType")
-                    .Where(entity => entity.AssociationType == (int)EntityAssociationType.Asset)
+                    .Where(entity => entity.AssociationType == EntityAssociationType.Asset)
                     .Where(entity => objectIds.Contains(entity.AssociatedObjectId))
                     .ToListAsync();
             }

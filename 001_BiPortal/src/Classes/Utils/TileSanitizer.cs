@@ -14,9 +14,9 @@ namespace BiPortal.Classes.Utils
     {
         public static void SanitizeTileContent(Tile tile)
         {
-            // Only Html tiles carry markup worth sanitizing, while links on every tile type are
+            // Only Custom (HTML) tiles carry markup worth sanitizing, while links on every tile type are
             // still cleaned by SanitizeTileLinks.
-            if (tile?.TileFaces == null || tile.TileType != TileType.Html) return;
+            if (tile?.TileFaces == null || tile.TileType != TileTypes.Custom) return;
 
             var sanitizer = GetSanitizer();
 

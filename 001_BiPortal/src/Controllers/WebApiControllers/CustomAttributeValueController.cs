@@ -299,7 +299,7 @@ namespace BiPortal.Controllers.WebApiControllers
             var customAttributes = await db.CustomAttributeTypes.Include("EntityTypes").Include("CustomAttributes")
                 .Where(customAttributeType => customAttributeType.EntityTypes.Any(x => x.Id == assetCustomAttributeDto.EntityTypeId))
                 .SelectMany(x => x.CustomAttributes).Where(x => 
-                    x.Entity.AssociationType == (int) EntityAssociationType.Asset &&
+                    x.Entity.AssociationType == EntityAssociationType.Asset &&
                     x.Entity.AssociatedObjectId == assetCustomAttributeDto.AssetId.ToString())
                     .Select(z => new CustomAttributeDto
                     {

@@ -72,10 +72,10 @@ namespace BiPortal.Controllers.WebApiControllers
             if (!this.ModelState.IsValid)
                 return BadRequest(this.ModelState);
 
-            // This endpoint reports true only for TagCasingBehaviour.Acquire; every other casing
+            // This endpoint reports true only for TagCasingBehaviour.Insensitive; every other casing
             // behaviour gives false.
             var tagCasingBehaviour = await this.TagsUtility.GetTagCasingBehaviourAsync();
-            return Ok(tagCasingBehaviour == TagCasingBehaviour.Acquire);
+            return Ok(tagCasingBehaviour == TagCasingBehaviour.Insensitive);
         }
 
         /// <summary>

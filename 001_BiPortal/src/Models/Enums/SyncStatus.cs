@@ -8,5 +8,5 @@ public enum SyncStatus
     /// <summary>
     /// Idle is not the default; InProgress is 0.
     /// </summary>
-    InProgress, Error, Idle, Pending, Success
+    InProgress, Error, Idle, Pending, Success, None
 }
