@@ -271,7 +271,7 @@ namespace BiPortal.Classes.Utils
         /// <param name="tagValues">string list of tags</param>
         /// <param name="createdBy">guid of the user</param>
         /// <returns></returns>
-        public async Task<List<Tag>> CreateTagListAsync(IEnumerable<string> tagValues, Guid? createdBy)
+        public async Task<List<Tag>> CreateTagListAsync(IEnumerable<string> tagValues, Guid? createdBy = null)
         {
             List<Tag> result = new List<Tag>();
             int internalSourceSystemId = (await dbContext.SourceSystems.GetInternalSourceSystemAsync()).Id;

@@ -84,7 +84,7 @@ namespace BiPortal.Classes.Utils
         /// A new instance is built on each call, and these additions widen the library's default
         /// allow-list.
         /// </summary>
-        private static HtmlSanitizer GetSanitizer()
+        internal static HtmlSanitizer GetSanitizer()
         {
             var sanitizer = new HtmlSanitizer();
 

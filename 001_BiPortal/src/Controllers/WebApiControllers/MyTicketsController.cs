@@ -227,7 +227,7 @@ namespace BiPortal.Controllers.WebApiControllers
         {
             Task.Run(async () =>
             {
-                using (TicketStatusNotification n = new TicketStatusNotification(ticketId, isIso: true))
+                using (TicketStatusNotification n = new TicketStatusNotification(ticketId, cancelled: true))
                 {
                     await n.SendNotificationsAsync();
                 }

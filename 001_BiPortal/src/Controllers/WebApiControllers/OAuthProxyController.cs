@@ -1,6 +1,7 @@
 using BiPortal.Classes.Utils;
 using BiPortal.Models.Entities;
 using BiPortal.Models.Enums;
+using BiPortal.Models.Extensions;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -87,7 +88,7 @@ namespace BiPortal.Controllers.WebApiControllers
 
             // A missing or non-numeric Id query value leaves id at 0, which normally matches no
             // asset type and gives 404.
-            if (Request.TryGetQueryValue(key: "Id", value: out string assetIdValue) && int.TryParse(s: assetIdValue, result: out var Id))
+            if (Request.TryGetQueryValue(queryKey: "Id", queryVal: out string assetIdValue) && int.TryParse(s: assetIdValue, result: out var Id))
             {
                 id = Id;
             }

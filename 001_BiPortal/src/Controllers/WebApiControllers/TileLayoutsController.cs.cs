@@ -53,7 +53,7 @@ namespace BiPortal.Controllers.WebApiControllers
         [BipAuthorize(AllowedRoles = RoleTypes.Consumer)]
         public async Task<IHttpActionResult> Get()
         {
-            var layoutQuery = db.TileLayouts.OrderBy(x => x.DisplayOrder);
+            IQueryable<TileLayout> layoutQuery = db.TileLayouts.OrderBy(x => x.DisplayOrder);
 
             //Try to pull a source-system value from querystring
 

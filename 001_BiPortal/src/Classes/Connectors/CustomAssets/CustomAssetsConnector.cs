@@ -16,7 +16,7 @@ namespace BiPortal.Classes.Connectors.CustomAssets {
   /// Exports portal tags and terms to the external database first, then creates or updates portal
   /// assets from its Assets table.
   /// </summary>
-  public class CustomAssetsConnector : Connector {
+  public class CustomAssetsConnector : Connector, IConnector {
 
     private List<Asset> CustomAssets { get; set; }
     private CustomAssetsConfiguration Configuration { get; set; }

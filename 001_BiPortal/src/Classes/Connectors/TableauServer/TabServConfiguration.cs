@@ -1,3 +1,5 @@
+using System;
+
 namespace BiPortal.Classes.Connectors.TableauServer; 
 
 public class TabServConfiguration {

@@ -18,7 +18,7 @@ namespace BiPortal.Classes.Connectors.TableauServer;
 /// <summary>
 /// Mirrors Tableau Server workbooks and views as catalogue assets for one source system.
 /// </summary>
-class TabServConnector : Connector {
+class TabServConnector : Connector, IConnector {
 	private TabServConfiguration Config { get; set; }
 	private int PageSize => 100;
 	private LoginToken LoginToken { get; set; }

@@ -17,7 +17,7 @@ namespace BiPortal.Classes.Connectors.ThoughtSpot
     /// Imports app parts, pinboards and pinboard visualizations from one source system into the
     /// catalog, matching existing assets by source item id and asset type.
     /// </summary>
-    internal class TsConnector : Connector
+    internal class TsConnector : Connector, IConnector
     {
         /// <summary>
         /// Shared across all runs so sockets are reused; the connection lease lifetime is set per
