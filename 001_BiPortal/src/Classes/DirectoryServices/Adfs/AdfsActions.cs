@@ -11,6 +11,7 @@ using System.DirectoryServices.AccountManagement;
 using System.Linq;
 using System.Security.Principal;
 using System.Threading.Tasks;
+using SearchResult = System.DirectoryServices.SearchResult;
 
 namespace BiPortal.Classes.DirectoryServices.Adfs
 {
