@@ -14,7 +14,7 @@ namespace BiPortal.Classes.Utils
     {
         public static void SanitizeTileContent(Tile tile)
         {
-            // Only Custom (HTML) tiles carry markup worth sanitizing, while links on every tile type are
+            // Only Custom tiles carry markup worth sanitizing, while links on every tile type are
             // still cleaned by SanitizeTileLinks.
             if (tile?.TileFaces == null || tile.TileType != TileTypes.Custom) return;
 
