@@ -14,9 +14,9 @@ namespace BiPortal.Classes.Utils
     {
         public static void SanitizeTileContent(Tile tile)
         {
-            // Only Html tiles carry markup worth sanitizing, while links on every tile type are
+            // Only Custom tiles carry markup worth sanitizing, while links on every tile type are
             // still cleaned by SanitizeTileLinks.
-            if (tile?.TileFaces == null || tile.TileType != TileType.Html) return;
+            if (tile?.TileFaces == null || tile.TileType != TileTypes.Custom) return;
 
             var sanitizer = GetSanitizer();
 
@@ -84,7 +84,7 @@ namespace BiPortal.Classes.Utils
         /// A new instance is built on each call, and these additions widen the library's default
         /// allow-list.
         /// </summary>
-        private static HtmlSanitizer GetSanitizer()
+        internal static HtmlSanitizer GetSanitizer()
         {
             var sanitizer = new HtmlSanitizer();
 
