@@ -11,6 +11,10 @@ namespace BiPortal.Models
     // REFERENCE: https://www.asp.net/identity/overview/extensibility/upgrade-identity-1-to-identity-2
     public class BiPortalDbContext : DbContext
     {
+        public BiPortalDbContext() : base("name=BiPortalDb")
+        {
+        }
+
         /// <summary>
         /// Model rules are applied before base.OnModelCreating so the sourced-record and cascade
         /// settings are in place when the model is built.

@@ -1,0 +1,8 @@
+<html>
+<body>
+<h2>Trial expiry</h2>
+<p>Your trial will expire in {{Expires In}} days.</p>
+<p><a href="{{Url}}">{{Url}}</a></p>
+<p><a href="{{NodeUrl}}">{{NodeUrl}}</a></p>
+</body>
+</html>
