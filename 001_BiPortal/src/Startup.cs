@@ -9,11 +9,8 @@ using BiPortal.Classes.Search;
 using BiPortal.Classes.Utils;
 using BiPortal.Models;
 using BiPortal.Models.DTOs;
-using Microsoft.Owin;
 using Owin;
 using Serilog;
-
-[assembly: OwinStartup(typeof(BiPortal.Startup))]
 
 namespace BiPortal
 {

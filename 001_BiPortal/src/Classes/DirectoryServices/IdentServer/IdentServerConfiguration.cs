@@ -1,7 +1,6 @@
 using IdentityModel.Client;
 using IdentityServer3.AccessTokenValidation;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
-using Microsoft.Owin.Extensions;
 using Microsoft.Owin.Security.Cookies;
 using Microsoft.Owin.Security.Notifications;
 using Microsoft.Owin.Security.OpenIdConnect;
