@@ -4,6 +4,10 @@ using System.Web.Http;
 using BiPortal.Classes.Configuration;
 using Xunit;
 
+// Mono's System.Web, loaded by a test running alongside, can swap the configuration system while
+// DirectoryServicesFactory reads its appSettings: the tests of this assembly run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BiPortal.Tests
 {
     // The portal's Web API start-up configuration, run in Web API's own in-memory server.
