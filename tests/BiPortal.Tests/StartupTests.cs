@@ -4,8 +4,8 @@ using System.Web.Http;
 using BiPortal.Classes.Configuration;
 using Xunit;
 
-// Mono's System.Web, loaded by a test running alongside, can swap the configuration system while
-// DirectoryServicesFactory reads its appSettings: the tests of this assembly run one at a time.
+// Under Mono, DirectoryServicesFactory read its appSettings as empty while another test ran in
+// parallel: the tests of this assembly run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BiPortal.Tests
