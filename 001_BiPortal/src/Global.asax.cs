@@ -4,6 +4,7 @@ using System.Web.Http;
 using System.Web.Mvc;
 using System.Web.Routing;
 using BiPortal.Classes.Configuration;
+using BiPortal.Classes.Connections;
 using BiPortal.Classes.Connectors;
 using BiPortal.Classes.Utils;
 using Serilog;
@@ -32,6 +33,8 @@ namespace BiPortal
                 Migrations.Configuration.RunMigrations();
                 // Syncs left "InProgress" by a stopped service are closed before Hangfire runs jobs.
                 ConnectorJob.CleanupJobsOnStartup();
+                // SignalR connections stored before a restart are gone: clients connect anew.
+                ConnectionHandler.RemoveConnections();
             }
             catch (Exception ex)
             {

@@ -41,7 +41,7 @@ namespace BiPortal.Controllers.WebApiControllers
 			{
 				Address = IdentServerSettings.Authority + "/connect/token",
 				ClientId = IdentServerSettings.ClientId,
-				ClientSecret = IdentServerSettings.ClientId,
+				ClientSecret = IdentServerSettings.ClientSecret,
 				RefreshToken = refreshToken,
 			});
 			return response;
