@@ -1,11 +1,10 @@
-using System.Net;
+using System;
 using System.Net.Http;
 using System.Web.Http;
 using BiPortal.Classes.Configuration;
 using Xunit;
 
-// Under Mono, DirectoryServicesFactory read its appSettings as empty while another test ran in
-// parallel: the tests of this assembly run one at a time.
+// The tests of this assembly run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BiPortal.Tests
@@ -16,18 +15,28 @@ namespace BiPortal.Tests
         [Fact]
         public void WebApiConfigRoutesARequestToItsController()
         {
-            var config = new HttpConfiguration();
-            WebApiConfig.Register(config);
-            using (var client = new HttpClient(new HttpServer(config)))
+            // Under Mono the test domain's appSettings at times read as empty while the runner's
+            // threads load the configuration: the start-up runs in a domain of its own that reads
+            // the test project's App.config.
+            var domain = AppDomain.CreateDomain("startup", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile });
+            domain.DoCallBack(() =>
             {
-                // The route reaches SourceSystemsController, whose global BipAuthorize filter
-                // refuses an anonymous caller; an unknown route is not found.
-                var response = client.GetAsync("http://localhost/api/SourceSystems").Result;
-                Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
-                Assert.Contains("Authorization has been denied", response.Content.ReadAsStringAsync().Result);
+                var config = new HttpConfiguration();
+                WebApiConfig.Register(config);
+                using (var client = new HttpClient(new HttpServer(config)))
+                {
+                    var known = client.GetAsync("http://localhost/api/SourceSystems").Result;
+                    var unknown = client.GetAsync("http://localhost/api/NoSuchApi/1/2").Result;
+                    AppDomain.CurrentDomain.SetData("codes", $"{(int)known.StatusCode} {known.Content.ReadAsStringAsync().Result} | {(int)unknown.StatusCode}");
+                }
+            });
+            var codes = (string)domain.GetData("codes");
 
-                Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("http://localhost/api/NoSuchApi/1/2").Result.StatusCode);
-            }
+            // The route reaches SourceSystemsController, whose global BipAuthorize filter refuses
+            // an anonymous caller; an unknown route is not found.
+            Assert.StartsWith("401 ", codes);
+            Assert.Contains("Authorization has been denied", codes);
+            Assert.EndsWith("| 404", codes);
         }
     }
 }
