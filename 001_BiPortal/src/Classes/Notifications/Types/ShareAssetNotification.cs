@@ -54,7 +54,7 @@ namespace BiPortal.Classes.Notifications.Types
             NotificationBody = "Click here to view this asset.";
 
             EmailSubject = template.Subject;
-            EmailBody = template.Body.Replace("{{Url}}", assetUrl);
+            EmailBody = template.Body.Replace("{{Asset Url}}", assetUrl);
             // The asset name is HTML-encoded because it goes into the HTML body. The URL goes in
             // unencoded.
             EmailBody = EmailBody.Replace("{{Asset Name}}", WebUtility.HtmlEncode(asset.Name));
