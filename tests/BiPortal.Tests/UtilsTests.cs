@@ -19,12 +19,13 @@ namespace BiPortal.Tests
 {
     // Runs code in a fresh app domain whose appSettings hold the given <add/> elements (settings
     // are read once per domain); the callback hands its result back with SetData("out", ...).
+    // The database connection string is there for EF's configuration; nothing connects.
     internal static class ConfigDomain
     {
         internal static string Run(string appSettings, CrossAppDomainDelegate callback)
         {
             var configFile = Path.GetTempFileName();
-            File.WriteAllText(configFile, $"<configuration><appSettings>{appSettings}</appSettings></configuration>");
+            File.WriteAllText(configFile, $"<configuration><appSettings>{appSettings}</appSettings><connectionStrings><add name=\"BiPortalDb\" connectionString=\"Data Source=localhost\"/></connectionStrings></configuration>");
             var domain = AppDomain.CreateDomain("config", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
             try
             {
