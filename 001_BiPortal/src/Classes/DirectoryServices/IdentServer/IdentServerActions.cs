@@ -334,9 +334,9 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
           else
           {
             Guid g2 = new Guid(g);
-            // Escapes each byte for a binary LDAP filter, in ToByteArray order. For example, byte
-            // 0xAB becomes "\AB".
-            string gGuidAsString = g2.ToByteArray().Aggregate(String.Empty, (string a, byte b) => a + @"\" + b.ToString("X"));
+            // Escapes each byte as two hex digits for a binary LDAP filter, in ToByteArray order. For
+            // example, byte 0xAB becomes "\AB" and 0x0A becomes "\0A".
+            string gGuidAsString = g2.ToByteArray().Aggregate(String.Empty, (string a, byte b) => a + @"\" + b.ToString("X2"));
 
             DirectoryEntry dirEntry = new DirectoryEntry { AuthenticationType = System.DirectoryServices.AuthenticationTypes.Secure };
             using (dirEntry)
@@ -422,7 +422,7 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
           else
           {
             Guid g2 = new Guid(m.ObjectId.ToString());
-            string gGuidAsString = g2.ToByteArray().Aggregate(String.Empty, (string a, byte b) => a + @"\" + b.ToString("X"));
+            string gGuidAsString = g2.ToByteArray().Aggregate(String.Empty, (string a, byte b) => a + @"\" + b.ToString("X2"));
 
             DirectoryEntry dirEntry = new DirectoryEntry { AuthenticationType = System.DirectoryServices.AuthenticationTypes.Secure };
             using (dirEntry)
