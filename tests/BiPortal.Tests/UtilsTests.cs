@@ -161,17 +161,18 @@ namespace BiPortal.Tests
             Assert.False(FileTools.IsJavascriptFile("text/html"));
         }
 
-        // The layouts link the bundles named in dist/webpack-assets.json, found beside bin/.
+        // The layouts link the bundles named in dist/webpack-assets.json, found beside bin/. Run in
+        // its own domain: under Mono a System.Web HttpContext swaps the domain's configuration.
         [Fact]
         public void LayoutBundlesComeFromTheWebpackManifest()
         {
-            var url = new UrlHelper(new RequestContext(new HttpContextWrapper(new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null))), new RouteData()));
-
             using (new SiteFolder("dist"))
             {
-                Assert.Equal("/dist/main.css", url.WebpackAsset(WebPackBuildType.Main, WebPackAssetType.Css));
-                Assert.Equal("/dist/vendor.js", url.WebpackAsset(WebPackBuildType.Vendor, WebPackAssetType.Js));
-                Assert.Null(url.WebpackAsset(WebPackBuildType.Vendor, WebPackAssetType.Css));
+                Assert.Equal("/dist/main.css /dist/vendor.js (none)", ConfigDomain.Run("", () =>
+                {
+                    var url = new UrlHelper(new RequestContext(new HttpContextWrapper(new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null))), new RouteData()));
+                    ConfigDomain.Out($"{url.WebpackAsset(WebPackBuildType.Main, WebPackAssetType.Css)} {url.WebpackAsset(WebPackBuildType.Vendor, WebPackAssetType.Js)} {url.WebpackAsset(WebPackBuildType.Vendor, WebPackAssetType.Css) ?? "(none)"}");
+                }));
             }
         }
 
