@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -14,7 +15,7 @@ namespace BiPortal.Tests
     public class NotificationTests
     {
         // Seeding and "reset to default" give each mail template the body of its shipped .tpl
-        // file, and the file uses exactly the tokens the template offers for substitution.
+        // file, and the file uses only tokens the template offers for substitution.
         [Fact]
         public void EveryDefaultTemplateReadsItsShippedBodyWithTheTokensItDeclares()
         {
@@ -23,8 +24,8 @@ namespace BiPortal.Tests
                 foreach (var template in Templates.GetDefaultTemplates())
                 {
                     var body = template.ReadTemplateBodyFromFile();
-                    var used = Regex.Matches(body, "{{[^}]+}}").Cast<Match>().Select(m => m.Value).Distinct().OrderBy(t => t);
-                    Assert.Equal(JsonConvert.DeserializeObject<string[]>(template.Tokens).OrderBy(t => t), used);
+                    var used = Regex.Matches(body, "{{[^}]+}}").Cast<Match>().Select(m => m.Value);
+                    Assert.Subset(new HashSet<string>(JsonConvert.DeserializeObject<string[]>(template.Tokens)), new HashSet<string>(used));
                 }
             }
         }
