@@ -82,6 +82,8 @@ namespace BiPortal.Tests
             {
                 var prop = type.GetProperty(name, All);
                 if (prop != null) return prop.GetValue(target);
+                var field = type.GetField(name, All);
+                if (field != null) return field.GetValue(target);
             }
             throw new MissingMemberException(target.GetType().Name, name);
         }
