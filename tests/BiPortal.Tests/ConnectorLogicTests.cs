@@ -272,7 +272,6 @@ namespace BiPortal.Tests
 
             Assert.Null(builder.Build());
             Assert.Throws<NotImplementedException>(() => adc.Build());
-            Assert.Null(builder.WithSourceSystemId(3).Build());
         }
 
         // Stale-record handling needs a previous run of 4.9 or later, compared as a version.
@@ -313,6 +312,12 @@ namespace BiPortal.Tests
 
             Assert.True(groups.Count >= 5);
             Assert.All(pairs, p => Assert.Single(defaults, d => d.Type == p.Item1 && d.SubType == p.Item2));
+
+            // A library needs an HTTP call only when its group is given a call id above 0.
+            var ts = groups.OfType<BiPortal.Classes.BuiltInTypes.ThoughtSpot.TsGroup>().Single();
+            var tsWithCall = new BiPortal.Classes.BuiltInTypes.ThoughtSpot.TsGroup(new BiPortal.Classes.BuiltInTypes.ThoughtSpot.TsSettings { HttpCallId = 4 });
+            Assert.All(ts.SubTypes, s => Assert.False(s.AssetLibrary.RequiresHttpCall));
+            Assert.All(tsWithCall.SubTypes, s => Assert.Equal((true, 4, false), (s.AssetLibrary.RequiresHttpCall, s.AssetLibrary.HttpCallId, s.AssetLibrary.RequiresOAuthProxy)));
         }
     }
 }

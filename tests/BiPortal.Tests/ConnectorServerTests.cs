@@ -189,7 +189,8 @@ namespace BiPortal.Tests
         }
 
         // Bridge: the reader pages until an empty page, counting rows across pages; each record
-        // takes this source's identity with the remote id as SourceItemId. A 401 names the API key.
+        // takes this source's identity with the remote id as SourceItemId. A 401 names the API key,
+        // other failures give their status; the connection test passes or fails with the server.
         [Fact]
         public void BridgeReaderPagesUntilEmptyAndStampsRecords()
         {
@@ -212,9 +213,13 @@ namespace BiPortal.Tests
             Assert.Equal(("44", 0, 5, (DateTimeOffset?)syncTime, "c"), (tag.SourceItemId, tag.Id, tag.SourceSystemId, tag.LastSynced, tag.Value));
             Assert.All(server.Requests, r => Assert.Equal("key", r.Headers["ApiKey"]));
 
+            client.TestConnectionAsync().GetAwaiter().GetResult();
+
             status = 401;
-            var refused = Assert.ThrowsAny<Exception>(() => client.GetPayloadAsync<Tag>("Tag").GetAwaiter().GetResult());
-            Assert.StartsWith("Unauthorized client", refused.Message);
+            Assert.StartsWith("Unauthorized client", Assert.ThrowsAny<Exception>(() => client.GetPayloadAsync<Tag>("Tag").GetAwaiter().GetResult()).Message);
+            status = 500;
+            Assert.Contains("(InternalServerError,", Assert.ThrowsAny<Exception>(() => client.GetPayloadAsync<Tag>("Tag").GetAwaiter().GetResult()).Message);
+            Assert.StartsWith("Unable to connect", Assert.ThrowsAny<Exception>(() => client.TestConnectionAsync().GetAwaiter().GetResult()).Message);
         }
     }
 }
