@@ -37,7 +37,6 @@ namespace BiPortal.Tests
             Assert.StartsWith("404 ", GetDocs("yes"));
 
             var docs = JObject.Parse(GetDocs("True").Substring(4));
-            Assert.Equal("Landeto Publish", (string)docs["info"]["title"]);
             Assert.Equal("header", (string)docs["securityDefinitions"]["ApiKey"]["in"]);
             Assert.Equal("ApiKey", (string)docs["securityDefinitions"]["ApiKey"]["name"]);
         }

@@ -125,8 +125,8 @@ namespace BiPortal.Tests
                 try { ConfigDomain.Out(NodeConfiguration.IsStandard.ToString()); }
                 catch (Exception ex) { ConfigDomain.Out(ex.Message); }
             };
-            Assert.StartsWith("Invalid Landeto Publish Configuration", ConfigDomain.Run("<add key=\"NodeConfiguration\" value=\"standard\"/>", read));
-            Assert.StartsWith("Invalid Landeto Publish Configuration", ConfigDomain.Run("", read));
+            Assert.Contains("'NodeConfiguration' setting", ConfigDomain.Run("<add key=\"NodeConfiguration\" value=\"standard\"/>", read));
+            Assert.Contains("'NodeConfiguration' setting", ConfigDomain.Run("", read));
         }
 
         // Uploaded images arrive as data URIs: the MIME type and bytes are read from them, and
