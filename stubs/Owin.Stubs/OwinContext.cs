@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using System.Web;
 using Microsoft.Owin.Security;
 
 namespace Microsoft.Owin
@@ -46,7 +45,20 @@ namespace Microsoft.Owin
         public string Scheme => Get<string>("owin.RequestScheme");
         public string PathBase { get => Get<string>("owin.RequestPathBase") ?? ""; set => _env["owin.RequestPathBase"] = value; }
         public string Path { get => Get<string>("owin.RequestPath") ?? ""; set => _env["owin.RequestPath"] = value; }
-        public NameValueCollection Query => HttpUtility.ParseQueryString(Get<string>("owin.RequestQueryString") ?? "");
+        // Parsed without System.Web: under Mono its first use swaps the process's configuration.
+        public NameValueCollection Query
+        {
+            get
+            {
+                var query = new NameValueCollection();
+                foreach (var pair in (Get<string>("owin.RequestQueryString") ?? "").Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var parts = pair.Split(new[] { '=' }, 2);
+                    query.Add(Uri.UnescapeDataString(parts[0].Replace('+', ' ')), parts.Length > 1 ? Uri.UnescapeDataString(parts[1].Replace('+', ' ')) : "");
+                }
+                return query;
+            }
+        }
         public HeaderDictionary Headers => new HeaderDictionary(Get<IDictionary<string, string[]>>("owin.RequestHeaders"));
         public Stream Body => Get<Stream>("owin.RequestBody");
         public string LocalIpAddress => Get<string>("server.LocalIpAddress");

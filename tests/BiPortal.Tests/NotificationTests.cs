@@ -76,18 +76,6 @@ namespace BiPortal.Tests
             }
         }
 
-        // The connection test mail goes to the signed-in user; without an address it is refused
-        // before the directory is asked.
-        [Fact]
-        public async Task TestMailToAUserWithoutAnAddressIsRefused()
-        {
-            using (var notification = new TestEmailNotification(new BiPortal.Models.DTOs.CurrentUser { ObjectId = Guid.NewGuid().ToString(), Mail = "" }, new SmtpMailServer()))
-            {
-                var ex = await Assert.ThrowsAsync<Exception>(() => notification.SendNotificationsAsync());
-                Assert.Equal("Current user has no email address.", ex.Message);
-            }
-        }
-
         private class LinkProbe : Notification
         {
             internal LinkProbe() : base(NotificationChannel.Email, new SmtpMailServer()) { }

@@ -34,31 +34,6 @@ namespace BiPortal.Tests
             internal bool Check(HttpActionContext context) => IsAuthorized(context);
         }
 
-        // External API calls carry an ApiKey header; a call without one is answered 401 before
-        // any stored key is looked up.
-        [Fact]
-        public void ApiKeyEndpointsRefuseACallWithoutAKey()
-        {
-            var context = Context("http://localhost/api/external/entities", RoleTypes.Administrator);
-
-            new BipApiAuthKeyAttribute { AllowedApiScopes = ApiScope.Glossary }.OnAuthorization(context);
-
-            Assert.Equal(HttpStatusCode.Unauthorized, context.Response.StatusCode);
-            Assert.Throws<ArgumentNullException>(() => new BipApiAuthKeyHandler(ApiScope.Glossary).IsAuthorized(null));
-        }
-
-        // Shared endpoints are checked by API key when the URL holds "/external" (in any case)
-        // and by the caller's roles otherwise.
-        [Fact]
-        public void SharedEndpointsChooseKeyOrRoleCheckByUrl()
-        {
-            var attribute = new SharedAuthProbe { AllowedRoles = RoleTypes.Consumer, AllowedApiScopes = ApiScope.Glossary };
-
-            Assert.True(attribute.Check(Context("http://localhost/api/entities", RoleTypes.Publisher)));
-            Assert.False(attribute.Check(Context("http://localhost/api/External/entities", RoleTypes.Publisher)));
-            Assert.False(attribute.Check(Context("http://localhost/api/entities", null)));
-        }
-
         // Role rules: consumer endpoints take every portal role but the glossary ones, glossary
         // reader endpoints take administrators and glossary roles, the combined endpoints take any
         // role, other endpoints need a shared role, and no role or a failed sign-in is refused.

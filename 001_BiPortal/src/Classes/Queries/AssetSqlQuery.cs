@@ -95,7 +95,7 @@ namespace BiPortal.Classes.Queries
                     KeyValuePair<String, String> isPublished = KeyValuePairs.FirstOrDefault(a => a.Key.ToUpper() == "ISPUBLISHED");
                     // The default pair means qType was not sent. When qType is sent but
                     // isPublished is not, a qType of "Board" reads the null value and throws.
-                    if (!qType.Equals(new KeyValuePair<String, String>()) && (isPublished.Value.ToUpper() == "FALSE" || qType.Value.ToUpper() != "BOARD")) // Means only a different view type is needed as its not the board page 
+                    if (!qType.Equals(new KeyValuePair<String, String>()) && (qType.Value.ToUpper() != "BOARD" || isPublished.Value.ToUpper() == "FALSE")) // Means only a different view type is needed as its not the board page 
                     {
                         // Parsing is case-sensitive and must match a QueryType name. A qType of
                         // "Search" recurses into this case again.
