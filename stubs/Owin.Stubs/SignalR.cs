@@ -226,7 +226,7 @@ namespace Microsoft.AspNet.SignalR.Infrastructure
     {
         private static readonly Lazy<Type[]> HubTypes = new Lazy<Type[]>(() => AppDomain.CurrentDomain.GetAssemblies()
             .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-            .Where(t => typeof(HubBase).IsAssignableFrom(t) && !t.IsAbstract).ToArray());
+            .Where(t => { try { return typeof(HubBase).IsAssignableFrom(t) && !t.IsAbstract; } catch (TypeLoadException) { return false; } }).ToArray());
 
         public static async Task Invoke(IOwinContext context, HubConfiguration configuration)
         {

@@ -274,7 +274,8 @@ namespace BiPortal.Tests
             Assert.Throws<NotImplementedException>(() => adc.Build());
         }
 
-        // Stale-record handling needs a previous run of 4.9 or later, compared as a version.
+        // Stale-record handling needs a previous run of 4.9 or later, compared as a version; a run
+        // of this build (the version the connector stores) qualifies.
         [Fact]
         public void StaleHandlingNeedsAVersionFromFourNineOn()
         {
@@ -285,7 +286,7 @@ namespace BiPortal.Tests
                 return (bool)ConnectorKit.Call(connector, "SupportsStaleAssetHandling");
             }
 
-            Assert.Equal(new[] { false, false, true, true }, new[] { null, "4.8.9", "4.9", "4.10" }.Select(Supports));
+            Assert.Equal(new[] { false, false, true, true, true }, new[] { null, "4.8.9", "4.9", "4.10", VersionDetails.Version }.Select(Supports));
         }
 
         // Every subtype of a built-in group, and every type the connectors register assets under,

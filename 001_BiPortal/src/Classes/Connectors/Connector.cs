@@ -355,7 +355,7 @@ namespace BiPortal.Classes.Connectors
             var entityQuery = Context.Entity
                 .Where(ent =>
                     // If they are an Asset being exposed
-                    assetIds.Contains(ent.SourceItemId)
+                    assetIds.Contains(ent.AssociatedObjectId)
                     && ent.AssociationType == EntityAssociationType.Asset);
             // Entity ids must be read before the entities are deleted, because the entity search
             // results are matched on them.

@@ -161,6 +161,16 @@ namespace BiPortal.Classes.Queries
         }
         
         /// <summary>
+        /// Keeps the first rows of a ranked selection (WhatsHot, WhatsNew)
+        /// </summary>
+        /// <returns>AssetSqlQuery.LimitRows</returns>
+        internal AssetSqlQuery LimitRows(int count)
+        {
+            KeyValuePairs.Add(new KeyValuePair<string, string>("whereby", "a.RowNumber <= " + count));
+            return this;
+        }
+
+        /// <summary>
         /// Applies column terms slicer and additional columns based of the KeyValuePair list
         /// </summary>
         /// <returns>AssetSqlQuery.JoinBy</returns>

@@ -23,6 +23,7 @@ namespace BiPortal.Controllers.BridgeControllers
             {
                 // Unlike the paged endpoints, this returns every audience in one response, with no
                 // page envelope.
+                context.Configuration.LazyLoadingEnabled = false;
                 appRoleAudiences = await context.AppRoleAudiences.ToListAsync();
             }
 

@@ -502,10 +502,9 @@ namespace BiPortal.Controllers.WebApiControllers
       var allowedBIAssetIds = await GetAllowedBIAssetIds();
       var userId = GetUserId().ToString();
 
-      queryValues.Add(new KeyValuePair<string, string>("whereby", "a.RowNumber <= 20"));
-
       var query = new AssetSqlQuery(queryValues)
         .SelectBy(QueryType.WhatsHot, userId, allowedBIAssetIds, 0)
+        .LimitRows(20)
         .JoinBy()
         .WhereBy()
         .OrderBy();
@@ -525,10 +524,9 @@ namespace BiPortal.Controllers.WebApiControllers
       var allowedBIAssetIds = await GetAllowedBIAssetIds();
       var userId = GetUserId().ToString();
 
-      queryValues.Add(new KeyValuePair<string, string>("whereby", "a.RowNumber <= 20"));
-
       var query = new AssetSqlQuery(queryValues)
         .SelectBy(QueryType.WhatsNew, userId, allowedBIAssetIds, 0)
+        .LimitRows(20)
         .JoinBy()
         .WhereBy()
         .OrderBy();

@@ -32,9 +32,8 @@ namespace BiPortal.Controllers.WebApiControllers
             errorLog.LogTime = DateTime.UtcNow;
             errorLog.User = user;
 
-            // The error log object is passed as a property value, but the message template has no
-            // placeholder for it.
-            Log.Logger.Error("Client side error", errorLog);
+            // The error log object is destructured into the event's ErrorLog property.
+            Log.Logger.Error("Client side error {@ErrorLog}", errorLog);
             return Ok();
         }
     }
