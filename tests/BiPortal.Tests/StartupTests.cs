@@ -26,16 +26,20 @@ namespace BiPortal.Tests
                 using (var client = new HttpClient(new HttpServer(config)))
                 {
                     var known = client.GetAsync("http://localhost/api/SourceSystems").Result;
+                    var threads = client.GetAsync("http://localhost/api/comments/threads?Id=1").Result;
+                    var newThread = client.PostAsync("http://localhost/api/comments/threads", new StringContent("{}")).Result;
                     var unknown = client.GetAsync("http://localhost/api/NoSuchApi/1/2").Result;
-                    AppDomain.CurrentDomain.SetData("codes", $"{(int)known.StatusCode} {known.Content.ReadAsStringAsync().Result} | {(int)unknown.StatusCode}");
+                    AppDomain.CurrentDomain.SetData("codes", $"{(int)known.StatusCode} {known.Content.ReadAsStringAsync().Result} | {(int)threads.StatusCode} {(int)newThread.StatusCode} | {(int)unknown.StatusCode}");
                 }
             });
             var codes = (string)domain.GetData("codes");
 
-            // The route reaches SourceSystemsController, whose global BipAuthorize filter refuses
-            // an anonymous caller; an unknown route is not found.
+            // The routes reach SourceSystemsController and the discussion's thread list and thread
+            // start (CommentsController), whose global BipAuthorize filter refuses an anonymous
+            // caller; an unknown route is not found.
             Assert.StartsWith("401 ", codes);
             Assert.Contains("Authorization has been denied", codes);
+            Assert.Contains("| 401 401 |", codes);
             Assert.EndsWith("| 404", codes);
         }
     }

@@ -58,6 +58,85 @@ namespace BiPortal.Controllers.WebApiControllers
             return Ok(CommentDto.FromComments(thread.Comments));
         }
 
+        // GET: api/comments/threads?Id= (the asset's id)
+        [HttpGet]
+        [Route("api/comments/threads")]
+        [ResponseType(typeof(IEnumerable<ThreadDto>))]
+        public async Task<IHttpActionResult> GetThreads()
+        {
+            if (!CanUseDiscussions())
+                return BadRequest("Discussions are disabled, please contact your Administrator to enable this feature");
+
+            var assetId = 0;
+            if (Request.TryGetQueryValue("Id", out string assetIdValue) && int.TryParse(assetIdValue, out var Id))
+            {
+                assetId = Id;
+            }
+
+            var objectIds = await GetObjectGuids();
+            var isAdmin = IsAdmin();
+            var userId = GetUserId();
+            // The audience rule of reading a thread's comments (Get) decides which threads are listed.
+            var threads = db.Threads.ApplyRequestFilters(Request).Include(t => t.Comments).Include(t => t.ThreadTerms)
+                .Where(t => t.BIAssetId == assetId).ToList()
+                .Where(t => t.Audiences == "[]" || JsonConvert.DeserializeObject<List<Guid>>(t.Audiences).Any(a => objectIds.Contains(a)) || isAdmin || t.AuthorId == userId)
+                .Select(t => new ThreadDto(t));
+
+            return Ok(threads);
+        }
+
+        // POST: api/comments/threads
+        [HttpPost]
+        [Route("api/comments/threads")]
+        [ResponseType(typeof(ThreadDto))]
+        public async Task<IHttpActionResult> PostThread(ThreadDto threadDto)
+        {
+            if (!ModelState.IsValid)
+            {
+                return BadRequest(ModelState);
+            }
+
+            if (!CanUseDiscussions())
+                return BadRequest("Discussions are disabled, please contact your Administrator to enable this feature");
+
+            // The DTO's comments are only checked, not stored: a new thread starts without comments.
+            threadDto.Comments = threadDto.Comments ?? new List<CommentDto>();
+            var result = threadDto.IsXssSafe();
+            if (!result.IsSafe)
+                return BadRequest("Thread contains potential cross-site scripting. " + result.Error);
+
+            // Stored as the reading rule reads it: a JSON list of object ids, "[]" when open to all.
+            var audiences = JsonConvert.DeserializeObject<List<Guid>>(threadDto.Audiences ?? "[]");
+
+            // The DTO's term sets name the terms, as a ticket's do.
+            var termIds = threadDto.ThreadTerms.SelectMany(x => x.Terms);
+            IQueryable<Term> termBaseQuery = db.Terms;
+            if (NodeConfiguration.IsControl)
+                termBaseQuery = termBaseQuery.Where(x => x.SourceSystemId == threadDto.SourceSystemId);
+
+            var thread = new BiPortal.Models.Entities.Thread
+            {
+                Subject = threadDto.Subject,
+                Description = threadDto.Description,
+                Audiences = JsonConvert.SerializeObject(audiences),
+                BIAssetId = threadDto.BiAssetId,
+                SourceSystemId = threadDto.SourceSystemId,
+                ThreadTerms = termBaseQuery.Where(x => termIds.Contains(x.Id)).ToList(),
+                Comments = new List<Comment>(),
+                AuthorId = GetUserId(),
+                StartDate = DateTime.UtcNow,
+                UpdatedDate = DateTime.UtcNow
+            };
+            db.Threads.Add(thread);
+            await db.SaveChangesAsync();
+
+            await log.LogUsageAsync(thread.BIAssetId, LogType.DiscussionCreate, Guid.Empty);
+
+            await ThreadSubscriberManagement.AddAndNotifySubscribers(db, threadDto.Subscribers, thread.SourceSystemId, thread.Id, thread.AuthorId);
+
+            return Ok(new ThreadDto(thread));
+        }
+
         [HttpPost]
         [Route("api/comments")]
         [ResponseType(typeof(void))]
