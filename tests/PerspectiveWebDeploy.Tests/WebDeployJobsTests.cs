@@ -19,8 +19,47 @@ using Xunit;
 
 namespace PerspectiveWebDeploy.Tests
 {
+    // Runs a job in a domain whose configuration file is the program's own built
+    // PerspectiveWebDeploy.exe.config (beside PerspectiveWebDeploy.exe), as the wizard reads it;
+    // the result comes back to the calling domain through Done.
+    public class ProgramsConfiguration<T> : MarshalByRefObject
+    {
+        private readonly TaskCompletionSource<T> result = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        internal static async Task<T> Run(Func<Task<T>> job)
+        {
+            var domain = AppDomain.CreateDomain("PerspectiveWebDeploy", null, new AppDomainSetup
+            {
+                ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                ConfigurationFile = typeof(AppConfig).Assembly.Location + ".config"
+            });
+            try
+            {
+                var caller = new ProgramsConfiguration<T>();
+                ((ProgramsConfiguration<T>)domain.CreateInstanceAndUnwrap(typeof(ProgramsConfiguration<T>).Assembly.FullName, typeof(ProgramsConfiguration<T>).FullName)).Start(job, caller);
+                return await caller.result.Task;
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        public async void Start(Func<Task<T>> job, ProgramsConfiguration<T> caller)
+        {
+            try { caller.Done(null, await job()); }
+            catch (Exception ex) { caller.Done(ex, default(T)); }
+        }
+
+        public void Done(Exception error, T value)
+        {
+            if (error != null) result.SetException(error); else result.SetResult(value);
+        }
+    }
+
     // The wizard's jobs that need no WPF, on a package built here. Settings come from this
-    // project's App.config (NetVersion core, OnPremises).
+    // project's App.config (NetVersion core, OnPremises) or, through ProgramsConfiguration, from
+    // the program's own (NetVersion Classic).
     public class WebDeployJobsTests
     {
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
@@ -48,16 +87,14 @@ namespace PerspectiveWebDeploy.Tests
             return path;
         }
 
+        // The wizard's first read at start: its own built configuration carries the shipped settings.
         [Fact]
-        public void ReadsTheSettings()
+        public async Task ReadsTheProgramsOwnSettings()
         {
-            Assert.Equal("Test deploy", AppConfig.Title);
-            Assert.Equal(NetVersion.Core, AppConfig.NetVersion);
-            Assert.Equal(TraceLevel.Info, AppConfig.Verbosity);
-            Assert.Equal(DeploymentTarget.OnPremises, AppConfig.DeploymentTarget);
-            var setting = Assert.Single(new NetCoreSettings().ItemElements);
-            Assert.Equal("Logging.LogLevel.Default", setting.Path);
-            Assert.Equal("Warning", setting.Default);
+            var settings = await ProgramsConfiguration<string>.Run(() => Task.FromResult(string.Join("|", AppConfig.Title, AppConfig.NetVersion,
+                AppConfig.Verbosity, AppConfig.DeploymentTarget, new NetCoreSettings().ItemElements.Single().Path)));
+
+            Assert.Equal("BiPortal deployment|Classic|Info|OnPremises|Logging.LogLevel.Default", settings);
         }
 
         [Fact]
@@ -108,8 +145,26 @@ namespace PerspectiveWebDeploy.Tests
             Assert.StartsWith("ERR:", traces.Last());
         }
 
-        [Fact]
-        public async Task DeployWritesTheCoreSettingsThenReportsTheUnreachableSiteAndDumpsTheResult()
+        // Core (this project's settings) writes appsettings.json in the extracted folder and syncs
+        // that folder; Classic (the program's own) sets the package's parameters and syncs the
+        // package. Both reach the refused sync.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task DeployAppliesTheValuesThenReportsTheUnreachableSiteAndDumpsTheResult(bool programsConfiguration)
+        {
+            var (state, logLevel, dump) = programsConfiguration
+                ? await ProgramsConfiguration<(DeploymentStates, string, string)>.Run(() => new WebDeployJobsTests().Deploy())
+                : await Deploy();
+
+            Assert.Equal(DeploymentStates.Failed, state);
+            Assert.Equal(programsConfiguration ? "Information" : "Error", logLevel);
+            Assert.StartsWith("datetime: ", dump);
+            Assert.Contains("ERROR!" + Environment.NewLine + typeof(DeploymentDetailedException), dump);
+            Assert.Contains(programsConfiguration ? "IisApp '' on 'webserver'" : "DirPath 'Default Web Site/site' on 'webserver'", dump);
+        }
+
+        private async Task<(DeploymentStates, string, string)> Deploy()
         {
             var package = BuildPackage();
             var extractPath = Directory.CreateDirectory(Path.Combine(dir, "Extract")).FullName;
@@ -123,13 +178,9 @@ namespace PerspectiveWebDeploy.Tests
             var state = await deployer.Deploy(new WebDeploymentSettings(DeploymentTarget.OnPremises, parameters, extractPath, package, "webserver", "", ""), CancellationToken.None, TraceLevel.Info);
             await dumper.PrintEntireBuffer();
 
-            Assert.Equal(DeploymentStates.Failed, state);
-            Assert.Equal("Error", (string)JObject.Parse(File.ReadAllText(Path.Combine(extractPath, "appsettings.json"))).SelectToken("Logging.LogLevel.Default"));
             var dump = File.ReadAllText(dumper.FullFileAddress);
             File.Delete(dumper.FullFileAddress);
-            Assert.StartsWith("datetime: ", dump);
-            Assert.Contains("ERROR!" + Environment.NewLine + typeof(DeploymentDetailedException), dump);
-            Assert.Contains("'Default Web Site/site' on 'webserver'", dump);
+            return (state, (string)JObject.Parse(File.ReadAllText(Path.Combine(extractPath, "appsettings.json"))).SelectToken("Logging.LogLevel.Default"), dump);
         }
     }
 }
