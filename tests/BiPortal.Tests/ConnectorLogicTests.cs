@@ -263,6 +263,26 @@ namespace BiPortal.Tests
             Assert.Equal((true, ""), (integrated.IntegratedSecurity, integrated.UserID));
         }
 
+        // Custom assets: with the options the connector's database opens, Migrate finds the initial
+        // migration, which creates every mapped table, keyed and linked, in the source's schema.
+        [Fact]
+        public void CustomAssetsMigrationCreatesTheTablesInTheSchema()
+        {
+            var db = FormatterServices.GetUninitializedObject(typeof(CustomAssetsDb));
+            GC.SuppressFinalize(db);
+            var options = (Microsoft.EntityFrameworkCore.DbContextOptions)ConnectorKit.Call(db, "GetOptions", "Server=none;Database=Ca", "ca");
+            using var context = new Classes.Connectors.CustomAssets.CustomAssetsDbContext.CustomAssetsDbContext(options, "ca");
+
+            var script = Microsoft.EntityFrameworkCore.Infrastructure.AccessorExtensions.GetService<Microsoft.EntityFrameworkCore.Migrations.IMigrator>(context).GenerateScript();
+
+            foreach (var table in new[] { "Assets", "AssetExperts", "AssetTags", "AssetTerms", "AssetEmbedParameters", "ExportedTerms", "ExportedTags" })
+            {
+                Assert.Contains($"CREATE TABLE [ca].[{table}]", script);
+            }
+            Assert.Contains("CONSTRAINT [PK_ExportedTags] PRIMARY KEY ([Id])", script);
+            Assert.Contains("FOREIGN KEY ([AssetId]) REFERENCES [ca].[Assets] ([Id]) ON DELETE CASCADE", script);
+        }
+
         // The builder is immutable: an unconfigured one builds nothing, ADC is refused outright.
         [Fact]
         public void ConnectorBuilderDefaultsToNothingAndRefusesAdc()
