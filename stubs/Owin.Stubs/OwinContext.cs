@@ -46,18 +46,18 @@ namespace Microsoft.Owin
         public string PathBase { get => Get<string>("owin.RequestPathBase") ?? ""; set => _env["owin.RequestPathBase"] = value; }
         public string Path { get => Get<string>("owin.RequestPath") ?? ""; set => _env["owin.RequestPath"] = value; }
         // Parsed without System.Web: under Mono its first use swaps the process's configuration.
-        public NameValueCollection Query
+        public NameValueCollection Query => ParseUrlEncoded(Get<string>("owin.RequestQueryString"));
+
+        /// <summary>The pairs of a query string or an application/x-www-form-urlencoded body.</summary>
+        internal static NameValueCollection ParseUrlEncoded(string text)
         {
-            get
+            var pairs = new NameValueCollection();
+            foreach (var pair in (text ?? "").Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                var query = new NameValueCollection();
-                foreach (var pair in (Get<string>("owin.RequestQueryString") ?? "").Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    var parts = pair.Split(new[] { '=' }, 2);
-                    query.Add(Uri.UnescapeDataString(parts[0].Replace('+', ' ')), parts.Length > 1 ? Uri.UnescapeDataString(parts[1].Replace('+', ' ')) : "");
-                }
-                return query;
+                var parts = pair.Split(new[] { '=' }, 2);
+                pairs.Add(Uri.UnescapeDataString(parts[0].Replace('+', ' ')), parts.Length > 1 ? Uri.UnescapeDataString(parts[1].Replace('+', ' ')) : "");
             }
+            return pairs;
         }
         public HeaderDictionary Headers => new HeaderDictionary(Get<IDictionary<string, string[]>>("owin.RequestHeaders"));
         public Stream Body => Get<Stream>("owin.RequestBody");
