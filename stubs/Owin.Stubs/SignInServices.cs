@@ -116,8 +116,6 @@ namespace IdentityServer3.AccessTokenValidation
 {
     public enum ValidationMode
     {
-        Both,
-        Local,
         ValidationEndpoint
     }
 

@@ -68,11 +68,9 @@ namespace Microsoft.Web.Deployment
 
         internal DeploymentTraceEventArgs(TraceLevel eventLevel, string message)
         {
-            EventLevel = eventLevel;
             this.message = message;
         }
 
-        public TraceLevel EventLevel { get; }
         public virtual string Message => message;
     }
 

@@ -2,6 +2,7 @@ using BiPortal.Classes.Utils;
 using BiPortal.Models.Entities;
 using BiPortal.Models.Enums;
 using BiPortal.Models.Extensions;
+using Microsoft.Graph;
 using Serilog;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,6 @@
 using System;
 
+using Microsoft.Graph;
 using System.Collections.Generic;
 
 using System.Data;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using BiPortal.Classes.Content;
 using Newtonsoft.Json.Linq;
 
 namespace BiPortal.Classes.Connectors.Pbi
@@ -11,7 +12,6 @@ namespace BiPortal.Classes.Connectors.Pbi
     internal class PbiResponses
     {
         internal const string PaginatedReportType = "PaginatedReport";
-        internal const string PaginatedReport = "Paginated Report";
 
         internal static IEnumerable<JToken> GetValues(string responseContent) => JObject.Parse(responseContent)["value"];
 
@@ -37,7 +37,7 @@ namespace BiPortal.Classes.Connectors.Pbi
             {
                 Id = (string)v["id"],
                 Name = (string)v["name"],
-                Type = (string)v["reportType"] == PaginatedReportType ? PaginatedReport : AssetTypes.Report,
+                Type = (string)v["reportType"] == PaginatedReportType ? BuiltInAssetTypes.PaginatedReport : AssetTypes.Report,
                 Url = $"{areaUrl}/reports/{v["id"]}",
                 EmbedUrl = (string)v["embedUrl"],
                 ReportType = (string)v["reportType"] ?? string.Empty,

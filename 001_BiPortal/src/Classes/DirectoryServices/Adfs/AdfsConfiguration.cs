@@ -2,6 +2,7 @@ using BiPortal.Classes.Utils;
 using BiPortal.Models;
 using BiPortal.Models.Entities;
 using BiPortal.Models.Enums;
+using Microsoft.Owin.Host.SystemWeb;
 using Microsoft.Owin.Security;
 using Microsoft.Owin.Security.Cookies;
 using Microsoft.Owin.Security.Notifications;

@@ -1,4 +1,5 @@
 using BiPortal.Models;
+using Microsoft.Graph;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Web;

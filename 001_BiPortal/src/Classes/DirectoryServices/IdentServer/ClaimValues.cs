@@ -1,3 +1,4 @@
+using Hangfire.Annotations;
 using System.Security.Claims;
 
 namespace BiPortal.Classes.DirectoryServices.IdentServer

@@ -15,7 +15,6 @@ using Serilog;
 namespace BiPortal.Classes.DirectoryServices.IdentServer
 {
 
-
   /// <summary>
   /// Principal lookups use ContextType.Domain with no name, which is the domain of the machine the
   /// app runs on.
