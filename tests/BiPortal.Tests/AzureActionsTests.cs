@@ -9,7 +9,7 @@ namespace BiPortal.Tests
     public class AzureActionsTests
     {
         [Fact]
-        public void A_membership_that_cannot_be_looked_up_is_marked_on_its_entry_instead_of_thrown()
+        public void AMembershipThatCannotBeLookedUpIsMarkedOnItsEntryInsteadOfThrown()
         {
             // No Azure settings here, so the Graph sign-in fails before any call leaves the machine.
             var memberships = new List<MembershipDebug> { new MembershipDebug(Guid.NewGuid()), new MembershipDebug(Guid.NewGuid()) };

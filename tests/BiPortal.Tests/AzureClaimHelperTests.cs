@@ -8,7 +8,7 @@ namespace BiPortal.Tests
     public class AzureClaimHelperTests
     {
         [Fact]
-        public async Task Groups_come_from_the_token_when_it_names_no_group_overage()
+        public async Task GroupsComeFromTheTokenWhenItNamesNoGroupOverage()
         {
             var identity = new ClaimsIdentity(new[]
             {

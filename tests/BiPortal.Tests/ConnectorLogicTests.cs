@@ -96,10 +96,10 @@ namespace BiPortal.Tests
         // Tableau: the user/password sign-in body carries the decrypted password and the site, and
         // the reply gives token, site and user (user id second, site id third).
         [Fact]
-        public void TableauSignInBodyAndReplyRoundTrip()
+        public async Task TableauSignInBodyAndReplyRoundTrip()
         {
             var content = TabServRequests.UserPassSignInRequest("ann", Encryption.Encrypt("pw!"), "finance");
-            var body = XElement.Parse(content.ReadAsStringAsync().Result).Element("credentials");
+            var body = XElement.Parse(await content.ReadAsStringAsync()).Element("credentials");
 
             Assert.Equal("application/xml", content.Headers.ContentType.MediaType);
             Assert.Equal(("ann", "pw!", "finance"), ((string)body.Attribute("name"), (string)body.Attribute("password"), (string)body.Element("site").Attribute("contentUrl")));
@@ -190,6 +190,19 @@ namespace BiPortal.Tests
             ConnectorKit.Call(connector, "SetBindingLimits", binding);
 
             Assert.Equal((65536L, 65536, 524288L), (binding.MaxReceivedMessageSize, binding.MaxBufferSize, binding.MaxBufferPoolSize));
+        }
+
+        // The report server connector registers SQL and cube data sources from their definitions.
+        [Fact]
+        public void ReportServerDataSourcesAreReadFromTheConnectString()
+        {
+            const string connectString = "Server=bi01; Catalog=Sales;Cube=Orders;";
+
+            Assert.True(PbisDataSources.IsValid("OLEDB-MD") && PbisDataSources.IsCube("OLEDB-MD"));
+            Assert.False(PbisDataSources.IsValid("ODBC"));
+            Assert.Equal("bi01", PbisDataSources.GetConStringValue(connectString, "data source", "server"));
+            Assert.Equal("Sales", PbisDataSources.GetConStringValue(connectString, "initial catalog", "catalog"));
+            Assert.Equal("Orders", PbisDataSources.GetConStringValue(connectString, "cube"));
         }
 
         // Power BI Report Server: each listed kind gets a Url action on its own route; Excel

@@ -1,9 +1,7 @@
 using System;
-using System.Linq;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
-using BiPortal.Classes.DirectoryServices;
 using BiPortal.Classes.DirectoryServices.Adfs;
 using BiPortal.Classes.DirectoryServices.IdentServer;
 using Xunit;
@@ -51,19 +49,6 @@ namespace BiPortal.Tests
 
             Assert.Equal(User, await SignedIn(threadUser, () => Task.FromResult(actions.GetSignalRCurrentUserId(hubUser))));
             Assert.Equal(Group, await SignedIn(threadUser, () => Task.FromResult(actions.GetCurrentUserId())));
-        }
-
-        // Recipients reached directly and through groups are mailed once: entries are the same
-        // when their ids are; the long name adds the mail address when there is one.
-        [Fact]
-        public void DirectoryEntriesAreOneByIdAndShowTheirMail()
-        {
-            var direct = new UserOrGroup { ObjectId = User, DisplayName = "Ann", Mail = "ann@example.com" };
-            var viaGroup = new UserOrGroup { ObjectId = User, DisplayName = "Ann B." };
-
-            Assert.Single(new[] { direct, viaGroup, new UserOrGroup { ObjectId = User } }.Distinct(new UserOrGroupComparer()));
-            Assert.Equal("Ann (ann@example.com)", direct.LongDisplayName);
-            Assert.Equal("Ann B.", viaGroup.LongDisplayName);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace BiPortal.Tests
         }
 
         [Fact]
-        public void ThePortalModelBuildsWithItsTablesAndKeys()
+        public void ThePortalModelBuildsForSqlServerWithUnpluralisedTableNames()
         {
             var domain = AppDomain.CreateDomain("model", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile });
             domain.DoCallBack(() =>

@@ -7,7 +7,7 @@ namespace BiPortal.Tests
     public class PbiListingTests
     {
         [Fact]
-        public void Report_listing_of_a_workspace_becomes_report_items_linked_under_the_workspace()
+        public void ReportListingOfAWorkspaceBecomesReportItemsLinkedUnderTheWorkspace()
         {
             var areaUrl = PbiResponses.GetAreaUrl(AreaType.Workspace, "g1");
             var json = "{\"value\":[{\"id\":\"r1\",\"name\":\"Sales\",\"reportType\":\"PowerBIReport\",\"embedUrl\":\"https://app.powerbi.com/reportEmbed?reportId=r1&groupId=g1\"},"
@@ -22,7 +22,7 @@ namespace BiPortal.Tests
         }
 
         [Fact]
-        public void App_tiles_are_linked_under_their_dashboard()
+        public void AppTilesAreLinkedUnderTheirDashboard()
         {
             var dashboard = PbiResponses.GetDashboards("{\"value\":[{\"id\":\"d1\",\"displayName\":\"Board\",\"embedUrl\":\"e\"}]}", AreaType.App, PbiResponses.GetAreaUrl(AreaType.App, "a1")).Single();
             var tile = PbiResponses.GetTiles("{\"value\":[{\"id\":\"t1\",\"title\":\"Revenue\",\"embedUrl\":\"te\"}]}", AreaType.App, dashboard.Url).Single();
@@ -33,7 +33,7 @@ namespace BiPortal.Tests
         }
 
         [Fact]
-        public void Datasets_give_only_the_kinds_asked_for_and_leave_out_the_usage_metrics_model()
+        public void DatasetsGiveOnlyTheKindsAskedForAndLeaveOutTheUsageMetricsModel()
         {
             var json = "{\"value\":[{\"id\":\"s1\",\"name\":\"Sales model\",\"qnaEmbedURL\":\"q1\"},{\"id\":\"s2\",\"name\":\"Dashboard Usage Metrics Model\",\"qnaEmbedURL\":\"q2\"}]}";
 

@@ -13,7 +13,7 @@ namespace BiPortal.Tests
         private const string Ns = "http://schemas.microsoft.com/sqlserver/reporting/2010/03/01/ReportServer";
 
         [Fact]
-        public void ListChildren_is_sent_with_the_trusted_user_header_and_its_reply_becomes_catalog_items()
+        public void ListChildrenIsSentWithTheTrustedUserHeaderAndItsReplyBecomesCatalogItems()
         {
             var converter = TypedMessageConverter.Create(typeof(ListChildrenRequest), Ns + "/ListChildren", new XmlSerializerFormatAttribute());
             var sent = converter.ToMessage(new ListChildrenRequest { TrustedUserHeader = new TrustedUserHeader(), ItemPath = "/", Recursive = true }, MessageVersion.Soap11);

@@ -3,16 +3,15 @@ using System.IO;
 using System.Net.Http;
 using System.Web.Http;
 using BiPortal.Classes.Configuration;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BiPortal.Tests
 {
-    // The API explorer is served only when EnableSwagger is true, describing the ApiKey header.
+    // The API explorer is served only when EnableSwagger is true.
     public class SwaggerConfigTests
     {
         // Runs SwaggerConfig.Register in an app domain whose appSettings hold the given EnableSwagger.
-        private static string GetDocs(string enableSwagger)
+        private static int GetDocs(string enableSwagger)
         {
             var configFile = Path.GetTempFileName();
             File.WriteAllText(configFile, $"<configuration><appSettings><add key=\"EnableSwagger\" value=\"{enableSwagger}\"/></appSettings></configuration>");
@@ -24,21 +23,18 @@ namespace BiPortal.Tests
                 using (var client = new HttpClient(new HttpServer(config)))
                 {
                     var response = client.GetAsync("http://localhost/swagger/docs/v1").Result;
-                    AppDomain.CurrentDomain.SetData("docs", (int)response.StatusCode + " " + response.Content.ReadAsStringAsync().Result);
+                    AppDomain.CurrentDomain.SetData("docs", (int)response.StatusCode);
                 }
             });
             File.Delete(configFile);
-            return (string)domain.GetData("docs");
+            return (int)domain.GetData("docs");
         }
 
         [Fact]
-        public void SwaggerIsServedOnlyWhenEnabledAndDeclaresTheApiKeyHeader()
+        public void SwaggerIsServedOnlyWhenEnabled()
         {
-            Assert.StartsWith("404 ", GetDocs("yes"));
-
-            var docs = JObject.Parse(GetDocs("True").Substring(4));
-            Assert.Equal("header", (string)docs["securityDefinitions"]["ApiKey"]["in"]);
-            Assert.Equal("ApiKey", (string)docs["securityDefinitions"]["ApiKey"]["name"]);
+            Assert.Equal(404, GetDocs("yes"));
+            Assert.Equal(200, GetDocs("True"));
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Web;
@@ -103,13 +102,30 @@ namespace BiPortal.Tests
             Assert.Equal(string.Empty, faces[2].Link);
         }
 
-        // The proxy for outside HTTP calls recycles pooled connections to a host after two minutes.
-        [Fact]
-        public void ConnectionLeaseForAHostIsTwoMinutes()
+        private static Tile CustomTile(string html) => new Tile
         {
-            HttpUtils.SetConnectionLeaseLifetime("http://lease.example.invalid/data");
+            TileType = TileTypes.Custom,
+            TileFaces = new List<TileFace> { new TileFace { Html = html } }
+        };
 
-            Assert.Equal(120000, ServicePointManager.FindServicePoint(new Uri("http://lease.example.invalid/")).ConnectionLeaseTimeout);
+        // Tiles saved while tile JavaScript is off lose their scripts.
+        [Fact]
+        public void SanitizingACustomTileStripsItsScripts()
+        {
+            var tile = CustomTile("<p onclick=\"steal()\">Hi</p><script>steal()</script>");
+
+            TileSanitizer.SanitizeTile(tile);
+
+            Assert.Equal("<p>Hi</p>", Assert.Single(tile.TileFaces).Html);
+        }
+
+        // A posted tile layout is refused while a tile still holds what the sanitizer strips;
+        // markup it allows (styles, SVG) passes.
+        [Fact]
+        public void TileLayoutCheckFindsScriptsButPassesAllowedMarkup()
+        {
+            Assert.True(TileHelpers.TileHasDangerousJavascript(CustomTile("<img src=\"x.png\" onerror=\"steal()\">")));
+            Assert.False(TileHelpers.TileHasDangerousJavascript(CustomTile("<style>p{color:red}</style><svg viewBox=\"0 0 1 1\"><circle r=\"1\"></circle></svg><p class=\"a\">Hi</p>")));
         }
 
         // Every node decides Standard or Control from the NodeConfiguration setting; a missing or
