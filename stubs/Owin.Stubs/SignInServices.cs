@@ -233,11 +233,11 @@ namespace Owin
 
                 var env = context.Environment;
                 if (context.Response.StatusCode == 401 && env.TryGetValue(AuthenticationManager.ChallengeKey, out object c)
-                    && ((Tuple<string[], AuthenticationProperties>)c).Item1.Contains(authenticationType))
-                    await WritePageAsync(context, ((Tuple<string[], AuthenticationProperties>)c).Item2?.RedirectUri);
+                    && c is Tuple<string[], AuthenticationProperties> challenge && challenge.Item1.Contains(authenticationType))
+                    await WritePageAsync(context, challenge.Item2?.RedirectUri);
                 else if (env.TryGetValue(AuthenticationManager.SignOutKey, out object o)
-                    && ((Tuple<string[], AuthenticationProperties>)o).Item1.Contains(authenticationType))
-                    await signedOut(context, ((Tuple<string[], AuthenticationProperties>)o).Item2?.RedirectUri);
+                    && o is Tuple<string[], AuthenticationProperties> signOut && signOut.Item1.Contains(authenticationType))
+                    await signedOut(context, signOut.Item2?.RedirectUri);
             });
 
             async Task SignInAsync(IOwinContext context, NameValueCollection form)
