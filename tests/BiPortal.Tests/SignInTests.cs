@@ -12,7 +12,7 @@ namespace BiPortal.Tests
 {
     // /Login challenges the sign-in middleware, whose page posts the user's claims back; the
     // portal's own SecurityTokenValidated then runs, and without a database its AuthenticationFailed
-    // sends the user to the error page instead of signing in.
+    // sends the user to the error page, with the message escaped, instead of signing in.
     public class SignInTests
     {
         [Fact]
@@ -52,7 +52,9 @@ namespace BiPortal.Tests
                 "http://schemas.microsoft.com/LiveID/Federation/2008/05/ImmutableID=" + objectId));
 
             Assert.Equal(302, posted["owin.ResponseStatusCode"]);
-            Assert.StartsWith("/Home/Error?message=", ((Dictionary<string, string[]>)posted["owin.ResponseHeaders"])["Location"][0]);
+            string location = ((Dictionary<string, string[]>)posted["owin.ResponseHeaders"])["Location"][0];
+            string message = Uri.UnescapeDataString(location.Substring(location.IndexOf('=') + 1));
+            Assert.Equal("/Home/Error?message=" + Uri.EscapeDataString(message), location);
         }
     }
 }

@@ -74,9 +74,8 @@ namespace BiPortal.Classes.DirectoryServices.Adfs
                     AuthenticationFailed = context =>
                     {
                         context.HandleResponse();
-                        // The exception message is put into the query string without URL encoding,
-                        // so characters like & or # shorten what the error page sees.
-                        context.Response.Redirect("/Home/Error?message=" + context.Exception.Message);
+                        // The exception message is escaped because it goes into the query string.
+                        context.Response.Redirect("/Home/Error?message=" + Uri.EscapeDataString(context.Exception.Message ?? String.Empty));
                         return Task.FromResult(0);
                     }
                     }

@@ -119,10 +119,9 @@ namespace BiPortal.Classes.DirectoryServices.Azure
                         },
                         AuthenticationFailed = (context) =>
                         {
-                            // The exception message is put in the redirect URL without encoding,
-                            // so characters like '&' or '#' change how the query string is read.
+                            // The exception message is escaped because it goes into the query string.
                             context.HandleResponse();
-                            context.Response.Redirect("/Home/Error?message=" + context.Exception.Message);
+                            context.Response.Redirect("/Home/Error?message=" + Uri.EscapeDataString(context.Exception.Message ?? String.Empty));
                             return Task.FromResult(0);
                         }
                     }
