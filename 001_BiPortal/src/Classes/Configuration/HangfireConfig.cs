@@ -84,7 +84,12 @@ namespace BiPortal.Classes.Configuration
         public static void RefreshHangfire()
         {
             using (var context = new BiPortalDbContext())
+            using (var transaction = context.Database.BeginTransaction())
             {
+                // Only one instance at a time may check and drop the tables; the lock is held until
+                // the transaction ends.
+                context.Database.ExecuteSqlCommand("EXEC sp_getapplock @Resource = 'HangfireRefresh', @LockMode = 'Exclusive', @LockOwner = 'Transaction'");
+
                 // Returns true only when the HangFire.Server table exists and has no rows. If the
                 // table is missing it returns false, so a first install never drops anything.
                 var shouldRecreateHangfireTables = context.Database.SqlQuery<bool>(@"IF OBJECT_ID('HangFire.Server') IS NOT NULL
@@ -120,6 +125,8 @@ namespace BiPortal.Classes.Configuration
                     DROP TABLE IF EXISTS [Hangfire].[Set]
                     DROP TABLE IF EXISTS [Hangfire].[Hash]
                 ");
+
+                transaction.Commit();
 
                 // Hangfire storage creates its schema again when it is attached, after this
                 // returns.
