@@ -91,7 +91,7 @@ namespace BiPortal.Classes.Connectors
                 // that are associated with the source system by setting the SourceSystemId to 1
                 // so that they are not removed, but no longer linked to the source system.
                 CleanupNonSourceSystemRecords<Ticket>(
-                    removeRecords,
+                    false,
                     log => log.SourceSystemId == SourceSystemId, // Logs filter - only ones associated with this source system
                     log =>
                     {
