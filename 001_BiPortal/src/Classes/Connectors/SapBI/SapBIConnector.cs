@@ -94,21 +94,43 @@ namespace BiPortal.Classes.Connectors.SapBI
         private async Task<int> LoadItems()
         {
             await Logon();
-            var rootFolderId = await GetInfoStore();
-            await IterateFolders(rootFolderId);
-
-            // Left as a query, so each Contains below is evaluated against the database for that
-            // item.
-            var existingItemIds = Context.BIAssets.Where(x => x.SourceSystemId == Source.Id).Select(x => x.SourceItemId);
-
-            foreach (var item in Items)
+            try
             {
-                if (existingItemIds.Contains(item.Id)) await UpdateItem(item);
-                else await CreateItem(item);
-            }
+                var rootFolderId = await GetInfoStore();
+                await IterateFolders(rootFolderId);
 
-            // Counts every collected item, whether it was created or updated.
-            return Items.Count;
+                // Left as a query, so each Contains below is evaluated against the database for that
+                // item.
+                var existingItemIds = Context.BIAssets.Where(x => x.SourceSystemId == Source.Id).Select(x => x.SourceItemId);
+
+                foreach (var item in Items)
+                {
+                    if (existingItemIds.Contains(item.Id)) await UpdateItem(item);
+                    else await CreateItem(item);
+                }
+
+                // Counts every collected item, whether it was created or updated.
+                return Items.Count;
+            }
+            finally
+            {
+                await Logoff();
+            }
+        }
+
+        private async Task Logoff()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, $"{ApiUrl}/logoff");
+            request.Headers.Add("X-SAP-LogonToken", LogonToken);
+            request.Headers.Add("Accept", "application/xml");
+            try
+            {
+                using (await _httpClient.SendAsync(request)) { }
+            }
+            catch (Exception)
+            {
+            }
+            LogonToken = null;
         }
 
         private async Task Logon()
