@@ -30,8 +30,13 @@ namespace BiPortal.Classes.DataGlossary
         {
             // Internal entities keep their non-API source and target links when updated, while API
             // entities have all links replaced. Each group therefore goes through its own path.
-            var internalEntities = entityDtos.Where(x => x.AssociationType != EntityAssociationType.Api).ToList();
-            var externalEntities = entityDtos.Where(x => x.AssociationType == EntityAssociationType.Api).ToList();
+            var entityIds = entityDtos.Select(x => x.Id).ToList();
+            var storedInternalIds = await _ctx.Entity
+                .Where(x => entityIds.Contains(x.Id) && x.AssociationType != EntityAssociationType.Api)
+                .Select(x => x.Id)
+                .ToListAsync();
+            var internalEntities = entityDtos.Where(x => x.AssociationType != EntityAssociationType.Api || storedInternalIds.Contains(x.Id)).ToList();
+            var externalEntities = entityDtos.Where(x => x.AssociationType == EntityAssociationType.Api && !storedInternalIds.Contains(x.Id)).ToList();
 
             var result = new List<Models.Entities.Entity>();
 
@@ -82,8 +87,8 @@ namespace BiPortal.Classes.DataGlossary
                 await _ctx.SaveChangesAsync();
                 entityDto.Id = entity.Id;
 
-                // Validation only records errors in Errors. Attribute values are written
-                // afterwards in the same call either way.
+                // Validation records errors in Errors. Attribute values are written afterwards
+                // in the same call only when no validation error was found.
                 await ValidateAndUpdateAttributesAsync(entityDto, entity, entityDto.TempId);
 
                 result.Add(entity);
@@ -154,6 +159,9 @@ namespace BiPortal.Classes.DataGlossary
 
             foreach (var attr in textTooLongAttributeTypes)
                 Errors.Add(new EntityApiError() { Id = idField, Message = $"Entity update failed, Custom attribute of type Id '{attr.Id}' on entity {idField} contains value longer than {SHORT_TEXT_MAXIMUM} characters." });
+
+            if (missingAttributeTypes.Any() || emptyAttributes.Any() || textTooLongAttributeTypes.Any())
+                return;
 
             await UpdateCustomAttributeValue(entityDto, entity);
         }
