@@ -92,11 +92,13 @@ namespace BiPortal.Classes.DataGlossary
         {
             // Compares absolute depth with maxDepth, so -2 and 2 both stop at maxDepth 1; visited
             // checks scan a list, so cost grows with the result size.
-            if(output.Contains(node.Vertex) || maxDepth != null && ((depth < 0 ? depth * -1 : depth) > maxDepth))
+            bool visited = output.Contains(node.Vertex);
+            if(visited && (depth < 0 ? depth * -1 : depth) >= (node.Depth < 0 ? node.Depth * -1 : node.Depth) || maxDepth != null && ((depth < 0 ? depth * -1 : depth) > maxDepth))
                 return;
 
             node.Depth = depth;
-            output.Add(node.Vertex);
+            if(!visited)
+                output.Add(node.Vertex);
 
             // IgnoreDirection keeps following both directions at every step, so from B with
             // A->B->C, a sibling D of B (A->D) is reached through A at depth 0.
