@@ -156,11 +156,12 @@ namespace BiPortal.Classes.DataGlossary
             {
                 // One lookup and one save per term, so a new parent's entity is already stored
                 // when a later child term looks it up.
-                Entity termEntity = await ctx.Entity.FirstOrDefaultAsync(x => x.AssociationType == EntityAssociationType.Term && x.AssociatedObjectId == term.Id.ToString());
+                Entity termEntity = await ctx.Entity.Include(x => x.Sources).FirstOrDefaultAsync(x => x.AssociationType == EntityAssociationType.Term && x.AssociatedObjectId == term.Id.ToString());
 
                 if (termEntity != null)
                 {
                     termEntity.Name = term.DisplayName;
+                    termEntity.Sources = termEntity.Sources.Union(ctx.Entity.Where(x => x.AssociationType == EntityAssociationType.Term && term.ParentId.ToString() == x.AssociatedObjectId).ToList()).ToList();
                 }
                 else
                 {
