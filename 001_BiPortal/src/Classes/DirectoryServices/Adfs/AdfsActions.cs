@@ -239,26 +239,31 @@ namespace BiPortal.Classes.DirectoryServices.Adfs
         public Task<List<UserOrGroup>> GetGroupsByNameFragment(string fragment)
         {
             List<UserOrGroup> output = new List<UserOrGroup>();
-            DirectoryEntry root = new DirectoryEntry();
-            string encodeVal = Microsoft.Security.Application.Encoder.LdapFilterEncode(fragment);
-
-            string[] ldapProps = { "name", "mail" };
-            // Only name and mail are requested, and userPrincipalName is usually absent on groups,
-            // so Upn normally falls back to empty.
-            DirectorySearcher searcher = new DirectorySearcher(root, "(&(objectClass=group)(name=" + encodeVal + "*))", ldapProps);
-
-            SearchResultCollection results = searcher.FindAll();
-            foreach (SearchResult res in results)
+            using (DirectoryEntry root = new DirectoryEntry())
             {
-                DirectoryEntry theRes = res.GetDirectoryEntry();
-                output.Add(new UserOrGroup
+                string encodeVal = Microsoft.Security.Application.Encoder.LdapFilterEncode(fragment);
+
+                string[] ldapProps = { "name", "mail" };
+                // Only name and mail are requested, and userPrincipalName is usually absent on groups,
+                // so Upn normally falls back to empty.
+                using (DirectorySearcher searcher = new DirectorySearcher(root, "(&(objectClass=group)(name=" + encodeVal + "*))", ldapProps))
+                using (SearchResultCollection results = searcher.FindAll())
                 {
-                    ObjectId = theRes.Guid,
-                    DisplayName = (theRes.Properties["name"].Value).ToString(),
-                    Mail = theRes.Properties["mail"]?.Value?.ToString() ?? String.Empty,
-                    ObjectType = ObjectType.Group.ToString(),
-                    Upn = theRes.Properties["userPrincipalName"]?.Value?.ToString() ?? String.Empty
-                });
+                    foreach (SearchResult res in results)
+                    {
+                        using (DirectoryEntry theRes = res.GetDirectoryEntry())
+                        {
+                            output.Add(new UserOrGroup
+                            {
+                                ObjectId = theRes.Guid,
+                                DisplayName = (theRes.Properties["name"].Value).ToString(),
+                                Mail = theRes.Properties["mail"]?.Value?.ToString() ?? String.Empty,
+                                ObjectType = ObjectType.Group.ToString(),
+                                Upn = theRes.Properties["userPrincipalName"]?.Value?.ToString() ?? String.Empty
+                            });
+                        }
+                    }
+                }
             }
 
             return Task.FromResult(output);
@@ -271,27 +276,32 @@ namespace BiPortal.Classes.DirectoryServices.Adfs
         public Task<List<UserOrGroup>> GetUsersByNameFragment(string fragment)
         {
             List<UserOrGroup> output = new List<UserOrGroup>();
-            DirectoryEntry root = new DirectoryEntry();
-            string encodeVal = Microsoft.Security.Application.Encoder.LdapFilterEncode(fragment);
-
-            string[] ldapProps = { "displayName", "mail" };
-            // Predefined that this search should return active user objects
-            // sAMAccountType=805306368:              'User Object' in ADSI
-            // !(userAccountControl:1.2.840.113556.1.4.803:=2): user account isn't disabled 
-            DirectorySearcher searcher = new DirectorySearcher(root, "(&(sAMAccountType=805306368)(anr=" + encodeVal + "*)(!(userAccountControl:1.2.840.113556.1.4.803:=2)))", ldapProps);
-
-            SearchResultCollection results = searcher.FindAll();
-            foreach (SearchResult res in results)
+            using (DirectoryEntry root = new DirectoryEntry())
             {
-                DirectoryEntry theRes = res.GetDirectoryEntry();
-                output.Add(new UserOrGroup
+                string encodeVal = Microsoft.Security.Application.Encoder.LdapFilterEncode(fragment);
+
+                string[] ldapProps = { "displayName", "mail" };
+                // Predefined that this search should return active user objects
+                // sAMAccountType=805306368:              'User Object' in ADSI
+                // !(userAccountControl:1.2.840.113556.1.4.803:=2): user account isn't disabled 
+                using (DirectorySearcher searcher = new DirectorySearcher(root, "(&(sAMAccountType=805306368)(anr=" + encodeVal + "*)(!(userAccountControl:1.2.840.113556.1.4.803:=2)))", ldapProps))
+                using (SearchResultCollection results = searcher.FindAll())
                 {
-                    ObjectId = theRes.Guid,
-                    DisplayName = (theRes.Properties["displayName"]?.Value?.ToString()) ?? theRes.Properties["samAccountName"][0].ToString(),
-                    Mail = theRes.Properties["mail"]?.Value?.ToString() ?? String.Empty,
-                    ObjectType = ObjectType.User.ToString(),
-                    Upn = theRes.Properties["userPrincipalName"]?.Value?.ToString() ?? String.Empty
-                });
+                    foreach (SearchResult res in results)
+                    {
+                        using (DirectoryEntry theRes = res.GetDirectoryEntry())
+                        {
+                            output.Add(new UserOrGroup
+                            {
+                                ObjectId = theRes.Guid,
+                                DisplayName = (theRes.Properties["displayName"]?.Value?.ToString()) ?? theRes.Properties["samAccountName"][0].ToString(),
+                                Mail = theRes.Properties["mail"]?.Value?.ToString() ?? String.Empty,
+                                ObjectType = ObjectType.User.ToString(),
+                                Upn = theRes.Properties["userPrincipalName"]?.Value?.ToString() ?? String.Empty
+                            });
+                        }
+                    }
+                }
             }
 
             return Task.FromResult(output);
