@@ -133,7 +133,7 @@ namespace BiPortal.Classes.DirectoryServices.Azure
         {
             // The group id is not escaped, so it must already be a plain GUID string.
             var response = await Proxy (HttpMethod.Get, AzureSettings.GraphServiceRoot + "/groups/" + Guid + "/members");
-            var users = GetArrayFromResponse (response);
+            var users = await GetAllPagesFromResponse (response, u => Proxy (HttpMethod.Get, u));
             return users;
         }
 
@@ -144,7 +144,7 @@ namespace BiPortal.Classes.DirectoryServices.Azure
         public async Task<List<UserOrGroup>> GetMembersByGroupBackgroundTask (string Guid)
         {
             var response = await BackgroundProxy (HttpMethod.Get, AzureSettings.GraphServiceRoot + "/groups/" + Guid + "/members");
-            var users = GetArrayFromResponse (response);
+            var users = await GetAllPagesFromResponse (response, u => BackgroundProxy (HttpMethod.Get, u));
             return users;
         }
 
@@ -161,7 +161,7 @@ namespace BiPortal.Classes.DirectoryServices.Azure
             var cleanFragment = GetCleanFragment (fragment);
 
             var response = await Proxy (HttpMethod.Get, AzureSettings.GraphServiceRoot + "/groups?$filter=startswith(displayName, '" + cleanFragment + "')");
-            var groups = GetArrayFromResponse (response);
+            var groups = await GetAllPagesFromResponse (response, u => Proxy (HttpMethod.Get, u));
             return groups;
         }
 
@@ -177,7 +177,7 @@ namespace BiPortal.Classes.DirectoryServices.Azure
             // Only enabled accounts are matched; the fragment is matched as a prefix against
             // displayName, surname or mail.
             var response = await Proxy (HttpMethod.Get, AzureSettings.GraphServiceRoot + "/users?$filter=accountEnabled eq true and (startswith(displayName, '" + cleanFragment + "') or startswith(surname, '" + cleanFragment + "') or startswith(mail, '" + cleanFragment + "'))");
-            var users = GetArrayFromResponse (response);
+            var users = await GetAllPagesFromResponse (response, u => Proxy (HttpMethod.Get, u));
             return users;
         }
 
@@ -275,8 +275,8 @@ namespace BiPortal.Classes.DirectoryServices.Azure
                     return ObjectType.Group.ToString ();
                 default:
                     // Any other type, such as a device or service principal among group members,
-                    // throws and fails the whole list.
-                    throw new Exception (string.Format ("Could not determine object type from oDataType {0} or oDataContext {1}", oDataType, oDataContext));
+                    // gives null and is left out of the list.
+                    return null;
             }
         }
 
@@ -297,7 +297,20 @@ namespace BiPortal.Classes.DirectoryServices.Azure
                     Mail = v["mail"]?.ToString () ?? string.Empty,
                     ObjectType = GetObjectType (v["@odata.type"], oDataContext),
                     Upn = v["userPrincipalName"]?.ToString () ?? string.Empty
-                }).ToList ();
+                }).Where (o => o.ObjectType != null).ToList ();
+            }
+            return objects;
+        }
+
+        private async Task<List<UserOrGroup>> GetAllPagesFromResponse (string response, Func<string, Task<string>> getNextPage)
+        {
+            var objects = GetArrayFromResponse (response);
+            var nextLink = JObject.Parse (response)["@odata.nextLink"]?.ToString ();
+            while (!string.IsNullOrEmpty (nextLink))
+            {
+                response = await getNextPage (nextLink);
+                objects.AddRange (GetArrayFromResponse (response));
+                nextLink = JObject.Parse (response)["@odata.nextLink"]?.ToString ();
             }
             return objects;
         }
