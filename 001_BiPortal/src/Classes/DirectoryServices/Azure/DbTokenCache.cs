@@ -38,6 +38,7 @@ namespace BiPortal.Classes.DirectoryServices.Azure
             foreach (var cacheEntry in db.OAuthTokenCaches.Where(c => c.UserId == UserId).ToList())
                 db.OAuthTokenCaches.Remove(cacheEntry);
             db.SaveChanges();
+            Cache = null;
         }
 
         // Notification raised before ADAL accesses the cache.
