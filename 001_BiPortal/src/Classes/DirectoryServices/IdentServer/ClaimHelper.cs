@@ -17,22 +17,22 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
             var groups = new List<string>();
             var guid = claimsId.FindFirst(ClaimValues.ObjectIdClaimType).Value;
 
-            var user = new DirectoryEntry("LDAP://<GUID=" + guid + ">");
-
-
-            if (!user.Properties.Contains("memberof"))
-                return groups;
-
-            foreach (var dn in user.Properties["memberof"])
+            using (var user = new DirectoryEntry("LDAP://<GUID=" + guid + ">"))
             {
-                try
+                if (!user.Properties.Contains("memberof"))
+                    return groups;
+
+                foreach (var dn in user.Properties["memberof"])
                 {
-                    // A group that cannot be read is skipped, so one bad entry does not drop the
-                    // rest.
-                    GetMemberOf(dn, ref groups);
-                }
-                catch (Exception)
-                {
+                    try
+                    {
+                        // A group that cannot be read is skipped, so one bad entry does not drop the
+                        // rest.
+                        GetMemberOf(dn, ref groups);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
             
