@@ -248,11 +248,28 @@ namespace BiPortal.Classes.EmbedApi.PbiAod
 
         #endregion
 
+        private PbiAodItemType GroupQueryItemType
+        {
+            get
+            {
+                if (TileId != Guid.Empty && DashboardId != Guid.Empty)
+                    return PbiAodItemType.Tile;
+                else if (DashboardId != Guid.Empty)
+                    return PbiAodItemType.Dashboard;
+                else if (ReportId != Guid.Empty)
+                    return PbiAodItemType.Report;
+                else if (DatasetId != Guid.Empty)
+                    return PbiAodItemType.Dataset;
+                else
+                    return PbiAodItemType.Dashboard;
+            }
+        }
+
         private string GroupQueryEndpoint
         {
             get
             {
-                switch(ItemType)
+                switch(GroupQueryItemType)
                 {
                     case PbiAodItemType.Tile:
                         return "dashboards";
@@ -272,7 +289,7 @@ namespace BiPortal.Classes.EmbedApi.PbiAod
         {
             get
             {
-                switch(ItemType)
+                switch(GroupQueryItemType)
                 {
                     case PbiAodItemType.Tile:
                         return DashboardId.ToString();
