@@ -9,5 +9,5 @@ internal enum PbiAodItemType
     Report, 
     Dataset,
     Tile,
-    Unknown = 0
+    Unknown
 }
