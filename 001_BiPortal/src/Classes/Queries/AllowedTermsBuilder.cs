@@ -87,7 +87,7 @@ namespace BiPortal.Classes.Queries
                                             FROM --master table for draft
                                                 (SELECT biAsset.Id AS BIAsset_Id, t.TermSetId, t.Id AS TermId   
                                                     ,SUM (CASE WHEN ta.Audiences IS NULL THEN 0 ELSE 1 END) as NumberOfAudiencesRequired
-                                                FROM (SELECT * FROM BIAsset WHERE IsPublished = 0) biAsset 
+                                                FROM (SELECT * FROM BIAsset WHERE IsPublished = 0" + (biAssetId == 0 ? string.Empty : " AND Id=" + biAssetId) + @") biAsset 
                                                     LEFT JOIN TermBIAsset termBIAsset on termBIAsset.BIAsset_Id=biAsset.Id 
                                                     LEFT JOIN Term t ON termBIAsset.Term_Id = t.Id
                                                     LEFT JOIN TermAudience ta on t.Id = ta.TermId
