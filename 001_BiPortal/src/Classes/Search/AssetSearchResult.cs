@@ -319,21 +319,21 @@ namespace BiPortal.Classes.Search
         }
 
         /// <summary>
-        /// The join conditions pair each row with its asset or entity; the WHERE clause tests
-        /// sr.Id, which the LEFT JOIN never makes null.
+        /// The join conditions pair each row with its asset or entity; the WHERE clause keeps
+        /// rows of that source type whose asset or entity no longer exists.
         /// </summary>
         private static string CLEANUP_EMPTY_ASSETS = @"DELETE sr 
                                                         FROM SearchResult sr 
                                                         LEFT JOIN BIAsset a 
 	                                                        ON a.Id = sr.SourceId
 	                                                        AND sr.SourceType = 'Asset'
-                                                        WHERE sr.Id IS NULL";
+                                                        WHERE sr.SourceType = 'Asset' AND a.Id IS NULL";
         private static string CLEANUP_EMPTY_ENTITIES = @"DELETE sr 
                                                         FROM SearchResult sr 
                                                         LEFT JOIN Entity e 
 	                                                        ON e.Id = sr.SourceId
 	                                                        AND sr.SourceType = 'Entity'
-                                                        WHERE sr.Id IS NULL";
+                                                        WHERE sr.SourceType = 'Entity' AND e.Id IS NULL";
         /// <summary>
         /// Keeps only the highest Id per SourceId and SourceType pair, i.e. the newest row of each
         /// duplicate set.
