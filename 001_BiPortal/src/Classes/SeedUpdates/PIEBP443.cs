@@ -22,9 +22,8 @@ namespace BiPortal.Classes.SeedUpdates
 
         private void UpdateTicketTerm(BiPortalDbContext db)
         {
-            // Only an empty string is excluded; a null Terms value passes the filter and then
-            // fails when it is deserialized.
-            var ticketsWithTermType = db.Tickets.Where(x => x.Terms != string.Empty).ToList();
+            // Null and empty Terms values are excluded before deserialization.
+            var ticketsWithTermType = db.Tickets.Where(x => x.Terms != null && x.Terms != string.Empty).ToList();
             foreach (var ticket in ticketsWithTermType)
             {
                 var model = JsonConvert.DeserializeObject<List<TaggedTermSet>>(ticket.Terms);
@@ -42,7 +41,7 @@ namespace BiPortal.Classes.SeedUpdates
 
         private void UpdateThreadTerm(BiPortalDbContext db)
         {
-            var threadsWithTermType = db.Threads.Where(x => x.Terms != string.Empty).ToList();
+            var threadsWithTermType = db.Threads.Where(x => x.Terms != null && x.Terms != string.Empty).ToList();
             foreach (var thread in threadsWithTermType)
             {
                 var model = JsonConvert.DeserializeObject<List<TaggedTermSet>>(thread.Terms);
