@@ -39,8 +39,8 @@ namespace BiPortal.Classes.SeedUpdates
 
             tileFaces.ForEach(x => {
                 // Replace changes every "#/" in the link, not only the leading one. "/#/reports"
-                // becomes "/app/reports", and "#/x" becomes "app/x", with no leading slash.
-                x.Link = x.Link.Replace("#/", "app/");
+                // becomes "/app/reports", and "#/x" becomes "/app/x", matching the HTML rewrite.
+                x.Link = (x.Link.StartsWith("#/") ? "/" : "") + x.Link.Replace("#/", "app/");
             });
             ctx.SaveChanges();
         }
