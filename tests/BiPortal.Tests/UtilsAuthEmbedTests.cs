@@ -34,6 +34,16 @@ namespace BiPortal.Tests
             internal bool Check(HttpActionContext context) => IsAuthorized(context);
         }
 
+        // Shared endpoints take the API key check only when the path holds "/external"; the same
+        // text in the query string leaves the caller's roles to decide.
+        [Fact]
+        public void SharedEndpointsChooseTheKeyCheckByThePathAlone()
+        {
+            var attribute = new SharedAuthProbe { AllowedRoles = RoleTypes.Consumer, AllowedApiScopes = ApiScope.Glossary };
+
+            Assert.True(attribute.Check(Context("http://localhost/api/entities?returnUrl=/external", RoleTypes.Publisher)));
+        }
+
         // Role rules: consumer endpoints take every portal role but the glossary ones, glossary
         // reader endpoints take administrators and glossary roles, the combined endpoints take any
         // role, other endpoints need a shared role, and no role or a failed sign-in is refused.

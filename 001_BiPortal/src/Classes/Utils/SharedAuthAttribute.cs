@@ -39,9 +39,9 @@ namespace BiPortal.Classes.Utils
         {
             ISecurityHandler securityHandler = null;
 
-            // Any URI containing "/external", in any case and anywhere including the query string,
-            // is treated as an API-key request.
-            if (actionContext.Request.RequestUri.ToString().ToUpper().Contains("/EXTERNAL"))
+            // Any URI whose path contains "/external", in any case, is treated as an API-key
+            // request.
+            if (actionContext.Request.RequestUri.AbsolutePath.ToUpper().Contains("/EXTERNAL"))
             {
                 securityHandler = new BipApiAuthKeyHandler(AllowedApiScopes);
             }
