@@ -32,14 +32,19 @@ namespace BiPortal.Controllers.BridgeControllers
         public async Task<IHttpActionResult> GetTermsPayloadAsync()
         {
             var result = dbContext.Entity.Include(entity => entity.Sources).Include(entity => entity.Targets).OrderBy(entity => entity.Id);
-            // Clearing the nested Sources and Targets cuts each entity graph to one level before
-            // it is written out.
-            foreach(var entity in result)
+            // The query is paged first; clearing the nested Sources and Targets of related entities
+            // that are not on the page cuts each entity graph to one level before it is written out.
+            var payload = await CreatePayloadAsync(result, PageNumber);
+            foreach(var entity in payload.Results)
             {
                 if (entity.Sources != null)
                 {
                     foreach(var source in entity.Sources)
                     {
+                        if (payload.Results.Contains(source))
+                        {
+                            continue;
+                        }
                         source.Sources = null;
                         source.Targets = null;
                     }
@@ -48,14 +53,15 @@ namespace BiPortal.Controllers.BridgeControllers
                 {
                     foreach (var target in entity.Targets)
                     {
+                        if (payload.Results.Contains(target))
+                        {
+                            continue;
+                        }
                         target.Sources = null;
                         target.Targets = null;
                     }
                 }
             }
-            // The query is paged after the loop above, so it is run again here for the requested
-            // page.
-            var payload = await CreatePayloadAsync(result, PageNumber);          
             return Json(payload, jsonSettings);
         }
 
