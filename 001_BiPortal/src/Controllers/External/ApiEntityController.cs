@@ -255,7 +255,7 @@ namespace BiPortal.Controllers.External
             if (DirectoryServicesFactory.IsDbHostedOnAzure)
             {
                 var executionStrategy = new MicrosoftSqlAzureExecutionStrategy();
-                await executionStrategy.Execute(async () =>
+                await executionStrategy.ExecuteAsync(async () =>
                 {
                     using (var db = new BiPortalDbContext())
                     {
@@ -264,7 +264,7 @@ namespace BiPortal.Controllers.External
                             await task(db, dbTrans);
                         }
                     }
-                });
+                }, System.Threading.CancellationToken.None);
             }
             else
             {
