@@ -118,7 +118,8 @@ namespace BiPortal.Controllers.WebApiControllers
         private async Task<bool> TestApiKeyExistsAsync(ApiKeyDTO apiKey)
         {
             // The comparison sits inside a LINQ-to-Entities query, so it is translated to SQL.
-            return await db.ApiKey.AnyAsync(x => apiKey.Name.Equals(x.Name, StringComparison.InvariantCultureIgnoreCase));
+            string name = apiKey.Name.ToLower();
+            return await db.ApiKey.AnyAsync(x => x.Name.ToLower() == name);
         }
     }
 }
