@@ -367,7 +367,7 @@ namespace BiPortal.Controllers.WebApiControllers
             // GetFileMIMEType throws for any extension it does not list.
             if (mimeType == "")
             {
-                mimeType = GetFileMIMEType(file.FileName.Split('.')[1]);
+                mimeType = GetFileMIMEType(GetExtension(file.FileName));
             }
 
             // Only MIME types that BrandingUtility accepts get past this point. Anything else is
@@ -375,10 +375,9 @@ namespace BiPortal.Controllers.WebApiControllers
             if (!BrandingUtility.GetIsBranding(mimeType)) return BadRequest("Not a css or custom font file.");
 
             var base64Data = FileTools.GetBase64FromDataUri(file.FileData);
-            // Takes the text between the first and second dot as the extension. For "site.min.css"
-            // that is "min", which GetFileType treats as Css. A name without a dot throws
-            // IndexOutOfRangeException here.
-            var fileTypeValue = file.FileName.Split('.')[1];
+            // Takes the text after the last dot as the extension. For "site.min.css" that is
+            // "css". A name without a dot gives an empty extension, which GetFileType treats as Css.
+            var fileTypeValue = GetExtension(file.FileName);
             var typeVal = GetFileType(fileTypeValue);
 
             // Uploads are matched on file name plus derived type, so uploading the same name again
@@ -418,8 +417,8 @@ namespace BiPortal.Controllers.WebApiControllers
         public HttpResponseMessage GetCss(string fileName)
         {
             // Anonymous route. The type is derived from the name in the same way as on upload, so
-            // both must agree for a stored file to be found. A name without a dot throws here.
-            var fileTypeValue = fileName.Split('.')[1];
+            // both must agree for a stored file to be found.
+            var fileTypeValue = GetExtension(fileName);
             var typeVal = GetFileType(fileTypeValue);
 
             var content = db.Files.FirstOrDefault(x => x.Filename == fileName && x.FileTypeVal == typeVal.ToString());
@@ -475,9 +474,9 @@ namespace BiPortal.Controllers.WebApiControllers
             // Name comes from the query string, not the body, because this is a DELETE request.
             if (!Request.TryGetQueryValue("Name", out string fileName) || string.IsNullOrEmpty(fileName)) return BadRequest("No Name value provided");
 
-            // Uses the same first-dot split as upload, so the lookup finds rows stored under that
+            // Uses the same last-dot split as upload, so the lookup finds rows stored under that
             // rule.
-            var fileTypeValue = fileName.Split('.')[1];
+            var fileTypeValue = GetExtension(fileName);
             var fileType = GetFileType(fileTypeValue).ToString();
 
             var css = db.Files.FirstOrDefault(x => x.Filename == fileName && x.FileTypeVal == fileType);
@@ -590,6 +589,12 @@ namespace BiPortal.Controllers.WebApiControllers
             await db.SaveChangesAsync();
 
             return StatusCode(HttpStatusCode.NoContent);
+        }
+
+        private static string GetExtension(string fileName)
+        {
+            var index = fileName.LastIndexOf('.');
+            return index < 0 ? "" : fileName.Substring(index + 1);
         }
 
         private bool EntityExists(int id)
