@@ -173,6 +173,9 @@ namespace BiPortal.Controllers.WebApiControllers
             // Get default draft area
             DraftArea defaultDraftArea = await DraftArea.GetDefaultDraftAreaAsync(db);
 
+            if (defaultDraftArea.Id == relatedDraftArea.Id)
+                return BadRequest("The default draft area cannot be deleted.");
+
             // Update foreign keyes in all related enteties (bi assets, source systems)
             foreach (BIAsset asset in relatedDraftArea.BIAssets)
             {
