@@ -37,7 +37,9 @@ namespace BiPortal.Controllers.WebApiControllers
       // earlier one.
       foreach (var id in assetIds)
       {
-        var relatedEntity = entities.First(entity => entity.AssociatedObjectId == id.ToString());
+        var relatedEntity = entities.FirstOrDefault(entity => entity.AssociatedObjectId == id.ToString());
+        if (relatedEntity == null)
+          continue;
 
         var assignedCustomAttributes = relatedEntity.CustomAttributes;
         var assignedCustomAttributeTypeIds = assignedCustomAttributes
