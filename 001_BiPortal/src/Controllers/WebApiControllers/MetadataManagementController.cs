@@ -78,6 +78,7 @@ namespace BiPortal.Controllers.WebApiControllers
         [HttpDelete]
         [Route("api/MetadataManagement/Terms/{id}")]
         [RequireStandardNode]
+        [BipAuthorize(AllowedRoles = RoleTypes.Administrator)]
         public async Task<IHttpActionResult> DeleteTerm(int id)
         {
 
@@ -228,6 +229,7 @@ namespace BiPortal.Controllers.WebApiControllers
         [HttpPut]
         [Route("api/MetadataManagement/Terms/Order")]
         [RequireStandardNode]
+        [BipAuthorize(AllowedRoles = RoleTypes.Administrator)]
         public async Task<IHttpActionResult> PutTermOrder(List<Term> termData)
         {
             if (!ModelState.IsValid)
