@@ -140,9 +140,11 @@ namespace BiPortal.Controllers.WebApiControllers
                 return NotFound();
             }
 
-            // The incoming password is encrypted before save, so the client must always resend it;
-            // a blank value from the GET endpoints gets encrypted as is.
-            proxy.Password = Encryption.Encrypt(proxy.Password);
+            // The incoming password is encrypted before save; a blank value, as returned by the GET
+            // endpoints, keeps the stored password.
+            proxy.Password = string.IsNullOrEmpty(proxy.Password)
+                ? await db.OAuthProxies.AsNoTracking().Where(x => x.Id == proxy.Id).Select(x => x.Password).FirstOrDefaultAsync()
+                : Encryption.Encrypt(proxy.Password);
             // Clearing the cached token and expiry forces a fresh token to be fetched with the
             // changed settings.
             proxy.AccessToken = string.Empty;
