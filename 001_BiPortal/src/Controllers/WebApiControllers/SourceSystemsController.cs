@@ -124,7 +124,13 @@ namespace BiPortal.Controllers.WebApiControllers
 
             // Blank Password or Secret values are left as they are, so a client echoing back the
             // emptied fields from a GET does not get an encrypted empty string stored.
+            var storedConfiguration = await db.SourceSystems.Where(ss => ss.Id == id)
+                .Select(ss => ss.Configuration).FirstOrDefaultAsync();
             sourceSystem.Configuration = EncryptSensitiveInformation(sourceSystem.Configuration);
+            if (!string.IsNullOrWhiteSpace(storedConfiguration))
+            {
+                sourceSystem.Configuration = KeepStoredSecrets(sourceSystem.Configuration, storedConfiguration);
+            }
             SaveThumbprint(sourceSystem);
 
             // The job is scheduled before the save, so a failing save can still leave it
@@ -267,6 +273,23 @@ namespace BiPortal.Controllers.WebApiControllers
         {
             // Count queries the database directly, not the tracked entity set.
             return db.SourceSystems.Count(e => e.Id == id) > 0;
+        }
+
+        private static string KeepStoredSecrets(string configuration, string storedConfiguration)
+        {
+            JObject config = JObject.Parse(configuration);
+            JObject stored = JObject.Parse(storedConfiguration);
+
+            foreach (var field in new[] { "Password", "Secret" })
+            {
+                var fieldValue = config[field];
+                if (fieldValue != null && string.IsNullOrEmpty(fieldValue.Value<string>()) && stored[field] != null)
+                {
+                    config[field] = stored[field];
+                }
+            }
+
+            return config.ToString();
         }
 
         private string EncryptSensitiveInformation(string configuration)
