@@ -196,6 +196,13 @@ namespace BiPortal.Controllers.WebApiControllers
                 existing.Audiences = updatedTileLayout.Audiences;
                 existing.Delegation = updatedTileLayout.Delegation;
             }
+            else
+            {
+                // Retrieves a list of guids associates with the signed in user
+                var objectIds = await GetObjectGuids();
+                if (JsonConvert.DeserializeObject<List<Guid>>(existing.Delegation).Count(a => objectIds.Contains(a)) == 0)
+                    return StatusCode(HttpStatusCode.Forbidden);
+            }
             existing.Data = updatedTileLayout.Data;
 
             await db.SaveChangesAsync();
