@@ -39,7 +39,7 @@ namespace BiPortal.Models.DTOs
             Connection = biAsset.Connection;
              Tags = biAsset.BIAssetTags.Select(val => val.ToDto()).ToList();
             // Experts is stored as a JSON array of strings; a null column value gives a null list.
-            Experts = Newtonsoft.Json.JsonConvert.DeserializeObject<List<string>>(biAsset.Experts);
+            Experts = biAsset.Experts == null ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<List<string>>(biAsset.Experts);
             DoNotEmbed = biAsset.DoNotEmbed;
             EmbedParameters = biAsset.EmbedParameters;
             BiAssetTypeId = biAsset.BIAssetTypeId;
