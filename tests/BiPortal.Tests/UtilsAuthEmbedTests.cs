@@ -10,6 +10,7 @@ using BiPortal.Classes.EmbedApi;
 using BiPortal.Classes.EmbedApi.PbiAod;
 using BiPortal.Classes.Security;
 using BiPortal.Classes.Utils;
+using BiPortal.Models.DTOs;
 using BiPortal.Models.Enums;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -96,6 +97,16 @@ namespace BiPortal.Tests
             Assert.Equal("ann@example.com", (string)body["Identities"][0]["Username"]);
             Assert.Equal(new[] { "ds1" }, body["Identities"][0]["Datasets"].ToObject<string[]>());
             Assert.Equal(new[] { "Sales", "Audit" }, body["Identities"][0]["Roles"].ToObject<string[]>());
+        }
+
+        // Enabling Evrilia stores a token request whose JSON body holds the credentials as typed.
+        [Fact]
+        public void EvriliaTokenRequestCarriesTheCredentialsAsTyped()
+        {
+            var body = JObject.Parse(new EvriliaConfig { Email = "ann@example.com", Password = "p\"a\\ss" }.GetHttpCallConfig.Body);
+
+            Assert.Equal("ann@example.com", (string)body["email"]);
+            Assert.Equal("p\"a\\ss", (string)body["password"]);
         }
 
         // Only Power BI embedding exists; its failures are answered with the status found in the

@@ -15,9 +15,9 @@ namespace BiPortal.Models.DTOs
             {
                 var ret = new HttpCallConfig();
                 ret.Name = "Get Evrilia Token";
-                // Values are concatenated without escaping, so a quote or backslash in either
-                // value changes the JSON.
-                ret.Body = "{\"email\":\"" + Email + "\", \"password\":\"" + Password + "\"}";
+                // The body is serialized, so a quote or backslash in either value stays inside its
+                // string.
+                ret.Body = Newtonsoft.Json.JsonConvert.SerializeObject(new { email = Email ?? string.Empty, password = Password ?? string.Empty });
                 ret.ContentType = "application/json";
                 ret.Headers = "[]";
                 ret.Method = "POST";
