@@ -92,9 +92,9 @@ namespace BiPortal.Models.Entities
             AS (
 	           	 select ObjectId from(values " + usersOrGroups + $@") ObjectIds(ObjectId)
             ),
-			NewTermAudience (Id,ParentId,Audiences) 
+			NewTermAudience (Id,ParentId,Audiences,TermSetId) 
 			AS(
-				SELECT t.Id, t.ParentId, ta.Audiences
+				SELECT t.Id, t.ParentId, ta.Audiences, t.TermSetId
 						FROM dbo.Term AS t
 						LEFT JOIN TermAudience ta on t.Id = ta.TermId
 			),
@@ -103,6 +103,8 @@ namespace BiPortal.Models.Entities
             (
                 SELECT t.Id, t.ParentId
                 FROM NewTermAudience t
+                    LEFT JOIN dbo.TermSet AS ts
+                    ON ts.Id = t.TermSetId
                 WHERE {firstCondition}
                     AND
                     (
