@@ -100,8 +100,8 @@ namespace BiPortal.Models.Queries
 
             filters.Add(queryKey, filter);
 
-            // Passes no offset, so the offset resets to zero.
-            return new PaginatedQueryBuilder<TEntity>(query, pageNumber, pageSize, filters);
+            // Keeps the current offset.
+            return new PaginatedQueryBuilder<TEntity>(query, pageNumber, pageSize, filters, offset);
         }
 
 
