@@ -157,7 +157,7 @@ namespace PerspectiveWebDeploy.Tests
             Assert.Equal(programsConfiguration ? "Information" : "Error", logLevel);
             Assert.StartsWith("datetime: ", dump);
             Assert.Contains("ERROR!" + Environment.NewLine + typeof(DeploymentDetailedException), dump);
-            Assert.Contains(programsConfiguration ? "IisApp '' on 'webserver'" : "DirPath 'Default Web Site/site' on 'webserver'", dump);
+            Assert.Contains(programsConfiguration ? "IisApp '' on 'webserver'" : "IisApp 'Default Web Site/site' on 'webserver'", dump);
         }
 
         private async Task<(DeploymentStates, string, string)> Deploy()

@@ -108,10 +108,7 @@ namespace Perspective.WebDeploy.Deployers
                 // For Core the destination path is the value of the "IIS Web Application Name"
                 // parameter; Classic passes an empty path.
                 var destination = AppConfig.NetVersion == NetVersion.Core ? GetNetCoreIisSite(deploymentSettings) : string.Empty;
-                var destinationProvider = AppConfig.NetVersion == NetVersion.Core
-                    ? DeploymentWellKnownProvider.DirPath
-                    : DeploymentWellKnownProvider.IisApp;
-                var outcome = deploymentObject.SyncTo(destinationProvider, destination, destinationBaseOptions, syncOptions);
+                var outcome = deploymentObject.SyncTo(DeploymentWellKnownProvider.IisApp, destination, destinationBaseOptions, syncOptions);
                 LogOutcome(traceLevel, outcome);
                 // Succeeded as soon as SyncTo returns. A nonzero outcome.Errors is only reported,
                 // not turned into Failed.
