@@ -45,26 +45,28 @@ namespace Perspective.WebDeploy.Deployers
             // Forwards Web Deploy trace lines to subscribers. The handler is removed in finally so
             // the options object keeps no reference to this instance.
             destination.Trace += InvokeDeployTrace;
-            DeploymentObject sourceObject = DeploymentManager.CreateObject(DeploymentWellKnownProvider.Package, deploymentSettings.PackagePath, source);
-
-            // DoNotDelete keeps files already in the extract folder that the package does not
-            // contain.
-            var syncOptions = new DeploymentSyncOptions
-            {
-                DoNotDelete = true
-            };
-
-            // Declares every parameter of the package, with its entries, on the sync options.
-            // Values are not changed here; DeployToWebsite sets them later.
-            sourceObject.SyncParameters.ToList().ForEach(x =>
-            {
-                var syncParam = new DeploymentSyncParameter(x.Name, x.Description, x.DefaultValue, x.Tags);
-                x.Entries.ToList().ForEach(y => syncParam.Add(y));
-                syncOptions.DeclaredParameters.Add(syncParam);
-            });
+            DeploymentObject sourceObject = null;
 
             try
             {
+                sourceObject = DeploymentManager.CreateObject(DeploymentWellKnownProvider.Package, deploymentSettings.PackagePath, source);
+
+                // DoNotDelete keeps files already in the extract folder that the package does not
+                // contain.
+                var syncOptions = new DeploymentSyncOptions
+                {
+                    DoNotDelete = true
+                };
+
+                // Declares every parameter of the package, with its entries, on the sync options.
+                // Values are not changed here; DeployToWebsite sets them later.
+                sourceObject.SyncParameters.ToList().ForEach(x =>
+                {
+                    var syncParam = new DeploymentSyncParameter(x.Name, x.Description, x.DefaultValue, x.Tags);
+                    x.Entries.ToList().ForEach(y => syncParam.Add(y));
+                    syncOptions.DeclaredParameters.Add(syncParam);
+                });
+
                 // Core unpacks with dirPath because DeployToWebsite later reads the same
                 // ExtractPath back as a dirPath source.
                 var destinationProvider = AppConfig.NetVersion == NetVersion.Core
@@ -88,7 +90,7 @@ namespace Perspective.WebDeploy.Deployers
             {
                 // Unhooking and disposing run even when SyncTo throws.
                 destination.Trace -= InvokeDeployTrace;
-                sourceObject.Dispose();
+                sourceObject?.Dispose();
             }
 
             return returnState;
