@@ -139,6 +139,26 @@ namespace PerspectiveWebDeploy.Tests
 
             Assert.Equal(DeploymentStates.Failed, state);
             Assert.StartsWith("ERR:", traces.Last());
+
+            // A package that is not there fails the same way instead of throwing.
+            state = await extractor.Deploy(new ExtractDeploymentSettings(Path.Combine(dir, "missing.zip"), Path.Combine(dir, "Extract")), CancellationToken.None, TraceLevel.Info);
+
+            Assert.Equal(DeploymentStates.Failed, state);
+            Assert.StartsWith("ERR:", traces.Last());
+        }
+
+        // An extracted folder that is not there is reported as a failed deployment, not thrown.
+        [Fact]
+        public async Task ADeployFromAMissingFolderIsReportedAsFailed()
+        {
+            var traces = new List<string>();
+            var deployer = new DeployToWebsite();
+            deployer.DeployTraceUpdated += (s, e) => traces.Add(e.Message);
+
+            var state = await deployer.Deploy(new WebDeploymentSettings(DeploymentTarget.OnPremises, new ObservableCollection<WorkingParameter>(), Path.Combine(dir, "missing"), Path.Combine(dir, "missing.zip"), "webserver", "", ""), CancellationToken.None, TraceLevel.Info);
+
+            Assert.Equal(DeploymentStates.Failed, state);
+            Assert.StartsWith("ERROR!", traces.Last());
         }
 
         // Core (this project's settings) writes appsettings.json in the extracted folder and syncs

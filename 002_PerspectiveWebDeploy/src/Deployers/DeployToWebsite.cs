@@ -91,9 +91,11 @@ namespace Perspective.WebDeploy.Deployers
                 ? deploymentSettings.ExtractPath
                 : deploymentSettings.PackagePath;
 
-            var deploymentObject = DeploymentManager.CreateObject(providerType, source, sourceOptions);
+            DeploymentObject deploymentObject = null;
             try
             {
+                deploymentObject = DeploymentManager.CreateObject(providerType, source, sourceOptions);
+
                 // Values must be applied before SyncTo. For Core, appsettings.json is edited
                 // inside the sync source so the change reaches the site.
                 if (AppConfig.NetVersion == NetVersion.Classic)
@@ -143,7 +145,7 @@ namespace Perspective.WebDeploy.Deployers
             {
                 // Runs even on failure and undoes the Trace subscription made in Deploy.
                 destinationBaseOptions.Trace -= InvokeDeployTrace;
-                deploymentObject.Dispose();
+                deploymentObject?.Dispose();
             }
             return returnState;
         }
