@@ -171,20 +171,20 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
     {
       List<UserOrGroup> results = new List<UserOrGroup>();
 
-      DirectoryEntry dirEntry = new DirectoryEntry();
+      using DirectoryEntry dirEntry = new DirectoryEntry();
       string sanitisedFragment = Encoder.LdapFilterEncode(fragment);
       string[] properties = new string[] { "name", "mail" };
-      var dirSearcher =
+      using var dirSearcher =
         new DirectorySearcher(
           dirEntry,
           $"(&(objectClass=group)(name={sanitisedFragment}*))",
           properties);
 
-      SearchResultCollection searchResults = dirSearcher.FindAll();
+      using SearchResultCollection searchResults = dirSearcher.FindAll();
 
       foreach (SearchResult sr in searchResults)
       {
-        DirectoryEntry group = sr.GetDirectoryEntry();
+        using DirectoryEntry group = sr.GetDirectoryEntry();
 
         results.Add(new UserOrGroup
         {
@@ -209,17 +209,17 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
         string sanitisedFragment = Encoder.LdapFilterEncode(fragment);
 
         // anr matches the prefix against several naming attributes at once.
-        var dirSearcher =
+        using var dirSearcher =
           new DirectorySearcher(
             dirEntry,
             $"(&(sAMAccountType=805306368)(anr={sanitisedFragment}*)(!(userAccountControl:1.2.840.113556.1.4.803:=2)))",
             properties);
 
-        SearchResultCollection searchResults = dirSearcher.FindAll();
+        using SearchResultCollection searchResults = dirSearcher.FindAll();
 
         foreach (SearchResult sr in searchResults)
         {
-          DirectoryEntry user = sr.GetDirectoryEntry();
+          using DirectoryEntry user = sr.GetDirectoryEntry();
 
           results.Add(new UserOrGroup
           {
