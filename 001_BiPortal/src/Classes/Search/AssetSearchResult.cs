@@ -112,9 +112,9 @@ namespace BiPortal.Classes.Search
 
         private async Task SetExperts()
         {
-            // Experts is stored as a JSON array of object id strings; a null or non-array value
-            // fails here rather than yielding an empty list.
-            List<string> objectIds = JsonConvert.DeserializeObject<List<string>>(Asset.Experts);
+            // Experts is stored as a JSON array of object id strings; a null value counts as an
+            // empty list, and a non-array value fails here.
+            List<string> objectIds = JsonConvert.DeserializeObject<List<string>>(Asset.Experts ?? "[]");
             // With no experts the "Experts" property is left out entirely rather than written as
             // an empty array.
             if (objectIds.Count == 0) return;

@@ -328,7 +328,7 @@ namespace BiPortal.Classes.Connectors.CustomAssets {
       if (assetExperts == null || assetExperts.Count() == 0)
         return serializedExperts;
 
-      var deserializedExperts = JsonConvert.DeserializeObject<List<Guid>>(serializedExperts);
+      var deserializedExperts = JsonConvert.DeserializeObject<List<Guid>>(serializedExperts ?? "[]");
 
       foreach (var assetExpertId in assetExperts.Select(expert => expert.UserId)) {
         if (deserializedExperts.Contains(assetExpertId))
