@@ -55,9 +55,14 @@ class TabServConnector : Connector, IConnector {
 		// Sign in first, since every later call needs the token and site id; views are fetched
 		// only after every workbook page is collected.
 		await SignIn();
-		await GetWorkbooksForSite();
-		await GetViewsForWorkbooks();
-		itemCount = await SyncItems();
+		try {
+			await GetWorkbooksForSite();
+			await GetViewsForWorkbooks();
+			itemCount = await SyncItems();
+		}
+		finally {
+			await SignOut();
+		}
 		return itemCount;
 	}
 
@@ -148,6 +153,18 @@ class TabServConnector : Connector, IConnector {
 			}
 			else throw new Exception(messageContent);
 		}
+	}
+
+	/// <summary>
+	/// Ends the session of the last sign-in; a failure here does not fail the run.
+	/// </summary>
+	private async Task SignOut() {
+		var request = new HttpRequestMessage(HttpMethod.Post, $"{Config.RestApiUrl}/auth/signout");
+		request.Headers.Add("X-Tableau-Auth", LoginToken.Token);
+		try {
+			using (await _httpClient.SendAsync(request)) { }
+		}
+		catch (Exception) { }
 	}
 
 	private async Task GetWorkbooksForSite() {
