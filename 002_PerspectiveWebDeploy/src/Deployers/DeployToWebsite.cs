@@ -91,9 +91,11 @@ namespace Perspective.WebDeploy.Deployers
                 ? deploymentSettings.ExtractPath
                 : deploymentSettings.PackagePath;
 
-            var deploymentObject = DeploymentManager.CreateObject(providerType, source, sourceOptions);
+            DeploymentObject deploymentObject = null;
             try
             {
+                deploymentObject = DeploymentManager.CreateObject(providerType, source, sourceOptions);
+
                 // Values must be applied before SyncTo. For Core, appsettings.json is edited
                 // inside the sync source so the change reaches the site.
                 if (AppConfig.NetVersion == NetVersion.Classic)
@@ -108,10 +110,7 @@ namespace Perspective.WebDeploy.Deployers
                 // For Core the destination path is the value of the "IIS Web Application Name"
                 // parameter; Classic passes an empty path.
                 var destination = AppConfig.NetVersion == NetVersion.Core ? GetNetCoreIisSite(deploymentSettings) : string.Empty;
-                var destinationProvider = AppConfig.NetVersion == NetVersion.Core
-                    ? DeploymentWellKnownProvider.DirPath
-                    : DeploymentWellKnownProvider.IisApp;
-                var outcome = deploymentObject.SyncTo(destinationProvider, destination, destinationBaseOptions, syncOptions);
+                var outcome = deploymentObject.SyncTo(DeploymentWellKnownProvider.IisApp, destination, destinationBaseOptions, syncOptions);
                 LogOutcome(traceLevel, outcome);
                 // Succeeded as soon as SyncTo returns. A nonzero outcome.Errors is only reported,
                 // not turned into Failed.
@@ -146,7 +145,7 @@ namespace Perspective.WebDeploy.Deployers
             {
                 // Runs even on failure and undoes the Trace subscription made in Deploy.
                 destinationBaseOptions.Trace -= InvokeDeployTrace;
-                deploymentObject.Dispose();
+                deploymentObject?.Dispose();
             }
             return returnState;
         }
