@@ -361,17 +361,17 @@ namespace BiPortal.Classes.Connectors
             // results are matched on them.
             var entityIds = await entityQuery.Select(x => x.Id.ToString()).ToListAsync();
 
-            var searchResults1 = Context.SearchResults
+            var assetSearchResults = Context.SearchResults
                 .Where(sr => assetIds.Contains(sr.SourceId)
                     && sr.SourceType == SearchResultType.Asset.ToString());
-            var searchResults2 = Context.SearchResults
+            var entitySearchResults = Context.SearchResults
                 .Where(sr => entityIds.Contains(sr.SourceId) 
                     && sr.SourceType == SearchResultType.Entity.ToString());
             
             // Search results go first, then entities, then assets. Each step is saved on its own
             // so rows that point at an asset are gone before the asset is deleted.
-            Context.SearchResults.RemoveRange(searchResults1);
-            Context.SearchResults.RemoveRange(searchResults2);
+            Context.SearchResults.RemoveRange(assetSearchResults);
+            Context.SearchResults.RemoveRange(entitySearchResults);
             await Context.SaveChangesAsync();
             
             Context.Entity.RemoveRange(entityQuery);

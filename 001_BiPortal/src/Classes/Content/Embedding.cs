@@ -254,9 +254,9 @@ namespace BiPortal.Classes.Content
         /// Upserts a web call matched by Name and returns its ID. Name and source are set only when
         /// the row is created.
         /// </summary>
-        internal static async Task<int> CreateHttpCallAsync(HttpCallConfig hcc)
+        internal static async Task<int> CreateHttpCallAsync(HttpCallConfig httpCallConfig)
         {
-            int returnVal = 0;
+            int httpCallId = 0;
 
             BiPortalDbContext ctx = null;
             try
@@ -265,35 +265,35 @@ namespace BiPortal.Classes.Content
 
                 // An update keeps the existing row's source system, so a call first created by
                 // hand stays marked that way.
-                HttpCall existing = ctx.HttpCalls.FirstOrDefault(x => x.Name == hcc.Name);
+                HttpCall existing = ctx.HttpCalls.FirstOrDefault(x => x.Name == httpCallConfig.Name);
                 if (existing != null)
                 {
-                    existing.Body = hcc.Body;
-                    existing.ContentType = hcc.ContentType;
-                    existing.Headers = hcc.Headers;
-                    existing.Method = hcc.Method;
-                    existing.Url = hcc.Url;
+                    existing.Body = httpCallConfig.Body;
+                    existing.ContentType = httpCallConfig.ContentType;
+                    existing.Headers = httpCallConfig.Headers;
+                    existing.Method = httpCallConfig.Method;
+                    existing.Url = httpCallConfig.Url;
                     await ctx.SaveChangesAsync();
 
-                    returnVal = existing.Id;
+                    httpCallId = existing.Id;
                 }
                 else
                 {
                     HttpCall addedHttpCall = new HttpCall()
                     {
-                        Body = hcc.Body,
-                        ContentType = hcc.ContentType,
-                        Headers = hcc.Headers,
-                        Method = hcc.Method,
-                        Name = hcc.Name,
-                        Url = hcc.Url,
+                        Body = httpCallConfig.Body,
+                        ContentType = httpCallConfig.ContentType,
+                        Headers = httpCallConfig.Headers,
+                        Method = httpCallConfig.Method,
+                        Name = httpCallConfig.Name,
+                        Url = httpCallConfig.Url,
                         SourceSystemId = (int)SourceSystems.BuiltIn
                     };
                     ctx.HttpCalls.Add(addedHttpCall);
                     await ctx.SaveChangesAsync();
 
                     // The database-generated key is filled in by the save above.
-                    returnVal = addedHttpCall.Id;
+                    httpCallId = addedHttpCall.Id;
                 }
                 
             }
@@ -303,7 +303,7 @@ namespace BiPortal.Classes.Content
             }
 
             // Stays 0 only if an exception escapes, and then it is never returned.
-            return returnVal;
+            return httpCallId;
         }
 
         /// <summary>

@@ -50,16 +50,16 @@ namespace BiPortal.Classes.DataGlossary
                 }
             }
 
-            IDataGlossaryGraph dgg = new DataGlossaryGraph(ignoreDirection ? TraverseSetting.IgnoreDirection : TraverseSetting.MaintainDirection);
+            IDataGlossaryGraph graph = new DataGlossaryGraph(ignoreDirection ? TraverseSetting.IgnoreDirection : TraverseSetting.MaintainDirection);
             foreach (var link in links)
             {
-                dgg.AddEdge(link.Source, link.Target);
+                graph.AddEdge(link.Source, link.Target);
             }
 
 
             // The start asset is looked up only among published assets, so an unpublished or
             // unknown id makes First throw InvalidOperationException.
-            var linkedEntities = dgg.ProcessNodeSearch(result, result.First(entity => entity.EntityId == id), maxDepth);
+            var linkedEntities = graph.ProcessNodeSearch(result, result.First(entity => entity.EntityId == id), maxDepth);
 
             // This projection is deferred and mutates the DTOs in place; each enumeration reruns
             // it, and the Where filters are also lazy over linkedEntities.

@@ -16,7 +16,7 @@ namespace BiPortal.Classes.DataGlossary
         {
             // FirstOrDefault returns null when no internal source system exists, and reading Id
             // then throws, so that row must be seeded before this runs.
-            var cs = ctx.SourceSystems.FirstOrDefault(x => x.Type == ConnectorTypes.Internal.ToString()).Id;
+            var internalSourceSystemId = ctx.SourceSystems.FirstOrDefault(x => x.Type == ConnectorTypes.Internal.ToString()).Id;
 
             // AddOrUpdate matches on Name, so rerunning updates these three rows instead of
             // duplicating them; renaming an attribute here inserts a new row and leaves the old
@@ -26,7 +26,7 @@ namespace BiPortal.Classes.DataGlossary
                 new CustomAttributeType
                 {
                     // Every attribute shares the internal source system found above.
-                    SourceSystemId = cs,
+                    SourceSystemId = internalSourceSystemId,
                     Name = "System Subject Matter Expert",
                     Description = "Enter the SME for this entity.",
                     Type = "Text",
@@ -41,7 +41,7 @@ namespace BiPortal.Classes.DataGlossary
                 },
                 new CustomAttributeType
                 {
-                    SourceSystemId = cs,
+                    SourceSystemId = internalSourceSystemId,
                     Name = "Description",
                     Description = "Enter the description for this entity.",
                     Type = "Text",
@@ -60,7 +60,7 @@ namespace BiPortal.Classes.DataGlossary
                 },
                 new CustomAttributeType
                 {
-                    SourceSystemId = cs,
+                    SourceSystemId = internalSourceSystemId,
                     Name = "Calculation",
                     Description = "Enter the calculation for this entity.",
                     Type = "Text",

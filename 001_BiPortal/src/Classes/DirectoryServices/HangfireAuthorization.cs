@@ -24,7 +24,7 @@ namespace BiPortal.Classes.DirectoryServices
 
             var claimsIdentity = owinContext.Authentication.User.Identity as ClaimsIdentity;
           
-            var isUserAdmin = RoleTypes.Administrator;
+            var adminRole = RoleTypes.Administrator;
             var userFlags = RoleTypes.None;
 
             //Get the current users affiliation flags
@@ -39,7 +39,7 @@ namespace BiPortal.Classes.DirectoryServices
             // administrator check.
             Enum.TryParse(claim.Value, out userFlags);
 
-            if (isUserAdmin.Intersect(userFlags))
+            if (adminRole.Intersect(userFlags))
                 return true;
 
             return false;

@@ -24,7 +24,7 @@ namespace BiPortal.Classes.Notifications
         private readonly int notificationLimit;
         protected readonly NotificationChannel _channel;
         protected readonly BiPortalDbContext _ctx;
-        private readonly IMailServer _ms;
+        private readonly IMailServer _mailServer;
         private readonly bool _awaitMail;
         private readonly IDirectoryActions _directoryActions;
         protected abstract Task GetSubscribersAsync();
@@ -89,7 +89,7 @@ namespace BiPortal.Classes.Notifications
         {
             _channel = channel;
             _ctx = new BiPortalDbContext();
-            _ms = mailServerOverride ?? MailServerFactory.Get(true);
+            _mailServer = mailServerOverride ?? MailServerFactory.Get(true);
             _awaitMail = true; //Set this to false if we want mail to be sent async
             _directoryActions = DirectoryServicesFactory.GetActions();
             notificationLimit = 50;
@@ -139,7 +139,7 @@ namespace BiPortal.Classes.Notifications
         private async Task SendEmailNotificationsAsync()
         {
             // A disabled mail server skips email only; in-app delivery and storage still happen.
-            if (!_ms.Enabled) return;
+            if (!_mailServer.Enabled) return;
 
             // Emails go out one after another inside a single task, so one failing address stops
             // the rest; with _awaitMail true the failure reaches the caller.
@@ -147,7 +147,7 @@ namespace BiPortal.Classes.Notifications
             {
                 foreach (var subscriber in EmailSubscribers)
                 {
-                    await _ms.SendEmailAsync(subscriber.Mail, EmailSubject, EmailBody);
+                    await _mailServer.SendEmailAsync(subscriber.Mail, EmailSubject, EmailBody);
                 }
             });
 

@@ -22,7 +22,7 @@ namespace BiPortal.Classes.Queries
                 cleanIds = "('00000000-0000-0000-0000-000000000000')";
 
             // Zero means no single-asset filter, so all published assets are considered.
-            var cleanBIAssetSelect2 = biAssetId == 0
+            var biAssetFilter = biAssetId == 0
                 ? string.Empty
                 : string.Format("and termBIAsset.BIAsset_Id={0}", biAssetId);
 
@@ -64,7 +64,7 @@ namespace BiPortal.Classes.Queries
                                   )tResult2
                 GROUP BY tResult2.BIAsset_Id
                 HAVING COUNT(1) <= SUM(CASE WHEN tResult2.UserSatisfyAccess>0 THEN 1 ELSE 0 END)"
-                , navTerm, cleanBIAssetSelect2, cleanIds);
+                , navTerm, biAssetFilter, cleanIds);
         }
 
         /// <summary>

@@ -135,11 +135,11 @@ namespace BiPortal.Classes.Search
             List<TaggedTermSet> taggedTermSets = Asset.BIAssetTerms.Aggregate(new List<TaggedTermSet>(), (current, item) => termSetTools.ConvertTermsToTaggedTermSets(current, item));
 
             // All terms are loaded once and filtered in memory rather than queried per term set.
-            var terms2 = ctx.Terms.ToList();
+            var allTerms = ctx.Terms.ToList();
 
             foreach (TaggedTermSet taggedTermSet in taggedTermSets)
             {
-                IEnumerable<Term> matchedTerms = terms2.Where(x => x.TermSetId == taggedTermSet.TermSet && taggedTermSet.Terms.Contains(x.Id));   
+                IEnumerable<Term> matchedTerms = allTerms.Where(x => x.TermSetId == taggedTermSet.TermSet && taggedTermSet.Terms.Contains(x.Id));   
                 foreach (Term term in matchedTerms)
                 {
                     // Display names are de-duplicated, so the same name reached through two term
@@ -297,14 +297,14 @@ namespace BiPortal.Classes.Search
         public static async Task BackgroundBulkUpdateEntityResults()
         {
             using BiPortalDbContext ctx = new BiPortalDbContext();
-            List<Entity> assets = await ctx.Entity.ToListAsync();
+            List<Entity> entities = await ctx.Entity.ToListAsync();
 
-            foreach(Entity asset in assets)
+            foreach(Entity entity in entities)
             {
                 // Setup is never run here, so Result stays unset for every entity.
                 AssetSearchResult assetResult = new AssetSearchResult();
 
-                SearchResult existingResult = ctx.SearchResults.FirstOrDefault(x => x.SourceId == asset.Id.ToString() && x.SourceType == SearchResultType.Asset.ToString());
+                SearchResult existingResult = ctx.SearchResults.FirstOrDefault(x => x.SourceId == entity.Id.ToString() && x.SourceType == SearchResultType.Asset.ToString());
 
                 if (existingResult == null)
                 {

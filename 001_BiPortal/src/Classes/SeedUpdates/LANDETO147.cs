@@ -12,12 +12,12 @@ namespace BiPortal.Classes.SeedUpdates
         {
             // The query is enumerated while entities are tracked; changes are written once after
             // the loop.
-            var bi_assets = ctx.TermSets.Where(x => x.IsBiAsset == true);
-            foreach(var bi_asset in bi_assets)
+            var assetTermSets = ctx.TermSets.Where(x => x.IsBiAsset == true);
+            foreach(var termSet in assetTermSets)
             {
                 // Existing IsNavMenu values on asset term sets are overwritten regardless of their
                 // prior state.
-                bi_asset.IsNavMenu = true;
+                termSet.IsNavMenu = true;
             }
             ctx.SaveChanges();
         }

@@ -11,9 +11,9 @@ namespace BiPortal.Classes.SeedUpdates
         {
             // Every plain-text library is relabelled, not only Power BI ones.
             var plainTextAssetLibraries = ctx.AssetLibraries.Where(x => x.MimeType == "text/plain");
-            foreach (var asset in plainTextAssetLibraries)
+            foreach (var library in plainTextAssetLibraries)
             {
-                asset.MimeType = "text/javascript";
+                library.MimeType = "text/javascript";
             }
 
             // Contains is a substring match, so any filename containing "powerbi" is changed,

@@ -42,8 +42,8 @@ namespace BiPortal.Classes.SeedUpdates
 
                 // Ids that match no term are dropped without warning, and the whole link set is
                 // replaced, not merged.
-                var tags = db.Terms.Where(term => termIds.Contains(term.Id)).ToList();
-                asset.BIAssetTerms = tags;
+                var terms = db.Terms.Where(term => termIds.Contains(term.Id)).ToList();
+                asset.BIAssetTerms = terms;
                 asset.Terms = string.Empty;
 
 

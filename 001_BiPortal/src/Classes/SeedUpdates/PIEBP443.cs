@@ -31,8 +31,8 @@ namespace BiPortal.Classes.SeedUpdates
 
                 // Term ids with no matching row are dropped; the ticket's links are replaced, not
                 // merged.
-                var tags = db.Terms.Where(term => termIds.Contains(term.Id)).ToList();
-                ticket.TicketTerms = tags;
+                var terms = db.Terms.Where(term => termIds.Contains(term.Id)).ToList();
+                ticket.TicketTerms = terms;
                 ticket.Terms = string.Empty;
             }
 
@@ -49,8 +49,8 @@ namespace BiPortal.Classes.SeedUpdates
 
                 // Term ids with no matching row are dropped; the thread's links are replaced, not
                 // merged.
-                var tags = db.Terms.Where(term => termIds.Contains(term.Id)).ToList();
-                thread.ThreadTerms = tags;
+                var terms = db.Terms.Where(term => termIds.Contains(term.Id)).ToList();
+                thread.ThreadTerms = terms;
                 thread.Terms = string.Empty;
             }
 

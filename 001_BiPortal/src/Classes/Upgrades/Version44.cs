@@ -168,14 +168,14 @@ namespace BiPortal.Classes.Upgrades
             bool oAuth = false;
             oAuthProxyId = 0;
             string removedSpaces = embedCode.Replace(" ", string.Empty);
-            var match = @"window\.pbiEmbed\.appOwnsData\.\w+\((?:[^,]+,\s?){2}(\d+)\)";
-            var result = Regex.Match(removedSpaces, match, RegexOptions.IgnoreCase);
+            var pattern = @"window\.pbiEmbed\.appOwnsData\.\w+\((?:[^,]+,\s?){2}(\d+)\)";
+            var match = Regex.Match(removedSpaces, pattern, RegexOptions.IgnoreCase);
 
             // A failed match still returns its groups, so parsing an empty value fails and the
             // method returns false.
-            if (result.Groups.Count > 1)
+            if (match.Groups.Count > 1)
             {
-                oAuth = int.TryParse(result.Groups[1].Value, out oAuthProxyId);
+                oAuth = int.TryParse(match.Groups[1].Value, out oAuthProxyId);
             }
 
             return oAuth;

@@ -12,14 +12,14 @@ namespace BiPortal.Classes.Utils
         /// Name mismatch or a missing certificate always fails. Other policy errors are decided by
         /// the chain rebuild below.
         /// </summary>
-        public bool CertificateValidationCallback(object sender, X509Certificate certVdot3, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        public bool CertificateValidationCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             if ((sslPolicyErrors & (SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateNotAvailable)) != 0)
             {
                 return false;
             }
 
-            var cert = new X509Certificate2(certVdot3);
+            var cert = new X509Certificate2(certificate);
             if (!chain.Build(cert))
             {
                 var enumerator = chain.ChainElements.GetEnumerator();

@@ -69,7 +69,7 @@ namespace BiPortal.Classes.Utils
                 // for the asset in the month, and UniqueInteractions counts distinct users. An
                 // AssetOpen event keeps the stored Recency, any other type sets it to now, and a
                 // new row always starts at now.
-                var assetUsage = 
+                var mergeAssetUsage = 
                      @" 
                                      MERGE AssetUsage AS TARGET USING (
 	                                SELECT b.Id AS AssetId,
@@ -113,7 +113,7 @@ namespace BiPortal.Classes.Utils
                     // The arguments fill {0} to {4} as SQL parameters in order: the period three
                     // times, then the asset id, then the type name. Keep this list in step with
                     // the placeholders.
-                    await ctx.Database.ExecuteSqlCommandAsync(assetUsage, currentPeriod, currentPeriod, currentPeriod, biAssetId, type);
+                    await ctx.Database.ExecuteSqlCommandAsync(mergeAssetUsage, currentPeriod, currentPeriod, currentPeriod, biAssetId, type);
                     await ctx.SaveChangesAsync();
                 }
                 catch (Exception ex)

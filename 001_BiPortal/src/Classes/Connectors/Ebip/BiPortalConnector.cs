@@ -199,8 +199,8 @@ namespace BiPortal.Classes.Connectors.Ebip
             {
                 // First() throws when an asset's type was not imported, which fails the whole run.
                 // Terms are handled the same way below.
-                var relatedAsset = relatedAssetTypes.First(t => t.SourceItemId == asset.BIAssetTypeId.ToString());
-                asset.BIAssetTypeId = relatedAsset.Id;
+                var relatedAssetType = relatedAssetTypes.First(t => t.SourceItemId == asset.BIAssetTypeId.ToString());
+                asset.BIAssetTypeId = relatedAssetType.Id;
 
                 var mappedAssetTerms = asset.BIAssetTerms.Select(term => relatedTerms.First(relatedTerm => relatedTerm.SourceItemId == term.Id.ToString()))
                     .AsEnumerable();
@@ -464,14 +464,14 @@ namespace BiPortal.Classes.Connectors.Ebip
             Context.TermAudiences.RemoveRange(termAudiencesToRemove);
             await Context.SaveChangesAsync();
 
-            foreach (var audience in termsWithAudiences)
+            foreach (var term in termsWithAudiences)
             {
-                foreach (var termAud in audience.TermAudiences.ToList())
+                foreach (var audience in term.TermAudiences.ToList())
                 {
                     // The term's Id is read as it stands after the save above. AddOrUpdate keys on
                     // source system, term and audience, so duplicate audiences in the feed
                     // collapse into one row.
-                    var termAudience = new TermAudience() { TermId = audience.Id, Audiences = termAud.Audiences, SourceSystemId = SourceSystemId };
+                    var termAudience = new TermAudience() { TermId = term.Id, Audiences = audience.Audiences, SourceSystemId = SourceSystemId };
                     Context.TermAudiences.AddOrUpdate(val => new { SourceSystemId = val.SourceSystemId, TermId = val.TermId, Audiences = val.Audiences }, termAudience);
                 }
             }
@@ -554,22 +554,22 @@ namespace BiPortal.Classes.Connectors.Ebip
                 .Where(t => availableTileIds.Contains(t.SourceItemId))
                 .ToListAsync();
 
-            foreach (var tile in tileFaces)
+            foreach (var tileFace in tileFaces)
             {
-                var relatedTileLayout = availableTiles.First(t => t.SourceItemId == tile.TileId.ToString());
-                tile.TileId = relatedTileLayout.Id;
+                var relatedTile = availableTiles.First(t => t.SourceItemId == tileFace.TileId.ToString());
+                tileFace.TileId = relatedTile.Id;
 
                 // The tile type of the parent tile decides how Html is rewritten. Board tiles
                 // carry a query URL, and asset tiles carry asset type and proxy ids. Empty Html is
                 // left as it is.
-                if (relatedTileLayout.TileType == TileTypes.AssetBoard && !string.IsNullOrEmpty(tile.Html))
+                if (relatedTile.TileType == TileTypes.AssetBoard && !string.IsNullOrEmpty(tileFace.Html))
                 {
-                    tile.Html = await ModifyAssetBoardTileConfigAsync(tile.Html);
+                    tileFace.Html = await ModifyAssetBoardTileConfigAsync(tileFace.Html);
                 }
 
-                if(relatedTileLayout.TileType == TileTypes.Asset && !string.IsNullOrEmpty(tile.Html))
+                if(relatedTile.TileType == TileTypes.Asset && !string.IsNullOrEmpty(tileFace.Html))
                 {
-                    tile.Html = await ModifyAssetTileConfigAsync(tile.Html);
+                    tileFace.Html = await ModifyAssetTileConfigAsync(tileFace.Html);
                 }
             }
 
@@ -619,9 +619,9 @@ namespace BiPortal.Classes.Connectors.Ebip
                     }
                     if (entity.Sources != null)
                     {
-                        foreach (var target in entity.Sources)
+                        foreach (var source in entity.Sources)
                         {
-                            var newMapping = new KeyValuePair<string, string>(target.Id.ToString(), entity.SourceItemId);
+                            var newMapping = new KeyValuePair<string, string>(source.Id.ToString(), entity.SourceItemId);
                             if (!sourceTargetMappings.Contains(newMapping))
                             {
                                 sourceTargetMappings.Add(newMapping);

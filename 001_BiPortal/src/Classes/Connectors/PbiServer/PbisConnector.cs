@@ -22,8 +22,8 @@ namespace BiPortal.Classes.Connectors.PbiServer
         private string Password { get; set; }
         private string Domain { get; set; }
         private JObject Configuration { get; set; }
-        private ProtocolType Pt { get; set; }
-        private AuthType At { get; set; }
+        private ProtocolType Protocol { get; set; }
+        private AuthType Authentication { get; set; }
         private ReportingService2010SoapClient Client { get; set; }
         private TrustedUserHeader Trust { get; set; }
         private bool OosIntegration { get; set; }
@@ -201,32 +201,32 @@ namespace BiPortal.Classes.Connectors.PbiServer
         /// </summary>
         private string CreateConnectionJson(CatalogItem item)
         {
-            var con = new JObject();
+            var root = new JObject();
             var action = new JObject();
             var paramArray = new JArray();
 
             if (item.TypeName == PbisTypes.DataSource)
             {
                 action.Add(CreateJProp("type", "ODC File"));
-                DataSourceDefinition dd = null;
+                DataSourceDefinition definition = null;
                 // This needs the open Client and Trust set in LoadItems, so it can only run inside
                 // that connection's lifetime.
-                Client.GetDataSourceContents(Trust, item.Path, out dd);
+                Client.GetDataSourceContents(Trust, item.Path, out definition);
 
-                if (dd == null || !PbisDataSources.IsValid(dd.Extension))
+                if (definition == null || !PbisDataSources.IsValid(definition.Extension))
                     throw new NotSupportedException();
 
                 paramArray.Add(CreateJParam("{{Excel Connection Title}}", item.Name));
                 // Each value is looked up under either of two connection-string keys, such as
                 // "initial catalog" or "catalog".
-                paramArray.Add(CreateJParam("{{Initial Catalog}}", PbisDataSources.GetConStringValue(dd.ConnectString, "initial catalog", "catalog")));
-                paramArray.Add(CreateJParam("{{Data Source}}", PbisDataSources.GetConStringValue(dd.ConnectString, "data source", "server")));
+                paramArray.Add(CreateJParam("{{Initial Catalog}}", PbisDataSources.GetConStringValue(definition.ConnectString, "initial catalog", "catalog")));
+                paramArray.Add(CreateJParam("{{Data Source}}", PbisDataSources.GetConStringValue(definition.ConnectString, "data source", "server")));
 
                 // The Cube parameter is added only for cube-type extensions, so relational sources
                 // carry three params.
-                if (PbisDataSources.IsCube(dd.Extension))
+                if (PbisDataSources.IsCube(definition.Extension))
                 {
-                    paramArray.Add(CreateJParam("{{Cube}}", PbisDataSources.GetConStringValue(dd.ConnectString, "cube")));
+                    paramArray.Add(CreateJParam("{{Cube}}", PbisDataSources.GetConStringValue(definition.ConnectString, "cube")));
                 }
             }
             else if (item.TypeName == PbisTypes.Report || item.TypeName == PbisTypes.MobileReport 
@@ -242,8 +242,8 @@ namespace BiPortal.Classes.Connectors.PbiServer
             }
 
             action.Add("params", paramArray);
-            con.Add(CreateJProp("action", action));
-            return con.ToString();
+            root.Add(CreateJProp("action", action));
+            return root.ToString();
         }
 
         /// <summary>
@@ -255,13 +255,13 @@ namespace BiPortal.Classes.Connectors.PbiServer
 
             if (item.TypeName == PbisTypes.DataSource)
             {
-                DataSourceDefinition dd = null;
-                Client.GetDataSourceContents(Trust, item.Path, out dd);
+                DataSourceDefinition definition = null;
+                Client.GetDataSourceContents(Trust, item.Path, out definition);
 
-                if (dd == null || !PbisDataSources.IsValid(dd.Extension))
+                if (definition == null || !PbisDataSources.IsValid(definition.Extension))
                     throw new NotSupportedException();
 
-                if (PbisDataSources.IsCube(dd.Extension))
+                if (PbisDataSources.IsCube(definition.Extension))
                 {
                     id = GetAssetTypeId("SQL Server Analysis Services", "Cube");
                 }
@@ -309,7 +309,7 @@ namespace BiPortal.Classes.Connectors.PbiServer
         /// </summary>
         private ReportingService2010SoapClient GetConnection()
         {
-            switch (At)
+            switch (Authentication)
             {
                 case AuthType.Basic:
                     return GetRsBasicConnection();
@@ -331,7 +331,7 @@ namespace BiPortal.Classes.Connectors.PbiServer
             BasicHttpBinding binding = new BasicHttpBinding();
 
             // Setup http transport with NTLM
-            var ht = new HttpTransportSecurity
+            var httpTransportSecurity = new HttpTransportSecurity
             {
                 ClientCredentialType = HttpClientCredentialType.Ntlm,
                 ProxyCredentialType = HttpProxyCredentialType.None,
@@ -340,7 +340,7 @@ namespace BiPortal.Classes.Connectors.PbiServer
 
             // Message security is set only on the NTLM binding. The security mode chosen below is
             // transport based either way.
-            var mm = new BasicHttpMessageSecurity
+            var messageSecurity = new BasicHttpMessageSecurity
             {
                 ClientCredentialType = BasicHttpMessageCredentialType.UserName,
                 AlgorithmSuite = SecurityAlgorithmSuite.Default
@@ -352,9 +352,9 @@ namespace BiPortal.Classes.Connectors.PbiServer
             // Set the security to either http or https
             binding.Security = new BasicHttpSecurity()
             {
-                Mode = Pt == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
-                Transport = ht,
-                Message = mm
+                Mode = Protocol == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
+                Transport = httpTransportSecurity,
+                Message = messageSecurity
             };
 
             // SoapUrl has any trailing slash trimmed before the service path is appended.
@@ -376,7 +376,7 @@ namespace BiPortal.Classes.Connectors.PbiServer
             BasicHttpBinding binding = new BasicHttpBinding();
 
             // Setup http transport with Windows authentication
-            var ht = new HttpTransportSecurity
+            var httpTransportSecurity = new HttpTransportSecurity
             {
                 ClientCredentialType = HttpClientCredentialType.Windows /* Windows Client Credentials */
             };
@@ -387,8 +387,8 @@ namespace BiPortal.Classes.Connectors.PbiServer
             // Set the security to either http or https
             binding.Security = new BasicHttpSecurity()
             {
-                Mode = Pt == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
-                Transport = ht
+                Mode = Protocol == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
+                Transport = httpTransportSecurity
             };
 
             var address = new EndpointAddress(SoapUrl);
@@ -407,7 +407,7 @@ namespace BiPortal.Classes.Connectors.PbiServer
             BasicHttpBinding binding = new BasicHttpBinding();
 
             // Setup http transport with Basic authentication
-            var ht = new HttpTransportSecurity
+            var httpTransportSecurity = new HttpTransportSecurity
             {
                 ClientCredentialType = HttpClientCredentialType.Basic
             };
@@ -418,8 +418,8 @@ namespace BiPortal.Classes.Connectors.PbiServer
             // Set the security to either http or https
             binding.Security = new BasicHttpSecurity()
             {
-                Mode = Pt == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
-                Transport = ht
+                Mode = Protocol == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
+                Transport = httpTransportSecurity
             };
 
             // Basic authentication sends the user name as "Domain\Username". With an empty domain
@@ -455,8 +455,8 @@ namespace BiPortal.Classes.Connectors.PbiServer
             Password = Encryption.Decrypt(this.Configuration.GetValueAsType<string>("Password"));
             Domain = this.Configuration.GetValueAsType<string>("Domain");
             OosIntegration = this.Configuration.GetValueAsType<bool>("OosIntegration");
-            Pt = this.Configuration.GetValueAsType<string>("ProtocolType").ParseEnum<ProtocolType>();
-            At = this.Configuration.GetValueAsType<string>("AuthenticationType").ParseEnum<AuthType>();
+            Protocol = this.Configuration.GetValueAsType<string>("ProtocolType").ParseEnum<ProtocolType>();
+            Authentication = this.Configuration.GetValueAsType<string>("AuthenticationType").ParseEnum<AuthType>();
 
             // Values below 65536 are raised to 65536, so a missing or small setting still gives a
             // working limit. At that floor the buffer pool is 65536 × 8 = 524288. Above

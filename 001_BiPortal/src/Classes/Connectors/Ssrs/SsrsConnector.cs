@@ -24,8 +24,8 @@ namespace BiPortal.Classes.Connectors.Ssrs
         private string Password { get; set; }
         private string Domain { get; set; }
         private JObject Configuration { get; set; }
-        private ProtocolType Pt { get; set; }
-        private AuthType At { get; set; }
+        private ProtocolType Protocol { get; set; }
+        private AuthType Authentication { get; set; }
         private ReportingService2010.ReportingService2010SoapClient Client { get; set; }
         private ReportingService2010.TrustedUserHeader Trust { get; set; }
         private int MaxReceivedMessageSize { get; set; }
@@ -307,7 +307,7 @@ namespace BiPortal.Classes.Connectors.Ssrs
 
         private ReportingService2010.ReportingService2010SoapClient GetConnection()
         {
-            switch (At)
+            switch (Authentication)
             {
                 case AuthType.Basic:
                     return GetRsBasicConnection();
@@ -337,7 +337,7 @@ namespace BiPortal.Classes.Connectors.Ssrs
 
             basicBinding.Security = new BasicHttpSecurity
             {
-                Mode = Pt == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
+                Mode = Protocol == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
                 Transport = httpTransportSecurity,
                 Message = messageSecurity
             };
@@ -363,7 +363,7 @@ namespace BiPortal.Classes.Connectors.Ssrs
             
             basicBinding.Security = new BasicHttpSecurity
             {
-                Mode = Pt == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
+                Mode = Protocol == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
                 Transport = httpTransportSecurity
             };
 
@@ -386,7 +386,7 @@ namespace BiPortal.Classes.Connectors.Ssrs
 
             basicBinding.Security = new BasicHttpSecurity
             {
-                Mode = Pt == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
+                Mode = Protocol == ProtocolType.Http ? BasicHttpSecurityMode.TransportCredentialOnly : BasicHttpSecurityMode.Transport,
                 Transport = httpTransportSecurity
             };
 
@@ -418,8 +418,8 @@ namespace BiPortal.Classes.Connectors.Ssrs
             Password = Encryption.Decrypt(Configuration.GetValueAsType<string>("Password"));
             Domain = Configuration.GetValueAsType<string>("Domain");
 
-            Pt = Configuration.GetValueAsType<string>("ProtocolType").ParseEnum<ProtocolType>();
-            At = Configuration.GetValueAsType<string>("AuthenticationType").ParseEnum<AuthType>();
+            Protocol = Configuration.GetValueAsType<string>("ProtocolType").ParseEnum<ProtocolType>();
+            Authentication = Configuration.GetValueAsType<string>("AuthenticationType").ParseEnum<AuthType>();
             // A missing setting gives 0, which is then raised to the 64 KB minimum.
             MaxReceivedMessageSize = Configuration.GetDefaultValueAsType<int>("MaxReceivedMessageSize");
 

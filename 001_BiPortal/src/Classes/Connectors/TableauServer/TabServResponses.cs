@@ -18,9 +18,9 @@ internal class TabServResponses {
 		string token = response.Descendants(TableauApiNs + "credentials").Attributes("token").First().Value;
 		string siteId = response.Descendants(TableauApiNs + "site").Attributes("id").First().Value;
 		string contentUrl = response.Descendants(TableauApiNs + "site").Attributes("contentUrl").First().Value;
-		string userUrl = response.Descendants(TableauApiNs + "user").Attributes("id").First().Value;
+		string userId = response.Descendants(TableauApiNs + "user").Attributes("id").First().Value;
 		// User id goes second and site id third, matching the constructor order.
-		return new (token, userUrl, siteId, contentUrl);
+		return new (token, userId, siteId, contentUrl);
 	}
 
 	internal static IEnumerable<Workbook> GetWorkbooksFromResponse(string responseContent) {

@@ -332,10 +332,10 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
           }
           else
           {
-            Guid g2 = new Guid(g);
+            Guid objectGuid = new Guid(g);
             // Escapes each byte as two hex digits for a binary LDAP filter, in ToByteArray order. For
             // example, byte 0xAB becomes "\AB" and 0x0A becomes "\0A".
-            string gGuidAsString = g2.ToByteArray().Aggregate(String.Empty, (string a, byte b) => a + @"\" + b.ToString("X2"));
+            string ldapEscapedGuid = objectGuid.ToByteArray().Aggregate(String.Empty, (string a, byte b) => a + @"\" + b.ToString("X2"));
 
             DirectoryEntry dirEntry = new DirectoryEntry { AuthenticationType = System.DirectoryServices.AuthenticationTypes.Secure };
             using (dirEntry)
@@ -344,7 +344,7 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
                 new DirectorySearcher(dirEntry)
                 {
                   SearchRoot = dirEntry,
-                  Filter = $"(objectGuid={gGuidAsString})"
+                  Filter = $"(objectGuid={ldapEscapedGuid})"
                 };
 
               SearchResult resultForUser = dirSearcher.FindOne();
@@ -420,8 +420,8 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
           }
           else
           {
-            Guid g2 = new Guid(m.ObjectId.ToString());
-            string gGuidAsString = g2.ToByteArray().Aggregate(String.Empty, (string a, byte b) => a + @"\" + b.ToString("X2"));
+            Guid objectGuid = new Guid(m.ObjectId.ToString());
+            string ldapEscapedGuid = objectGuid.ToByteArray().Aggregate(String.Empty, (string a, byte b) => a + @"\" + b.ToString("X2"));
 
             DirectoryEntry dirEntry = new DirectoryEntry { AuthenticationType = System.DirectoryServices.AuthenticationTypes.Secure };
             using (dirEntry)
@@ -430,7 +430,7 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
                 new DirectorySearcher(dirEntry)
                 {
                   SearchRoot = dirEntry,
-                  Filter = $"(objectGuid={gGuidAsString})"
+                  Filter = $"(objectGuid={ldapEscapedGuid})"
                 };
 
               SearchResult resultForUser = dirSearcher.FindOne();

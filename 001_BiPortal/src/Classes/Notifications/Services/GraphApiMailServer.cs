@@ -127,26 +127,26 @@ namespace BiPortal.Classes.Notifications.Services
             if (body.ToLower().Contains("<script")) throw new Exception("Possible Cross Site Scripting attempt detected.");
 
             // Get a token for graph.
-            var TokenHelper = new TokenHelper(TenantId);
+            var tokenHelper = new TokenHelper(TenantId);
             TokenCredentials token = null;
             // Each case must match a branch in the send switch below, or the send throws after a
             // token has already been fetched.
             switch (AuthType)
             {
                 case AzureAuthType.Ropc:
-                    token = await TokenHelper.GetUserPasswordTokenAsync(ClientId, Upn, Password, ApiScopes);
+                    token = await tokenHelper.GetUserPasswordTokenAsync(ClientId, Upn, Password, ApiScopes);
                     break;
                 case AzureAuthType.RopcFromKeyVault:
-                    token = await TokenHelper.GetUserPasswordWithSecretTokenAsync(ClientId, VaultUri, UpnSecretName, PasswordSecretName, ApiScopes);
+                    token = await tokenHelper.GetUserPasswordWithSecretTokenAsync(ClientId, VaultUri, UpnSecretName, PasswordSecretName, ApiScopes);
                     break;
                 case AzureAuthType.ClientCredentials:
-                    token = await TokenHelper.GetClientCredentialsWithSecretTokenAsync(ClientId, ClientSecret, ApiScopes);
+                    token = await tokenHelper.GetClientCredentialsWithSecretTokenAsync(ClientId, ClientSecret, ApiScopes);
                     break;
                 case AzureAuthType.ClientCredentialsFromKeyVaultSecret:
-                    token = await TokenHelper.GetClientCredentialsWithSecretTokenAsync(ClientId, VaultUri, ClientSecretName, ApiScopes);
+                    token = await tokenHelper.GetClientCredentialsWithSecretTokenAsync(ClientId, VaultUri, ClientSecretName, ApiScopes);
                     break;
                 case AzureAuthType.ClientCredentialsFromKeyVaultCert:
-                    token = await TokenHelper.GetClientCredentialsWithCertificateTokenAsync(ClientId, VaultUri, CertificateName, ApiScopes);
+                    token = await tokenHelper.GetClientCredentialsWithCertificateTokenAsync(ClientId, VaultUri, CertificateName, ApiScopes);
                     break;
                 default:
                     throw new Exception($"Mail server auth type invalid or unknown - {AuthType}.");
@@ -194,7 +194,7 @@ namespace BiPortal.Classes.Notifications.Services
                 case AzureAuthType.ClientCredentialsFromKeyVaultCert:
                     // For vault-based client credentials the sender's user principal name is also
                     // read from the vault, once per send.
-                    string upnSecretValue = await TokenHelper.ReadSecretFromVaultAsync(VaultUri, UpnSecretName);
+                    string upnSecretValue = await tokenHelper.ReadSecretFromVaultAsync(VaultUri, UpnSecretName);
                     await graphServiceClient.Users[upnSecretValue].SendMail(message, false).Request().PostAsync();
                     break;
                 default:
