@@ -20,10 +20,10 @@ namespace BiPortal.Controllers.WebApiControllers
         public IHttpActionResult GetViewSettings()
         {
             // Only settings whose names are listed in SystemInstanceKeys.Keys are returned.
-            var groupedInstances = db.SystemInstance
+            var viewSettings = db.SystemInstance
                 .Where(x => SystemInstanceKeys.Keys.Contains(x.Name));
 
-            return Ok(groupedInstances);
+            return Ok(viewSettings);
         }
     }
 }

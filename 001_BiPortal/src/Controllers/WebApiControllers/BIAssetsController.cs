@@ -319,7 +319,7 @@ namespace BiPortal.Controllers.WebApiControllers
       var directoryActions = DirectoryServicesFactory.GetActions();
       var curUserId = directoryActions.GetCurrentUserId();
 
-      var internalType = db.SourceSystems.FirstOrDefault(ss => ss.Type == ConnectorTypes.Internal.ToString());
+      var internalSourceSystem = db.SourceSystems.FirstOrDefault(ss => ss.Type == ConnectorTypes.Internal.ToString());
 
       var asset = new BIAsset
       {
@@ -336,7 +336,7 @@ namespace BiPortal.Controllers.WebApiControllers
         BIAssetTags = await new ManagedTagsUtility(db, false).CreateTagListAsync(assetWizard.Tags.Select(val => val.Value), curUserId),
         BIAssetTypeId = assetWizard.BiAssetTypeId,
         DraftAreaId = assetWizard.DraftAreaId,
-        SourceSystemId = internalType.Id,
+        SourceSystemId = internalSourceSystem.Id,
         SourceItemId = string.Empty,
         DoNotEmbed = false,
         EmbedParameters = assetWizard.EmbedParameters,
@@ -371,7 +371,7 @@ namespace BiPortal.Controllers.WebApiControllers
       var directoryActions = DirectoryServicesFactory.GetActions();
       var curUserId = directoryActions.GetCurrentUserId();
 
-      var internalType = db.SourceSystems.FirstOrDefault(ss => ss.Type == ConnectorTypes.Internal.ToString());
+      var internalSourceSystem = db.SourceSystems.FirstOrDefault(ss => ss.Type == ConnectorTypes.Internal.ToString());
 
       // Get term objects from ids
       var termIds = new List<int>();
@@ -400,7 +400,7 @@ namespace BiPortal.Controllers.WebApiControllers
         BIAssetTerms = terms,
         BIAssetTypeId = assetDto.BiAssetTypeId,
         DraftAreaId = assetDto.DraftAreaId,
-        SourceSystemId = internalType.Id,
+        SourceSystemId = internalSourceSystem.Id,
         SourceItemId = string.Empty,
         DoNotEmbed = assetDto.DoNotEmbed,
         EmbedParameters = assetDto.EmbedParameters,
@@ -549,12 +549,12 @@ namespace BiPortal.Controllers.WebApiControllers
 
       if (queryValues.Any(k => k.Key.ToLower() == "terms"))
       {
-        var getTermsq = queryValues.SingleOrDefault(k => k.Key.ToLower() == "terms");
-        var termIds = JsonConvert.DeserializeObject<List<int>>(getTermsq.Value);
+        var termsQueryValue = queryValues.SingleOrDefault(k => k.Key.ToLower() == "terms");
+        var termIds = JsonConvert.DeserializeObject<List<int>>(termsQueryValue.Value);
         var subTermQuery = TermSet.GetChildTermsOfTermsQuery(termIds);
         var subTerms = await subTermQuery.Execute<int>(db).ToListAsync();
 
-        var termsIndex = queryValues.IndexOf(getTermsq);
+        var termsIndex = queryValues.IndexOf(termsQueryValue);
         var newTermQueryValues = new KeyValuePair<string, string>("terms", JsonConvert.SerializeObject(subTerms));
         queryValues[termsIndex] = newTermQueryValues;
       }

@@ -32,8 +32,8 @@ namespace BiPortal.Controllers.WebApiControllers
             // A missing or non-numeric Id leaves threadId at 0, which then normally finds no
             // thread and returns NotFound.
             var threadId = 0;
-            var assetIdValue = string.Empty;
-            if (Request.TryGetQueryValue("Id", out assetIdValue) && int.TryParse(assetIdValue, out var Id))
+            var threadIdValue = string.Empty;
+            if (Request.TryGetQueryValue("Id", out threadIdValue) && int.TryParse(threadIdValue, out var Id))
             {
                 threadId = Id;
             }
@@ -215,8 +215,8 @@ namespace BiPortal.Controllers.WebApiControllers
 
             // A missing or non-numeric Id leaves id at 0, which then normally finds no comment.
             int id = 0;
-            var assetIdValue = string.Empty;
-            if (Request.TryGetQueryValue("Id", out assetIdValue) && int.TryParse(assetIdValue, out var commentId))
+            var commentIdValue = string.Empty;
+            if (Request.TryGetQueryValue("Id", out commentIdValue) && int.TryParse(commentIdValue, out var commentId))
             {
                 id = commentId;
             }
@@ -228,8 +228,8 @@ namespace BiPortal.Controllers.WebApiControllers
             if (NodeConfiguration.IsControl)
             {
                 // Get sourcesystemId
-                var assetSsId = string.Empty;
-                if (Request.TryGetQueryValue("sourceSystem", out assetSsId) && int.TryParse(assetSsId, out var ssId))
+                var sourceSystemValue = string.Empty;
+                if (Request.TryGetQueryValue("sourceSystem", out sourceSystemValue) && int.TryParse(sourceSystemValue, out var ssId))
                 {
                     sourceSystemId = ssId;
                 }

@@ -23,15 +23,15 @@ namespace BiPortal.Controllers.WebApiControllers
         {
             // The Guid-to-string comparison runs in the query, so ids must match that string form;
             // Distinct runs in memory after ToList.
-            IEnumerable<Guid> guid = db.Connections.Where(x=>userids.Contains(x.UserGuid.ToString())).Select(a => a.UserGuid).ToList().Distinct();
+            IEnumerable<Guid> connectedUserIds = db.Connections.Where(x=>userids.Contains(x.UserGuid.ToString())).Select(a => a.UserGuid).ToList().Distinct();
             // The result is a list and never null, so unmatched ids give an empty 200 response
             // rather than 404.
-            if (guid == null)
+            if (connectedUserIds == null)
             {
                 return NotFound();
             }
             
-            return Ok(guid);
+            return Ok(connectedUserIds);
         }
     }
 }

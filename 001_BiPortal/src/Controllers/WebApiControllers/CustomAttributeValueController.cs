@@ -31,7 +31,7 @@ namespace BiPortal.Controllers.WebApiControllers
             int pageNumber = int.Parse(Request.GetQueryValue("pageNumber"));
             // pageNumber is zero-based: page 0 with pageSize 20 skips 0 rows, page 2 skips 40. A
             // missing or non-numeric query value makes int.Parse throw before the query runs.
-            int pageIndex = pageNumber * pageSize;
+            int skipCount = pageNumber * pageSize;
             var entityTypeId = int.Parse(Request.GetQueryValue("entityTypeId"));
             var customAttributeTypeId = int.Parse(Request.GetQueryValue("customAttributeTypeId"));
 
@@ -42,7 +42,7 @@ namespace BiPortal.Controllers.WebApiControllers
             var customAttributes = await db.CustomAttributeTypes.Include("EntityTypes").Include("CustomAttributes")
                 .Where(customAttributeType => customAttributeType.EntityTypes.Any(x => x.Id == entityTypeId))
                 .SelectMany(x => x.CustomAttributes).Where(x => x.CustomAttributeTypeId == customAttributeTypeId && x.Entity.EntityTypeId == entityTypeId)
-                .Select(x => x.Value).Distinct().Select(x => x).OrderBy(x => x).Skip(pageIndex).Take(pageSize).ToListAsync();
+                .Select(x => x.Value).Distinct().Select(x => x).OrderBy(x => x).Skip(skipCount).Take(pageSize).ToListAsync();
 
             return Ok(customAttributes);
         }
@@ -54,7 +54,7 @@ namespace BiPortal.Controllers.WebApiControllers
         {
             int pageSize = int.Parse(Request.GetQueryValue("pageSize"));
             int pageNumber = int.Parse(Request.GetQueryValue("pageNumber"));
-            int pageIndex = pageNumber * pageSize;
+            int skipCount = pageNumber * pageSize;
             var entityTypeId = int.Parse(Request.GetQueryValue("entityTypeId"));
             var customAttributeTypeId = int.Parse(Request.GetQueryValue("customAttributeTypeId"));
             var searchValue = Request.GetQueryValue("search");
@@ -64,7 +64,7 @@ namespace BiPortal.Controllers.WebApiControllers
             var customAttributes = await db.CustomAttributeTypes.Include("EntityTypes").Include("CustomAttributes")
                 .Where(customAttributeType => customAttributeType.EntityTypes.Any(x => x.Id == entityTypeId))
                 .SelectMany(x => x.CustomAttributes).Where(x => x.CustomAttributeTypeId == customAttributeTypeId && x.Entity.EntityTypeId == entityTypeId).Where(v => v.Value.Contains(searchValue))
-                .Select(x => x.Value).Distinct().Select(x => x).OrderBy(x => x).Skip(pageIndex).Take(pageSize).ToListAsync();
+                .Select(x => x.Value).Distinct().Select(x => x).OrderBy(x => x).Skip(skipCount).Take(pageSize).ToListAsync();
 
             return Ok(customAttributes);
         }
@@ -76,7 +76,7 @@ namespace BiPortal.Controllers.WebApiControllers
         {
             int pageSize = int.Parse(Request.GetQueryValue("pageSize"));
             int pageNumber = int.Parse(Request.GetQueryValue("pageNumber"));
-            int pageIndex = pageNumber * pageSize;
+            int skipCount = pageNumber * pageSize;
             var entityTypeId = int.Parse(Request.GetQueryValue("entityTypeId"));
             var customAttributeTypeId = int.Parse(Request.GetQueryValue("customAttributeTypeId"));
             var searchValue = Request.GetQueryValue("search");
@@ -93,7 +93,7 @@ namespace BiPortal.Controllers.WebApiControllers
             var customAttributes = await db.CustomAttributeTypes.Include("EntityTypes").Include("CustomAttributes")
                 .Where(customAttributeType => customAttributeType.EntityTypes.Any(x => x.Id == entityTypeId))
                 .SelectMany(x => x.CustomAttributes).Where(x => x.CustomAttributeTypeId == customAttributeTypeId && x.Entity.EntityTypeId == entityTypeId).Where(v => objectIds.Contains(v.Value))
-                .Select(x => x.Value).Distinct().Select(x => x).OrderBy(x => x).Skip(pageIndex).Take(pageSize).ToListAsync();
+                .Select(x => x.Value).Distinct().Select(x => x).OrderBy(x => x).Skip(skipCount).Take(pageSize).ToListAsync();
 
             return Ok(customAttributes);
         }

@@ -33,7 +33,7 @@ namespace BiPortal.Controllers.WebApiControllers
 
             // A missing or unparsable getAllDraftAreas value leaves the default of false and is
             // never treated as an error.
-            if (Request.TryGetQueryValue("getAllDraftAreas", out string usageVal) && bool.TryParse(usageVal, out bool getAll))
+            if (Request.TryGetQueryValue("getAllDraftAreas", out string getAllValue) && bool.TryParse(getAllValue, out bool getAll))
                 getAllDraftAreasQueryVal = getAll;
 
             // Get Draft Areas and return
@@ -118,21 +118,21 @@ namespace BiPortal.Controllers.WebApiControllers
             }
 
             // The route carries no id, so the id in the body picks the record to update.
-            DraftArea exstingDraftArea = await db.DraftAreas.FirstOrDefaultAsync(da => da.Id == draftArea.Id);
+            DraftArea existingDraftArea = await db.DraftAreas.FirstOrDefaultAsync(da => da.Id == draftArea.Id);
 
-            if (exstingDraftArea == null)
+            if (existingDraftArea == null)
                 return NotFound();
 
             // check is the name has changed
-            if (!string.Equals(exstingDraftArea.Name, draftArea.Name))
+            if (!string.Equals(existingDraftArea.Name, draftArea.Name))
             {
-                DraftArea nameValDraftArea = await db.DraftAreas.FirstOrDefaultAsync(da => string.Equals(da.Name, draftArea.Name));
-                if (nameValDraftArea != null)
+                DraftArea sameNameDraftArea = await db.DraftAreas.FirstOrDefaultAsync(da => string.Equals(da.Name, draftArea.Name));
+                if (sameNameDraftArea != null)
                     return BadRequest("Draft Area with this name already exists");
 
                 // The rename is saved at once, before the audiences change, so a later failure
                 // still leaves the new name in place.
-                exstingDraftArea.Name = draftArea.Name;
+                existingDraftArea.Name = draftArea.Name;
                 await db.SaveChangesAsync();
             }
 
@@ -144,7 +144,7 @@ namespace BiPortal.Controllers.WebApiControllers
             // then the posted list is attached. An empty list leaves the area with no audiences.
             await _RemoveDraftAreaAudience(draftArea.Id, draftAreaAudiences);
 
-            exstingDraftArea.DraftAreaAudiences = draftAreaAudiences;
+            existingDraftArea.DraftAreaAudiences = draftAreaAudiences;
             await db.SaveChangesAsync();
 
             // The posted DTO is echoed back rather than the saved entity.
@@ -198,12 +198,12 @@ namespace BiPortal.Controllers.WebApiControllers
             return Ok();
         }
         #region helper methods
-        private List<DraftAreaAudience> _DraftAreasDtoToEntity(List<string> daaDto)
+        private List<DraftAreaAudience> _DraftAreasDtoToEntity(List<string> audienceIds)
         {
             List<DraftAreaAudience> draftAreaAudienceList = new List<DraftAreaAudience>();
             // Every string must be a valid GUID; a bad value throws FormatException, and a null
             // list throws ArgumentNullException.
-            List<Guid> audiences = daaDto.Select(daa => new Guid(daa)).ToList();
+            List<Guid> audiences = audienceIds.Select(daa => new Guid(daa)).ToList();
             foreach (var daa in audiences) 
             {
                 draftAreaAudienceList.Add(new DraftAreaAudience()
@@ -218,15 +218,15 @@ namespace BiPortal.Controllers.WebApiControllers
 
         private async Task _RemoveDraftAreaAudience(int draftAreaId, List<DraftAreaAudience> newDaa)
         {
-            var exsitingDaa = db.DraftAreaAudiences
+            var existingAudiences = db.DraftAreaAudiences
                                .Where(daa => daa.DraftAreaId == draftAreaId)
                                .Select(daa => daa);
 
             // A LINQ query is never null, so this branch always runs, and an empty match removes
             // nothing.
-            if(exsitingDaa != null)
+            if(existingAudiences != null)
             {
-                db.DraftAreaAudiences.RemoveRange(exsitingDaa);
+                db.DraftAreaAudiences.RemoveRange(existingAudiences);
                 await db.SaveChangesAsync(); 
             }
         }

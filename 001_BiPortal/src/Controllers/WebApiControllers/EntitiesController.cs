@@ -107,9 +107,9 @@ namespace BiPortal.Controllers.WebApiControllers
             // pageNumber is turned into a row offset here (page index times pageSize), and
             // CreateSlicerQuery passes it straight to Skip. Page 0 with pageSize 20 skips 0 rows;
             // page 3 skips 60.
-            var pageNumber = int.Parse(queryCollection.First(val => val.Key == "pageNumber").Value) * pageSize;
+            var rowOffset = int.Parse(queryCollection.First(val => val.Key == "pageNumber").Value) * pageSize;
             var entityTypeId = int.Parse(queryCollection.First(val => val.Key == "entityTypeId").Value);
-            var query = CreateSlicerQuery(pageSize, pageNumber, entityTypeId);
+            var query = CreateSlicerQuery(pageSize, rowOffset, entityTypeId);
             var results = await query.ToListAsync();
             return Ok(results);
         }
@@ -175,10 +175,10 @@ namespace BiPortal.Controllers.WebApiControllers
             // The value passed on as pageNumber is a row offset, not a page index: page 2 with
             // pageSize 25 skips 50 rows. A missing key makes First throw and a non-numeric value
             // makes int.Parse throw, so both surface as server errors rather than 400 responses.
-            var pageNumber = int.Parse(queryCollection.First(val => val.Key == "pageNumber").Value) * pageSize;
+            var rowOffset = int.Parse(queryCollection.First(val => val.Key == "pageNumber").Value) * pageSize;
             var entityTypeId = int.Parse(queryCollection.First(val => val.Key == "entityTypeId").Value);
 
-            var query = CreateSlicerQuery(pageSize, pageNumber, entityTypeId, customAttributeFilters);
+            var query = CreateSlicerQuery(pageSize, rowOffset, entityTypeId, customAttributeFilters);
 
             var results = await query.ToListAsync();
             return Ok(results);
@@ -208,7 +208,7 @@ namespace BiPortal.Controllers.WebApiControllers
                     filter.Values.Any(filterValue => customAttribute.Value == filterValue)));
             }
             // Selecting format for usage in the slicers
-            var query2 = query.Select(x => new EntityFilterDto
+            var filterDtoQuery = query.Select(x => new EntityFilterDto
             {
                 Name = x.Name,
                 Id = x.Id,
@@ -237,7 +237,7 @@ namespace BiPortal.Controllers.WebApiControllers
                     .ToList(),
             });
             // As above, all filtered rows are loaded and then counted in memory.
-            var results = await query2.ToListAsync();
+            var results = await filterDtoQuery.ToListAsync();
             return Ok(results.Count());
         }
         /// <summary>
@@ -379,7 +379,7 @@ namespace BiPortal.Controllers.WebApiControllers
             if (query == null) return BadRequest();
 
             // Formatting query results to desired return value format
-            var query2 = query.Select(x => new EntityFilterDto
+            var filterDtoQuery = query.Select(x => new EntityFilterDto
             {
                 Name = x.Name,
                 Id = x.Id,
@@ -408,7 +408,7 @@ namespace BiPortal.Controllers.WebApiControllers
                 .ToList(),
             });
 
-            var results = await query2.ToListAsync();
+            var results = await filterDtoQuery.ToListAsync();
             // First throws when no published entity has this id, so an unknown id ends in a server
             // error.
             return Ok(results.First());
@@ -418,11 +418,11 @@ namespace BiPortal.Controllers.WebApiControllers
         /// Executes the logic needed to create a slicer query dynamically based on parameters
         /// </summary>
         /// <param name="pageSize">The number of items to be displayed in one batch</param>
-        /// <param name="pageNumber">The page we want to view</param>
+        /// <param name="rowOffset">The number of rows to skip</param>
         /// <param name="entityTypeId">The slicer type to be searched on</param>
         /// <param name="customAttributeFilters">Any filters the user has applied</param>
         /// <returns>A constructed search query</returns>
-        private IQueryable<EntityFilterDto> CreateSlicerQuery(int pageSize, int pageNumber, int entityTypeId,
+        private IQueryable<EntityFilterDto> CreateSlicerQuery(int pageSize, int rowOffset, int entityTypeId,
             IEnumerable<CustomAttributeFilter> customAttributeFilters)
         {
             var query = PublishedEntities
@@ -468,7 +468,7 @@ namespace BiPortal.Controllers.WebApiControllers
                     EntityId = y.EntityId
                 })
                     .ToList(),
-            }).OrderBy(y => y.Name).Skip(pageNumber).Take(pageSize);
+            }).OrderBy(y => y.Name).Skip(rowOffset).Take(pageSize);
             // Ordering by Name must come before Skip and Take, because Entity Framework 6 rejects
             // Skip on an unordered query and paging is only stable with a fixed order.
             return finalQuery;
@@ -478,14 +478,14 @@ namespace BiPortal.Controllers.WebApiControllers
         /// Executes the logic needed to create a slicer query dynamically based on parameters (no filters)
         /// </summary>
         /// <param name="pageSize">The number of items to be displayed in one batch</param>
-        /// <param name="pageNumber">The page we want to view</param>
+        /// <param name="rowOffset">The number of rows to skip</param>
         /// <param name="entityTypeId">The slicer type to be searched on</param>
         /// <returns>A constructed search query</returns>
-        private IQueryable<EntityFilterDto> CreateSlicerQuery(int pageSize, int pageNumber, int entityTypeId)
+        private IQueryable<EntityFilterDto> CreateSlicerQuery(int pageSize, int rowOffset, int entityTypeId)
         {
             // Passing an empty filter list adds no Where clauses, giving every published entity of
             // the type.
-            return CreateSlicerQuery(pageSize, pageNumber, entityTypeId, new List<CustomAttributeFilter>());
+            return CreateSlicerQuery(pageSize, rowOffset, entityTypeId, new List<CustomAttributeFilter>());
         }
     }
 }

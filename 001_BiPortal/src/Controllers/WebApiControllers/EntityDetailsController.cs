@@ -48,13 +48,13 @@ namespace BiPortal.Controllers.WebApiControllers
 
         // Keeps the asset kind's types that have no stored attribute on this entity yet; types
         // already holding a value are not listed twice.
-        var assignedTypes = relatedEntity.BIAssetType.CustomAttributeTypes
+        var unassignedTypes = relatedEntity.BIAssetType.CustomAttributeTypes
           .Where(type => !assignedCustomAttributeTypeIds.Contains(type.Id))
           .ToList();
 
         // Unsaved placeholders with a null value and no Id, one per missing type, so every type
         // the kind defines gets a group in the result.
-        var customAttributes = assignedTypes.Select(type => new CustomAttribute
+        var placeholderAttributes = unassignedTypes.Select(type => new CustomAttribute
         {
           CustomAttributeType = type,
           CustomAttributeTypeId = type.Id,
@@ -65,7 +65,7 @@ namespace BiPortal.Controllers.WebApiControllers
 
         // Stored attributes come first, so existing values decide each group's position ahead of
         // the empty types.
-        var allCustomAttributes = assignedCustomAttributes.Concat(customAttributes).ToList();
+        var allCustomAttributes = assignedCustomAttributes.Concat(placeholderAttributes).ToList();
 
         var dto = new AssetEntityDetailsDto()
         {
@@ -152,11 +152,11 @@ namespace BiPortal.Controllers.WebApiControllers
 
       // Same filtering as the batch endpoint: only types without a stored attribute get a null
       // placeholder below.
-      var assignedTypes = relatedEntity.BIAssetType.CustomAttributeTypes
+      var unassignedTypes = relatedEntity.BIAssetType.CustomAttributeTypes
         .Where(type => !assignedCustomAttributeTypeIds.Contains(type.Id))
         .ToList();
 
-      var customAttributes = assignedTypes.Select(type => new CustomAttribute
+      var placeholderAttributes = unassignedTypes.Select(type => new CustomAttribute
       {
         CustomAttributeType = type,
         CustomAttributeTypeId = type.Id,
@@ -165,7 +165,7 @@ namespace BiPortal.Controllers.WebApiControllers
         Value = null
       });
 
-      var allCustomAttributes = assignedCustomAttributes.Concat(customAttributes).ToList();
+      var allCustomAttributes = assignedCustomAttributes.Concat(placeholderAttributes).ToList();
 
       var dto = new AssetEntityDetailsDto()
       {

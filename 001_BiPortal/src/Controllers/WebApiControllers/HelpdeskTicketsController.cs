@@ -141,8 +141,8 @@ namespace BiPortal.Controllers.WebApiControllers
 
 			//Boring, but just to ensure that current values are remembered
 			var curUserId = GetUserId();
-			string curStatus = ticket.Status;
-			Guid curAssignedTo = ticket.AssignedTo;
+			string previousStatus = ticket.Status;
+			Guid previousAssignedTo = ticket.AssignedTo;
 
 			ticket.UpdatedBy = curUserId;
 			ticket.Status = ticketDto.Status;
@@ -151,7 +151,7 @@ namespace BiPortal.Controllers.WebApiControllers
 
 			await db.SaveChangesAsync();
 			await LogTicketUsage(ticket);
-			SendNotification(curStatus, curAssignedTo, ticket);
+			SendNotification(previousStatus, previousAssignedTo, ticket);
 			return StatusCode(System.Net.HttpStatusCode.OK);
 		}
 
@@ -198,10 +198,10 @@ namespace BiPortal.Controllers.WebApiControllers
 			return;
 		}
 
-		private void SendNotification(string curStatus, Guid curUserId, Ticket ticket)
+		private void SendNotification(string previousStatus, Guid previousAssignedTo, Ticket ticket)
 		{
-			if (curStatus != ticket.Status) SendStatusChangedNotification(ticket.Id);
-			if (curUserId != ticket.AssignedTo) SendAssignedNotification(ticket.Id);
+			if (previousStatus != ticket.Status) SendStatusChangedNotification(ticket.Id);
+			if (previousAssignedTo != ticket.AssignedTo) SendAssignedNotification(ticket.Id);
 			return;
 		}
 

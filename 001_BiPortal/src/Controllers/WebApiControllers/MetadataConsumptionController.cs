@@ -24,11 +24,11 @@ namespace BiPortal.Controllers.WebApiControllers
             // The query is built from the caller's object ids and returns the ids of the terms
             // that caller may see.
             var query = TermSet.AllowedTermsQuery(objectIds, 0);
-            var allowedIeds = db.Database.SqlQuery<int>(query).ToList();
+            var allowedTermIds = db.Database.SqlQuery<int>(query).ToList();
 
             // Term sets with no terms at all are dropped, then each remaining set keeps only its
             // allowed terms. A set whose terms are all disallowed is still returned, just empty.
-            var termSets = db.TermSets.ApplyRequestFilters(Request).Include(x => x.Terms).Include(x => x.SourceSystem).Where(x => x.Terms.Count > 0).ToList().Select(x => TermSet.CustomTermSet(x, x.Terms.Where(t => allowedIeds.Contains(t.Id)).ToList())).ToList();
+            var termSets = db.TermSets.ApplyRequestFilters(Request).Include(x => x.Terms).Include(x => x.SourceSystem).Where(x => x.Terms.Count > 0).ToList().Select(x => TermSet.CustomTermSet(x, x.Terms.Where(t => allowedTermIds.Contains(t.Id)).ToList())).ToList();
             // Terms in each set are returned in their Order value.
             termSets.ForEach(ts => ts.Terms = ts.Terms.OrderBy(t => t.Order).ToList());
             return Ok(termSets);

@@ -283,7 +283,7 @@ namespace BiPortal.Controllers.WebApiControllers
             {
                 int termOrder = db.Terms.Where(x => x.ParentId == term.ParentId && x.TermSetId == term.TermSetId).Count();
 
-                SourceSystem internalType = db.SourceSystems.FirstOrDefault(ss => ss.Type == ConnectorTypes.Internal.ToString());
+                SourceSystem internalSourceSystem = db.SourceSystems.FirstOrDefault(ss => ss.Type == ConnectorTypes.Internal.ToString());
 
                 Term currentTerm = new Term()
                 {
@@ -292,7 +292,7 @@ namespace BiPortal.Controllers.WebApiControllers
                     Order = termOrder,
                     TermSetId = term.TermSetId,
                     ParentId = term.ParentId,
-                    SourceSystemId = internalType.Id,
+                    SourceSystemId = internalSourceSystem.Id,
                     SourceItemId = String.Empty
                 };
 
@@ -455,31 +455,31 @@ namespace BiPortal.Controllers.WebApiControllers
                 return BadRequest(ModelState);
             }
 
-            TermSet termSetExists = await db.TermSets
+            TermSet existingTermSet = await db.TermSets
                 .Include(x => x.Terms)
                 .Where(x => x.Id == termSetData.Id).FirstOrDefaultAsync();
 
-            if (termSetExists == null)
+            if (existingTermSet == null)
                 return BadRequest("Termset Id not found.");
 
 
-            if (!termSetData.DisplayName.Equals(termSetExists.DisplayName))
+            if (!termSetData.DisplayName.Equals(existingTermSet.DisplayName))
             {
-                TermSet duplicateTerm = await db.TermSets.FirstOrDefaultAsync(t => t.DisplayName.Equals(termSetData.DisplayName));
+                TermSet duplicateTermSet = await db.TermSets.FirstOrDefaultAsync(t => t.DisplayName.Equals(termSetData.DisplayName));
 
-                if (duplicateTerm != null)
+                if (duplicateTermSet != null)
                     return BadRequest("A term with this name already exists.");
 
-                termSetExists.DisplayName = termSetData.DisplayName;
+                existingTermSet.DisplayName = termSetData.DisplayName;
                 await db.SaveChangesAsync();
             }
 
-            if (termSetExists.IsGlossary != termSetData.IsGlossary)
+            if (existingTermSet.IsGlossary != termSetData.IsGlossary)
             {
                 if (termSetData.IsGlossary) // Changed from false to true
                 {
                     // Sync all terms in this termset
-                    List<int> termIds = termSetExists.Terms.Select(x => x.Id).ToList();
+                    List<int> termIds = existingTermSet.Terms.Select(x => x.Id).ToList();
 
                     await GlossarySync.SyncTermsAsync(db, termIds);
 
@@ -492,7 +492,7 @@ namespace BiPortal.Controllers.WebApiControllers
                 }
                 else // Changed from true to false
                 {
-                    List<int> termIds = termSetExists.Terms.Select(x => x.Id).ToList();
+                    List<int> termIds = existingTermSet.Terms.Select(x => x.Id).ToList();
 
                     await GlossarySync.DeleteTermsAsync(db, termIds);
                 }
@@ -500,19 +500,19 @@ namespace BiPortal.Controllers.WebApiControllers
 
 
             // Apply changes to termset
-            if (termSetExists != null)
+            if (existingTermSet != null)
             {
-                termSetExists.IsSystem = termSetData.IsSystem;
-                termSetExists.IsNavigation = termSetData.IsNavigation;
-                termSetExists.Order = termSetData.Order;
-                termSetExists.IsSlicer = termSetData.IsSlicer;
-                termSetExists.AllowMultipleValues = termSetData.AllowMultipleValues;
-                termSetExists.IsBiAsset = termSetData.IsBiAsset;
-                termSetExists.IsGlossary = termSetData.IsGlossary;
-                termSetExists.IsHelpdesk = termSetData.IsHelpdesk;
-                termSetExists.IsCommentary = termSetData.IsCommentary;
-                termSetExists.IsRequired = termSetData.IsRequired;
-                termSetExists.IsNavMenu = termSetData.IsNavMenu;
+                existingTermSet.IsSystem = termSetData.IsSystem;
+                existingTermSet.IsNavigation = termSetData.IsNavigation;
+                existingTermSet.Order = termSetData.Order;
+                existingTermSet.IsSlicer = termSetData.IsSlicer;
+                existingTermSet.AllowMultipleValues = termSetData.AllowMultipleValues;
+                existingTermSet.IsBiAsset = termSetData.IsBiAsset;
+                existingTermSet.IsGlossary = termSetData.IsGlossary;
+                existingTermSet.IsHelpdesk = termSetData.IsHelpdesk;
+                existingTermSet.IsCommentary = termSetData.IsCommentary;
+                existingTermSet.IsRequired = termSetData.IsRequired;
+                existingTermSet.IsNavMenu = termSetData.IsNavMenu;
 
                 // Get the contents of the managers property as a list of guids
                 List<Guid> managers = JsonConvert.DeserializeObject<List<Guid>>(termSetData.Managers);

@@ -65,7 +65,7 @@ namespace BiPortal.Controllers.WebApiControllers
                 return BadRequest("A term with this name already exists.");
 
             var termOrder = db.Terms.Where(x => x.ParentId == newTerm.ParentId && (x.TermSetId == newTerm.TermSetId)).Count();
-            var internalType = await db.SourceSystems.FirstOrDefaultAsync(ss => ss.Type == Models.Enums.ConnectorTypes.Internal.ToString());
+            var internalSourceSystem = await db.SourceSystems.FirstOrDefaultAsync(ss => ss.Type == Models.Enums.ConnectorTypes.Internal.ToString());
 
             // Add new term to db
             Term currentTerm = new Term
@@ -75,7 +75,7 @@ namespace BiPortal.Controllers.WebApiControllers
                 Order = termOrder,
                 TermSetId = newTerm.TermSetId,
                 ParentId = newTerm.ParentId,
-                SourceSystemId = internalType.Id,
+                SourceSystemId = internalSourceSystem.Id,
                 SourceItemId = string.Empty
             };
             db.Terms.Add(currentTerm);

@@ -96,8 +96,8 @@ namespace BiPortal.Controllers.WebApiControllers
             }
 
             int ticketId = 0;
-            if (Request.TryGetQueryValue("Id", out string assetIdValue) &&
-                int.TryParse(assetIdValue, out var Id))
+            if (Request.TryGetQueryValue("Id", out string ticketIdValue) &&
+                int.TryParse(ticketIdValue, out var Id))
             {
                 ticketId = Id;
             }

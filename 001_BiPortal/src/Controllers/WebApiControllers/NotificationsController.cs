@@ -24,10 +24,10 @@ namespace BiPortal.Controllers.WebApiControllers
         [Route(template: "api/notifications")]
         public async Task<List<StoredNotification>> Get()
         {
-            var id = GetUserId();
+            var userId = GetUserId();
 
             // Newest first; an empty list is returned when the user has none.
-            return await db.StoredNotifications.Where(x => x.UserId == id).OrderByDescending(x => x.Created).ToListAsync();
+            return await db.StoredNotifications.Where(x => x.UserId == userId).OrderByDescending(x => x.Created).ToListAsync();
 
         }
 
@@ -41,11 +41,11 @@ namespace BiPortal.Controllers.WebApiControllers
                 return BadRequest(ModelState);
             }
 
-            var id = GetUserId();
+            var userId = GetUserId();
 
             // This query is not materialized, so enumerating it loads the tracked entities that
             // SaveChangesAsync then updates.
-            var notifications = db.StoredNotifications.Where(x => x.UserId == id && x.IsRead == false);
+            var notifications = db.StoredNotifications.Where(x => x.UserId == userId && x.IsRead == false);
 
             foreach(var notification in notifications)
             {

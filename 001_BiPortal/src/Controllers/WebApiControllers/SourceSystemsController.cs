@@ -48,11 +48,11 @@ namespace BiPortal.Controllers.WebApiControllers
         public async Task<IHttpActionResult> GetNodeSourceSystems()
         {
             var objectIds = await GetObjectGuids();
-            var sourceSystem =
+            var portalSourceSystems =
                 await db.SourceSystems.Where(x => x.Type == ConnectorTypes.BIPortal.ToString()).ToListAsync();
             // A source system with no audiences is visible to every caller; otherwise the caller
             // must belong to at least one listed audience.
-            var allocatedSourceSystems = sourceSystem.Where(ss =>
+            var allocatedSourceSystems = portalSourceSystems.Where(ss =>
                     !SourceSystemManagement.GetAudiencesGuidList(ss.Configuration).Any() ||
                     SourceSystemManagement.GetAudiencesGuidList(ss.Configuration).Any(aud => objectIds.Contains(aud)))
                 .ToList();
@@ -351,10 +351,10 @@ namespace BiPortal.Controllers.WebApiControllers
             if (protocol == null || protocol.Value<string>() != "Https"
                                  || privateCa == null || !privateCa.Value<bool>() || thumbprintValue == null)
             {
-                var restThumb = db.TrustedRootCertificates.FirstOrDefault(trc => trc.SourceSystemId == sourceSystem.Id);
-                if (restThumb != null)
+                var existingCertificate = db.TrustedRootCertificates.FirstOrDefault(trc => trc.SourceSystemId == sourceSystem.Id);
+                if (existingCertificate != null)
                 {
-                    db.TrustedRootCertificates.Remove(restThumb);
+                    db.TrustedRootCertificates.Remove(existingCertificate);
                 }
             }
             else

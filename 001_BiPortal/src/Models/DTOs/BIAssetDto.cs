@@ -109,19 +109,19 @@ namespace BiPortal.Models.DTOs
         /// </summary>
         internal XssResult IsXssSafe()
         {
-            var ctx = XssHelper.IsXssSafe(Name);
-            if (!ctx.IsSafe)
-                return ctx;
-            ctx = XssHelper.IsXssSafe(Description);
-            if (!ctx.IsSafe)
-                return ctx;
+            var xssResult = XssHelper.IsXssSafe(Name);
+            if (!xssResult.IsSafe)
+                return xssResult;
+            xssResult = XssHelper.IsXssSafe(Description);
+            if (!xssResult.IsSafe)
+                return xssResult;
             foreach (var item in Tags)
             {
-                ctx = item.IsXssSafe();
-                if (!ctx.IsSafe)
-                    return ctx;
+                xssResult = item.IsXssSafe();
+                if (!xssResult.IsSafe)
+                    return xssResult;
             }
-            return ctx;
+            return xssResult;
         }
     }
 }

@@ -15,11 +15,11 @@ namespace BiPortal.Models.DTOs
         /// </summary>
         internal XssResult IsXssSafe()
         {
-            var ctx = XssHelper.IsXssSafe(Subject);
-            if (!ctx.IsSafe)
-                return ctx;
-            ctx = XssHelper.IsXssSafe(Body);
-            return ctx;
+            var xssResult = XssHelper.IsXssSafe(Subject);
+            if (!xssResult.IsSafe)
+                return xssResult;
+            xssResult = XssHelper.IsXssSafe(Body);
+            return xssResult;
         }
     }
 }
