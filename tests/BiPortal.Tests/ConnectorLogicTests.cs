@@ -38,7 +38,7 @@ namespace BiPortal.Tests
         {
             var connector = (T)FormatterServices.GetUninitializedObject(typeof(T));
             Set(connector, "Source", new SourceSystem { Id = 7, Name = "Src", Configuration = configuration });
-            Set(connector, "CamlSerializer", new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new Newtonsoft.Json.Serialization.DefaultContractResolver { NamingStrategy = new Newtonsoft.Json.Serialization.CamelCaseNamingStrategy() } });
+            Set(connector, "CamelCaseSettings", new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new Newtonsoft.Json.Serialization.DefaultContractResolver { NamingStrategy = new Newtonsoft.Json.Serialization.CamelCaseNamingStrategy() } });
             GC.SuppressFinalize(connector);
             return connector;
         }

@@ -17,7 +17,7 @@ using Microsoft.Data.SqlClient;
 namespace BiPortal.Classes.Configuration
 {
     /// <summary>
-    /// Configuration for the Hnagfire jobs
+    /// Configuration for the Hangfire jobs
     /// </summary>
     public class HangfireConfig
     {

@@ -44,7 +44,7 @@ namespace BiPortal.Classes.Connectors
         
         protected DraftArea DefaultDraftArea { get; }
 
-        protected JsonSerializerSettings CamlSerializer { get; }
+        protected JsonSerializerSettings CamelCaseSettings { get; }
         
         protected string Type { get; set; }
 
@@ -53,7 +53,7 @@ namespace BiPortal.Classes.Connectors
         public Connector(int sourceSystemId, string type)
         {
             Type = type;
-            CamlSerializer = new JsonSerializerSettings
+            CamelCaseSettings = new JsonSerializerSettings
             {
                 ContractResolver = new DefaultContractResolver
                 {

@@ -77,7 +77,7 @@ namespace BiPortal.Classes.SeedUpdates
 
             dbContext.SaveChanges();
 
-            // Remove Glossary and GlossaryTermm SourceSystem
+            // Remove Glossary and GlossaryTerm SourceSystem
             if (glossarySs != null)
                 dbContext.SourceSystems.Remove(glossarySs);
             // The source systems are removed only after every entity and attribute points

@@ -53,7 +53,7 @@ namespace BiPortal.Classes.Utils
                 parms.Param[0] = new EncoderParameter(Encoder.Quality, 90L);
                 // If no encoder matches the MIME type, the codec is null and Save fails, so only
                 // MIME types with a built-in GDI+ encoder are supported.
-                output.Save(outputStream, GetImageCodeInfo(mimeType), parms);
+                output.Save(outputStream, GetImageCodecInfo(mimeType), parms);
                 
                 outputStream.Position = 0;
                 byte[] buffer = new byte[outputStream.Length];
@@ -62,8 +62,8 @@ namespace BiPortal.Classes.Utils
             }
         }
 
-        // The ImageCodeInfo is discovered & returned from this method, based upon the detected Content-Type/MIME type
-        private static ImageCodecInfo GetImageCodeInfo(string mimeType)
+        // The ImageCodecInfo is discovered & returned from this method, based upon the detected Content-Type/MIME type
+        private static ImageCodecInfo GetImageCodecInfo(string mimeType)
         {
             ImageCodecInfo[] info = ImageCodecInfo.GetImageEncoders();
             foreach (ImageCodecInfo ici in info)

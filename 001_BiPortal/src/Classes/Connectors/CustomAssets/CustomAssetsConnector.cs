@@ -317,7 +317,7 @@ namespace BiPortal.Classes.Connectors.CustomAssets {
           deserializedAssetEmbedParam.Value = formattedAssetEmbedParameter.Value;
       }
 
-      return JsonConvert.SerializeObject(deserializedAssestEmbedParams, CamlSerializer);
+      return JsonConvert.SerializeObject(deserializedAssestEmbedParams, CamelCaseSettings);
     }
 
     /// <summary>

@@ -226,7 +226,7 @@ namespace BiPortal.Classes.Connectors.Pbi
                 }
             }
 
-            return JsonConvert.SerializeObject(embedParams, CamlSerializer);
+            return JsonConvert.SerializeObject(embedParams, CamelCaseSettings);
         }
 
         private void ExtractConfig(string configuration)

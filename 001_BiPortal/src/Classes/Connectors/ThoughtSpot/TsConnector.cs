@@ -221,7 +221,7 @@ namespace BiPortal.Classes.Connectors.ThoughtSpot
             // A null EmbedUrl is not equal to the empty string, so it is still added.
             if (item.EmbedUrl != string.Empty) { AddUpdateEmbedParam(embedParams, "EmbedUrl", item.EmbedUrl); }
 
-            return JsonConvert.SerializeObject(embedParams, CamlSerializer);
+            return JsonConvert.SerializeObject(embedParams, CamelCaseSettings);
         }
         /// <summary>
         /// Keys are unique in the list: an existing entry with the same id is overwritten rather
