@@ -195,8 +195,7 @@ namespace Perspective.WebDeploy.Pages
         /// </summary>
         public string GetFormValidationMessage()
         {
-	        string message = string.Empty;
-			return message;
+            return string.Empty;
         }
 
         /// <summary>

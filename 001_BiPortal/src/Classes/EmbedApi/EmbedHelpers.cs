@@ -94,12 +94,7 @@ namespace BiPortal.Classes.EmbedApi
 
         internal static EmbedSetting GetSetting(string settingName, List<EmbedSetting> settings)
         {
-            var setting = settings.FirstOrDefault(x => x.Name == settingName);
-
-            if (setting != null)
-                return setting;
-
-            return null;
+            return settings.FirstOrDefault(x => x.Name == settingName);
         }
 
         /// <summary>

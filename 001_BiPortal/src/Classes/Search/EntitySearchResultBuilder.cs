@@ -139,7 +139,7 @@ namespace BiPortal.Classes.Search
                 do
                 {
                     var query = baseQuery.Skip(currentPage * 250).Take(250);
-                    var result = await new EntitySearchResultBuilder()
+                    await new EntitySearchResultBuilder()
                         .WithDbContext(context)
                         .WithEntityQuery(query)
                         .AddOrUpdateAsync();

@@ -26,7 +26,7 @@ namespace BiPortal.Classes.SeedUpdates
             if (DirectoryServices.DirectoryServicesFactory.DeploymentType != DirectoryServices.DeploymentTypes.IdentServer)
                 return;
 
-            var records = ctx.UserClaimCache.Select(x => x);
+            var records = ctx.UserClaimCache;
             ctx.UserClaimCache.RemoveRange(records);
             ctx.SaveChanges();
         }

@@ -18,7 +18,7 @@ namespace BiPortal.Classes.Upgrades
 
         public void Migrate(BiPortalDbContext ctx)
         {
-            var records = ctx.UserClaimCache.Select(x => x);
+            var records = ctx.UserClaimCache;
             ctx.UserClaimCache.RemoveRange(records);
             ctx.SaveChanges();
         }

@@ -19,7 +19,7 @@ namespace BiPortal.Classes.Utils
 
             // The query is never null, so removal always runs; an empty result simply deletes
             // nothing.
-            var termAudiences = db.TermAudiences.Where(x => x.TermId == termId).Select(x => x);
+            var termAudiences = db.TermAudiences.Where(x => x.TermId == termId);
 
             if(termAudiences != null)
             {

@@ -4,7 +4,6 @@ using BiPortal.Models.Enums;
 using System;
 using System.Linq;
 using System.Web.Http.Controllers;
-using BipAtrb = BiPortal.Classes.Utils.BipApiAuthKeyAttribute;
 using System.Web.Http;
 
 namespace BiPortal.Classes.Utils

@@ -139,7 +139,7 @@ namespace BiPortal.Classes.Utils
                     entity = new SystemInstance()
                     {
                         Name = SystemInstanceKeys.KeepUsageLogKey,
-                        Value = "60".ToString()
+                        Value = "60"
                     };
                     ctx.SystemInstance.Add(entity);
                     ctx.SaveChanges();

@@ -258,11 +258,10 @@ namespace BiPortal.Controllers.WebApiControllers
         new AssetBulkEditValueSchemaDto { Label = "Tags", Type = "Tags" }
       };
 
-      var relatedAssetTask = db.BIAssets
+      var relatedAssets = await db.BIAssets
         .Include(asset => asset.BIAssetType.CustomAttributeTypes)
         .Where(asset => assetIds.Contains(asset.Id))
         .ToListAsync();
-      var relatedAssets = await relatedAssetTask;
 
       var relatedTermSets = await db.TermSets.Where(termSet => termSet.IsBiAsset).Include(termSet => termSet.Terms).ToListAsync();
       foreach (var termset in relatedTermSets) {

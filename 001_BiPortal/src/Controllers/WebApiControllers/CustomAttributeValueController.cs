@@ -42,7 +42,7 @@ namespace BiPortal.Controllers.WebApiControllers
             var customAttributes = await db.CustomAttributeTypes.Include("EntityTypes").Include("CustomAttributes")
                 .Where(customAttributeType => customAttributeType.EntityTypes.Any(x => x.Id == entityTypeId))
                 .SelectMany(x => x.CustomAttributes).Where(x => x.CustomAttributeTypeId == customAttributeTypeId && x.Entity.EntityTypeId == entityTypeId)
-                .Select(x => x.Value).Distinct().Select(x => x).OrderBy(x => x).Skip(skipCount).Take(pageSize).ToListAsync();
+                .Select(x => x.Value).Distinct().OrderBy(x => x).Skip(skipCount).Take(pageSize).ToListAsync();
 
             return Ok(customAttributes);
         }
@@ -64,7 +64,7 @@ namespace BiPortal.Controllers.WebApiControllers
             var customAttributes = await db.CustomAttributeTypes.Include("EntityTypes").Include("CustomAttributes")
                 .Where(customAttributeType => customAttributeType.EntityTypes.Any(x => x.Id == entityTypeId))
                 .SelectMany(x => x.CustomAttributes).Where(x => x.CustomAttributeTypeId == customAttributeTypeId && x.Entity.EntityTypeId == entityTypeId).Where(v => v.Value.Contains(searchValue))
-                .Select(x => x.Value).Distinct().Select(x => x).OrderBy(x => x).Skip(skipCount).Take(pageSize).ToListAsync();
+                .Select(x => x.Value).Distinct().OrderBy(x => x).Skip(skipCount).Take(pageSize).ToListAsync();
 
             return Ok(customAttributes);
         }
@@ -93,7 +93,7 @@ namespace BiPortal.Controllers.WebApiControllers
             var customAttributes = await db.CustomAttributeTypes.Include("EntityTypes").Include("CustomAttributes")
                 .Where(customAttributeType => customAttributeType.EntityTypes.Any(x => x.Id == entityTypeId))
                 .SelectMany(x => x.CustomAttributes).Where(x => x.CustomAttributeTypeId == customAttributeTypeId && x.Entity.EntityTypeId == entityTypeId).Where(v => objectIds.Contains(v.Value))
-                .Select(x => x.Value).Distinct().Select(x => x).OrderBy(x => x).Skip(skipCount).Take(pageSize).ToListAsync();
+                .Select(x => x.Value).Distinct().OrderBy(x => x).Skip(skipCount).Take(pageSize).ToListAsync();
 
             return Ok(customAttributes);
         }

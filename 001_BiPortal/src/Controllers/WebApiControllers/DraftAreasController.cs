@@ -219,8 +219,7 @@ namespace BiPortal.Controllers.WebApiControllers
         private async Task _RemoveDraftAreaAudience(int draftAreaId, List<DraftAreaAudience> newDaa)
         {
             var existingAudiences = db.DraftAreaAudiences
-                               .Where(daa => daa.DraftAreaId == draftAreaId)
-                               .Select(daa => daa);
+                               .Where(daa => daa.DraftAreaId == draftAreaId);
 
             // A LINQ query is never null, so this branch always runs, and an empty match removes
             // nothing.

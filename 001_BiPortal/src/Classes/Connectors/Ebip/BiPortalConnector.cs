@@ -202,8 +202,7 @@ namespace BiPortal.Classes.Connectors.Ebip
                 var relatedAssetType = relatedAssetTypes.First(t => t.SourceItemId == asset.BIAssetTypeId.ToString());
                 asset.BIAssetTypeId = relatedAssetType.Id;
 
-                var mappedAssetTerms = asset.BIAssetTerms.Select(term => relatedTerms.First(relatedTerm => relatedTerm.SourceItemId == term.Id.ToString()))
-                    .AsEnumerable();
+                var mappedAssetTerms = asset.BIAssetTerms.Select(term => relatedTerms.First(relatedTerm => relatedTerm.SourceItemId == term.Id.ToString()));
 
                 asset.BIAssetTerms = new List<Term>(mappedAssetTerms);
             }

@@ -34,7 +34,6 @@ internal class TabServRequests {
 				)
 			)
 		);
-		string x = request.ToString();
 
 		return FormattedStringContent(request);
 	}

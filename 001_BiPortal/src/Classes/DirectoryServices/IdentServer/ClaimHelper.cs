@@ -36,8 +36,7 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
                 }
             }
             
-            var r = groups.Distinct().ToList();
-            return r;
+            return groups.Distinct().ToList();
         }
 
         private static void GetMemberOf(object dn, ref List<string> membership)

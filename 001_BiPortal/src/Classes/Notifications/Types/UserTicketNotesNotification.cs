@@ -58,9 +58,6 @@ namespace BiPortal.Classes.Notifications.Types
             // Get the email template.
             var template = await _ctx.MailTemplates.FirstOrDefaultAsync(x => x.Type == "userTicketNotes");
 
-            // Get it synchronously due to async errors using a Task.
-            string appUrl = DirectoryServicesFactory.GetUrlAndScheme();
-
             // Get the link with source system id so emails can notify users across instances.
             string ticketUrl = CreateAbsoluteUrl(ticketNote.SourceSystemId, $"my-tickets?id={ticketNote.Ticket.Id}");
 

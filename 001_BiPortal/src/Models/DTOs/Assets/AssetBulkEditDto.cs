@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 
-using DataModels = BiPortal.Models.Entities.BIAsset;
-
 
 namespace BiPortal.Models.DTOs.Assets
 {
