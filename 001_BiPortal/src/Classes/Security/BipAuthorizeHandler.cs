@@ -67,7 +67,7 @@ namespace BiPortal.Classes.Security
             }
             else
             {
-                //option 2: not ok ... compromises statelessness:
+                // No role claim: the roles are read from the database, which costs a query per request.
                 userRoles = GetRolesFromDb(userIdentity);
             }
 

@@ -8,7 +8,7 @@ using BiPortal.Classes.Utils;
 
 namespace BiPortal.Classes.SeedUpdates
 {
-    //Story: LOOMEPUB-10a BI emdedding library updates
+    //BI embedding library updates
     public class LOOMEPUB10A : ISeedUpdate
     {
         public string StoryId

@@ -11,7 +11,7 @@ using BiPortal.Models.Enums;
 
 namespace BiPortal.Classes.SeedUpdates
 {
-    //Story: LP-1066 Assets on LM1 shadow search index not always updated
+    //Assets on LM1 shadow search index not always updated
     public class LP1066 : ISeedUpdate
     {
         public string StoryId

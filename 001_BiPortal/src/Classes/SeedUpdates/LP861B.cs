@@ -9,7 +9,7 @@ using BiPortal.Classes.Connectors.Pbi;
 
 namespace BiPortal.Classes.SeedUpdates
 {
-    //Story: LP-861B PBI Actns Configuration 
+    //PBI actions configuration
     public class LP861B : ISeedUpdate
     {
         public string StoryId

@@ -33,7 +33,7 @@ namespace BiPortal.Classes.Notifications.Types
         protected override async Task GetSubscribersAsync()
         {
             // Role 1 is the same admin role that the trial notice uses.
-            var admins = await GetUserOrGroupListFromAppRoleAsync(1);
+            var admins = await GetUserOrGroupListFromAppRoleAsync((int)Helpers.AppRole.Admin);
 
             Subscribers.AddRange(admins);
         }
