@@ -41,7 +41,7 @@ namespace Perspective.WebDeploy.Deployers
                 DeployerTraceEvent startingBlock = new DeployerTraceEvent(verbosityLevel, "datetime: " + DateTime.Now + Environment.NewLine);
                 InvokeDeployTrace(this, startingBlock);
 
-                return BlastOff(deploymentSettings, destinationBaseOptions, syncOptions, verbosityLevel);
+                return SyncToSite(deploymentSettings, destinationBaseOptions, syncOptions, verbosityLevel);
             }, cancellationToken);
         }
 
@@ -74,7 +74,7 @@ namespace Perspective.WebDeploy.Deployers
             return destinationBaseOptions;
         }
 
-        private DeploymentStates BlastOff(WebDeploymentSettings deploymentSettings, DeploymentBaseOptions destinationBaseOptions, DeploymentSyncOptions syncOptions, TraceLevel traceLevel)
+        private DeploymentStates SyncToSite(WebDeploymentSettings deploymentSettings, DeploymentBaseOptions destinationBaseOptions, DeploymentSyncOptions syncOptions, TraceLevel traceLevel)
         {
             var returnState = DeploymentStates.Failed;
             var sourceOptions = new DeploymentBaseOptions
@@ -152,7 +152,7 @@ namespace Perspective.WebDeploy.Deployers
 
         /// <summary>
         /// Only SyncParam entries are applied, matched on OriginalName ignoring case. First()
-        /// throws when the package has no such name, and BlastOff's general catch reports it.
+        /// throws when the package has no such name, and SyncToSite's general catch reports it.
         /// </summary>
         private void UpdateNetClassicParameters(ref DeploymentObject deploymentObject, WebDeploymentSettings deploymentSettings)
         {

@@ -30,21 +30,21 @@ namespace Perspective.WebDeploy.FileWrappers
         /// match, the first in Directory.GetFiles order is returned, and that order is not
         /// guaranteed. Returns an empty string when nothing matches.
         /// </summary>
-        private string LocateFirstFileOfType(string filesEstension)
+        private string LocateFirstFileOfType(string fileExtension)
         {
-            string locatedZip = string.Empty;
+            string locatedFile = string.Empty;
 
             var allItems = Directory.GetFiles(Path);
             for (int i = 0; i < allItems.Length; i++)
             {
-                if (System.IO.Path.GetExtension(allItems[i]).Equals(filesEstension, StringComparison.InvariantCultureIgnoreCase))
+                if (System.IO.Path.GetExtension(allItems[i]).Equals(fileExtension, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    locatedZip = allItems[i];
+                    locatedFile = allItems[i];
                     break;
                 }
             }
 
-            return locatedZip;
+            return locatedFile;
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ namespace Perspective.WebDeploy.Pages
         private DeployResultDumper infoDumpFile = new DeployResultDumper();
         private ExtractNetPackage packageDeployer = new ExtractNetPackage();
 
-        private CancellationTokenSource cancelTokenGen = new CancellationTokenSource();
+        private CancellationTokenSource cancellationSource = new CancellationTokenSource();
 
         public ExtractFilesPage()
         {
@@ -68,28 +68,28 @@ namespace Perspective.WebDeploy.Pages
         }
 
         internal void DeployWithResults(ExtractDeploymentSettings deploymentSettings,
-            System.Diagnostics.TraceLevel readingsVerbosity)
+            System.Diagnostics.TraceLevel verbosity)
         {
             ButtonModes = WizardPageButtonsDisplayMode.None;
-            DefaultColours();
+            HideLogButton();
             // Clear the buffered trace first so the log written later holds only this run's
             // messages.
             infoDumpFile.StartFresh();
             CleanUpPreviousTask();
             // The previous source was cancelled and disposed, so every run needs a new token.
-            cancelTokenGen = new CancellationTokenSource();
+            cancellationSource = new CancellationTokenSource();
 
             Status = "Extracting files...";
             IsDeploying = true;
             IsBusy = true;
             // Deploy runs off the UI thread. The continuation may also run off it, so the log link
             // and the wizard buttons are changed only inside the dispatcher callback.
-            packageDeployer.Deploy(deploymentSettings, cancelTokenGen.Token, readingsVerbosity)
+            packageDeployer.Deploy(deploymentSettings, cancellationSource.Token, verbosity)
                            .ContinueWith((deploymentTask) =>
                            {
                                IsDeploying = false;
                                // At ContextIdle priority this runs after the Normal-priority
-                               // callback queued by DefaultColours. A hide requested at the start
+                               // callback queued by HideLogButton. A hide requested at the start
                                // can therefore never come after the log link is shown for this
                                // run.
                                this.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(() =>
@@ -119,7 +119,7 @@ namespace Perspective.WebDeploy.Pages
                            });
         }
 
-        private void DefaultColours()
+        private void HideLogButton()
         {
             this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
@@ -138,17 +138,17 @@ namespace Perspective.WebDeploy.Pages
         /// </summary>
         internal bool CleanUpPreviousTask()
         {
-	        bool returnValue = false;
+	        bool cancelledNow = false;
 
-	        if (!cancelTokenGen.IsCancellationRequested)
+	        if (!cancellationSource.IsCancellationRequested)
 	        {
-				returnValue = true;
-				cancelTokenGen.Cancel();
-				cancelTokenGen.Dispose();
+				cancelledNow = true;
+				cancellationSource.Cancel();
+				cancellationSource.Dispose();
 				IsDeploying = false;
 			}
 
-	        return returnValue;
+	        return cancelledNow;
         }
 
         #region Message printers

@@ -30,7 +30,7 @@ namespace Perspective.WebDeploy.Pages {
 		private string statusField = string.Empty;
 		private DeployResultDumper infoDumpFile = new DeployResultDumper();
 		private DeployToWebsite packageDeployer = new DeployToWebsite();
-		private CancellationTokenSource cancelTokenGen = new CancellationTokenSource();
+		private CancellationTokenSource cancellationSource = new CancellationTokenSource();
 		private bool isBusy;
 
 		/// <summary>
@@ -112,17 +112,17 @@ namespace Perspective.WebDeploy.Pages {
 		/// Starts the deployer and pushes all information back to the main window.
 		/// </summary>
 		/// <param name="deploymentSettings">The settings describing the package and its destination.</param>
-		/// <param name="readingsVerbosity">How detailed the deployer's trace messages should be.</param>
-		internal void DeployWithResults(WebDeploymentSettings deploymentSettings, TraceLevel readingsVerbosity) {
+		/// <param name="verbosity">How detailed the deployer's trace messages should be.</param>
+		internal void DeployWithResults(WebDeploymentSettings deploymentSettings, TraceLevel verbosity) {
 			// Hides the wizard buttons while deploying. The continuation below restores them.
 			ButtonModes = WizardPageButtonsDisplayMode.None;
 
-			DefaultColours();
+			HideLogButton();
 			infoDumpFile.StartFresh();
 			// Cancels and disposes the previous token source before a new one is created, so the
 			// new deployment never receives an already cancelled token.
 			CleanUpPreviousTask();
-			this.cancelTokenGen = new CancellationTokenSource();
+			this.cancellationSource = new CancellationTokenSource();
 
 			Results.Clear();
 			this.Status = DeploymentStates.Deploying.ToString();
@@ -131,7 +131,7 @@ namespace Perspective.WebDeploy.Pages {
 			
 			// The continuation may run off the UI thread. IsDeploying is a plain property and is
 			// set directly, while everything bound or visual goes through the Dispatcher.
-			this.packageDeployer.Deploy(deploymentSettings, cancelTokenGen.Token, readingsVerbosity).ContinueWith(deploymentTask => {
+			this.packageDeployer.Deploy(deploymentSettings, cancellationSource.Token, verbosity).ContinueWith(deploymentTask => {
 				this.IsDeploying = false;
 				// ContextIdle is lower than the Loaded priority used in PrintCurrentTrace. Trace
 				// lines already queued are therefore shown before the final status.
@@ -155,7 +155,7 @@ namespace Perspective.WebDeploy.Pages {
 		/// <summary>
 		/// Hides the log file button before a new deployment starts.
 		/// </summary>
-		private void DefaultColours() {
+		private void HideLogButton() {
 			this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => {
 				this.logButton.Visibility = Visibility.Hidden;
 			}));
@@ -168,21 +168,21 @@ namespace Perspective.WebDeploy.Pages {
 		/// Cancels any previous deployments when running the process again.
 		/// </summary>
 		internal bool CleanUpPreviousTask() {
-			bool hadOutstandingCancellation = false;
+			bool cancelledNow = false;
 
 			// Returns true whenever the source has not yet been cancelled. The first deployment
 			// also cancels the initial source, so that call returns true even though nothing was
 			// running.
-			if(!this.cancelTokenGen.IsCancellationRequested) {
-				hadOutstandingCancellation = true;
+			if(!this.cancellationSource.IsCancellationRequested) {
+				cancelledNow = true;
 
-				cancelTokenGen.Cancel();
-				cancelTokenGen.Dispose();
+				cancellationSource.Cancel();
+				cancellationSource.Dispose();
 
 				this.IsDeploying = false;
 			}
 
-			return hadOutstandingCancellation;
+			return cancelledNow;
 		}
 		/// <summary>
 		/// Internal event handler that prints all of the deployer's status messages to the window as they happen

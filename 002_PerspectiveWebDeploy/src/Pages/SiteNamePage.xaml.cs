@@ -70,9 +70,9 @@ namespace Perspective.WebDeploy.Pages {
 		internal void FillPage() {
 			// Cleared first so repeated calls do not list any site twice.
 			this.Sites.Clear();
-			var avalaibleSites = this.iisContext.GetMachinesSiteNames();
+			var availableSites = this.iisContext.GetMachinesSiteNames();
 
-			foreach(string site in avalaibleSites) {
+			foreach(string site in availableSites) {
 				this.Sites.Add(site);
 			}
 

@@ -24,13 +24,13 @@ namespace Perspective.WebDeploy.Params
 
         internal List<WorkingParameter> GetParams()
         {
-            var params1 = GetSyncParams();
+            var parameters = GetSyncParams();
             if (AppConfig.NetVersion == Config.NetVersion.Core)
             {
-                params1.AddRange(GetNetCoreParams());
+                parameters.AddRange(GetNetCoreParams());
             }
 
-            return params1;
+            return parameters;
         }
 
         private List<WorkingParameter> GetSyncParams()
