@@ -4,7 +4,7 @@ using System.ComponentModel;
 namespace BiPortal.Models.Enums;
 
 /// <summary>
-/// The different sets of API endpoints that a <see cref="Entities.PublicApi"/> may be scoped to
+/// The different sets of API endpoints that a <see cref="Entities.ApiKey"/> may be scoped to
 /// </summary>
 [Flags]
 public enum ApiScope

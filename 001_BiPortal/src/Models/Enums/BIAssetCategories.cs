@@ -1,7 +1,7 @@
 namespace BiPortal.Models.Enums;
 
 /// <summary>
-/// Category of the <see cref="Entities.AssetType"/>
+/// Category of the <see cref="Entities.BIAssetType"/>
 /// </summary>
 public enum BIAssetCategories
 {

@@ -10,12 +10,12 @@ namespace BiPortal.Models.DTOs.Tags
     public class ManagedTagConfigurationDto
     {
         /// <summary>
-        /// The value for <see cref="BiPortal.Classes.TagUtils.TagSubmissionBehaviour"/>
+        /// The value for <see cref="BiPortal.Models.Enums.TagSubmissionBehaviour"/>
         /// </summary>
         public string TagSubmissionBehaviour { get; set; }
 
         /// <summary>
-        /// The value for <see cref="BiPortal.Classes.TagUtils.TagCasingBehaviour"/>
+        /// The value for <see cref="BiPortal.Models.Enums.TagCasingBehaviour"/>
         /// </summary>
         public string TagCasingBehaviour { get; set; }
     }
