@@ -50,33 +50,9 @@ namespace BiPortal.Classes.EmbedApi.PbiAod
         #endregion
 
         /// <summary>
-        /// The order of the checks matters, because a tile URL also contains a dashboard id.
         /// Without a group id every case falls through to Dashboard.
         /// </summary>
-        internal PbiAodItemType ItemType
-        {
-            get
-            {
-                if(TileId != Guid.Empty && DashboardId != Guid.Empty && GroupId != Guid.Empty)
-                {
-                    return PbiAodItemType.Tile;
-                }
-                else if (DashboardId != Guid.Empty && GroupId != Guid.Empty)
-                {
-                    return PbiAodItemType.Dashboard;
-                }
-                else if(ReportId != Guid.Empty && GroupId != Guid.Empty)
-                {
-                    return PbiAodItemType.Report;
-                }
-                else if(DatasetId != Guid.Empty && GroupId != Guid.Empty)
-                {
-                    return PbiAodItemType.Dataset;
-                }
-                else
-                    return PbiAodItemType.Dashboard;
-            }
-        }
+        internal PbiAodItemType ItemType => GroupId == Guid.Empty ? PbiAodItemType.Dashboard : GroupQueryItemType;
 
         #region Internal Methods
 
@@ -248,6 +224,10 @@ namespace BiPortal.Classes.EmbedApi.PbiAod
 
         #endregion
 
+        /// <summary>
+        /// The item's kind from its ids alone. The order of the checks matters, because a tile URL
+        /// also contains a dashboard id.
+        /// </summary>
         private PbiAodItemType GroupQueryItemType
         {
             get
