@@ -18,5 +18,17 @@ namespace BiPortal.Tests
             Assert.Contains("a.RowNumber <= 20", sql);
             Assert.DoesNotContain("1 = 1", sql);
         }
+
+        // A search whose view type names the search itself runs the full-text search once, ranked.
+        [Fact]
+        public void SearchWithTheSearchViewTypeRunsTheFullTextSearch()
+        {
+            var pairs = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("qType", "Search"), new KeyValuePair<string, string>("search", "sales") };
+
+            string sql = new AssetSqlQuery(pairs).SelectBy(QueryType.Search, "user", "1,2").JoinBy().WhereBy().OrderBy();
+
+            Assert.Contains("FREETEXTTABLE", sql);
+            Assert.Contains("ORDER BY a.searchRank DESC", sql);
+        }
     }
 }

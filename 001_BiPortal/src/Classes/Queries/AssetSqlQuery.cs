@@ -95,10 +95,10 @@ namespace BiPortal.Classes.Queries
                     KeyValuePair<String, String> isPublished = KeyValuePairs.FirstOrDefault(a => a.Key.ToUpper() == "ISPUBLISHED");
                     // The default pair means qType was not sent. When qType is sent but
                     // isPublished is not, a qType of "Board" reads the null value and throws.
-                    if (!qType.Equals(new KeyValuePair<String, String>()) && (qType.Value.ToUpper() != "BOARD" || isPublished.Value.ToUpper() == "FALSE")) // Means only a different view type is needed as its not the board page 
+                    // A qType of "Search" is the search itself, so it takes the full-text query below.
+                    if (!qType.Equals(new KeyValuePair<String, String>()) && qType.Value != nameof(QueryType.Search) && (qType.Value.ToUpper() != "BOARD" || isPublished.Value.ToUpper() == "FALSE")) // Means only a different view type is needed as its not the board page 
                     {
-                        // Parsing is case-sensitive and must match a QueryType name. A qType of
-                        // "Search" recurses into this case again.
+                        // Parsing is case-sensitive and must match a QueryType name.
                         if (!Enum.TryParse(qType.Value, out QueryType type))
                         {
                             throw new ArgumentException("Query Type is not recognised.");
