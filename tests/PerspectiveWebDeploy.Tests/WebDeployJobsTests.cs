@@ -104,8 +104,8 @@ namespace PerspectiveWebDeploy.Tests
 
             Assert.Equal(new[] { "Db", "Db_DatabasePublish", "Mail", "IIS Web Application Name", "Log level" }, parameters.Select(x => x.Name));
             Assert.Equal("Db-Web.config Connection String", parameters[0].OriginalName);
-            Assert.Equal("Application upgrade connection string", parameters[0].Description);
-            Assert.Equal("Application runtime connection string", parameters[1].Description);
+            Assert.Equal("Application runtime connection string", parameters[0].Description);
+            Assert.Equal("Application upgrade connection string", parameters[1].Description);
             Assert.Equal("Mail", parameters[2].Description);
             Assert.False(parameters[3].Visible);
             Assert.Equal("Default Web Site/site", parameters[3].Value);

@@ -119,11 +119,11 @@ namespace Perspective.WebDeploy.Params
             // shorter generic suffix.
             if (syncParam.Name.Contains("_DatabasePublish-Web.config Connection String"))
             {
-                Description = $"Application runtime connection string";
+                Description = $"Application upgrade connection string";
             }
             else if (syncParam.Name.Contains("-Web.config Connection String"))
             {
-                Description = $"Application upgrade connection string";
+                Description = $"Application runtime connection string";
             }
             else
             {
