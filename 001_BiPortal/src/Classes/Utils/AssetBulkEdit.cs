@@ -85,6 +85,8 @@ namespace BiPortal.Classes.Utils
             // "false" makes bool.Parse throw before anything is saved.
             bool unpublishAssetChildren = this.assetBulkEditValues.Any(val => val.Type == "Published" && !bool.Parse(val.Values.First()));
 
+            ICollection<Tag> biAssetTags = null;
+
             foreach (BIAsset asset in assets)
             {
                 // When any value unpublishes, an asset that is still published is only switched
@@ -101,8 +103,6 @@ namespace BiPortal.Classes.Utils
                 {
                     asset.BIAssetTerms = new List<Term>();
                 }
-
-                ICollection<Tag> biAssetTags = null;
 
                 foreach (AssetBulkEditValueDto value in this.assetBulkEditValues)
                 {
