@@ -301,18 +301,18 @@ namespace BiPortal.Classes.Search
 
             foreach(Entity entity in entities)
             {
-                // Setup is never run here, so Result stays unset for every entity.
-                AssetSearchResult assetResult = new AssetSearchResult();
+                // An entity's entry is built as the entity search builds it, under the Entity source type.
+                SearchResult entityResult = (await new EntitySearchResultBuilder().WithDbContext(ctx).WithEntityIds(new[] { entity.Id }).BuildAsync()).Single();
 
-                SearchResult existingResult = ctx.SearchResults.FirstOrDefault(x => x.SourceId == entity.Id.ToString() && x.SourceType == SearchResultType.Asset.ToString());
+                SearchResult existingResult = ctx.SearchResults.FirstOrDefault(x => x.SourceId == entity.Id.ToString() && x.SourceType == SearchResultType.Entity.ToString());
 
                 if (existingResult == null)
                 {
-                    ctx.SearchResults.Add(assetResult.Result);
+                    ctx.SearchResults.Add(entityResult);
                 }
                 else
                 {
-                    existingResult.Data = assetResult.Result.Data;
+                    existingResult.Data = entityResult.Data;
                 }
                 await ctx.SaveChangesAsync();
             }
