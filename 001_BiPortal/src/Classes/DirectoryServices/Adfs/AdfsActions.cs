@@ -168,6 +168,7 @@ namespace BiPortal.Classes.DirectoryServices.Adfs
                 identityType = IdentityType.Guid;
 
             UserPrincipal adUser = UserPrincipal.FindByIdentity(ctx, identityType, idOrUpn);
+            if (adUser == null) throw new System.Web.HttpException(404, "User not found.");
             return Task.FromResult(new UserOrGroup
             {
                 ObjectId = (Guid)adUser.Guid,
@@ -194,7 +195,7 @@ namespace BiPortal.Classes.DirectoryServices.Adfs
                 identityType = IdentityType.Guid;
 
             GroupPrincipal group = GroupPrincipal.FindByIdentity(ctx, identityType, objectId);
-            // The group lookup result is not null-checked, so an unknown id or name throws here.
+            if (group == null) throw new System.Web.HttpException(404, "Group not found.");
             PrincipalSearchResult<Principal> members = group.GetMembers(recursive:false);
             
             foreach (var m in members)

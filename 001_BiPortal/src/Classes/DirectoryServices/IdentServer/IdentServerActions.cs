@@ -92,6 +92,7 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
         idType = IdentityType.Guid;
 
       UserPrincipal user = UserPrincipal.FindByIdentity(ctx, idType, idOrUpn);
+      if (user == null) throw new System.Web.HttpException(404, "User not found.");
 
       return Task.FromResult(new UserOrGroup
       {
@@ -122,6 +123,7 @@ namespace BiPortal.Classes.DirectoryServices.IdentServer
         idType = IdentityType.Guid;
 
       GroupPrincipal group = GroupPrincipal.FindByIdentity(ctx, idType, objectId);
+      if (group == null) throw new System.Web.HttpException(404, "Group not found.");
 
       PrincipalSearchResult<Principal> groupMembers = group.GetMembers();
 
